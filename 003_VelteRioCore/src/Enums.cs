@@ -10,10 +10,13 @@ public enum ContainerKind {
     MpegTs,
     Dhav,
     RawH264,
-    RawH265
+    RawH265,
+    DvrStream,
+    Qsv,
+    Vcd
 }
 
-public enum VideoCodec { Unknown, H264, H265, Mpeg4Part2, Mpeg2, Mjpeg }
+public enum VideoCodec { Unknown, H264, H265, Mpeg4Part2, Mpeg2, Mjpeg, RawIframe }
 /// <summary>
 /// The zero default is None, not Unknown.
 /// </summary>
