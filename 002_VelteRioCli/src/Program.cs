@@ -315,7 +315,7 @@ public static class Program
         RecordingExporter.WriteManifest(output, rows);
         // Counts only recordings whose outcome is not Skipped, out of all chosen. The command
         // returns 0 even when every recording was skipped.
-        Console.WriteLine(string.Format(ReportText.Get("CliExportedResult"), rows.Count(x => x.Out.Status != RecordingStatus.Skipped), chosen.Count, output));
+        Console.WriteLine(string.Format(ReportText.Get("CliExportedResult"), rows.Count(x => x.Out.Status != RecordingStatus.Found), chosen.Count, output));
         return 0;
     }
 

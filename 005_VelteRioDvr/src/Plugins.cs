@@ -26,6 +26,23 @@ namespace VelteRio.Dvr {
     /// <summary>The vendor registry: a vendor plugs in with Register().</summary>
     public static class DvrRegistry {
         private static readonly List<IDvrPlugin> _plugins = new();
+
+        /// <summary>The program's own vendors, registered on first use of the registry, each at
+        /// the level that its container's probe supports.</summary>
+        static DvrRegistry() {
+            Register(new DvrPlugin { Vendor = "Dahua", Family = "DH/09",
+                Level = SupportLevel.NativeParserValidated,
+                SupportNote = "DHAV frames parsed natively: channel, sequence number and time of each frame",
+                Containers = [ContainerKind.Dhav], Markers = ["DHAV"] });
+            Register(new DvrPlugin { Vendor = "Hikvision", Family = "IMKH",
+                Level = SupportLevel.NativeParserValidated,
+                SupportNote = "IMKH header parsed, with the MPEG program stream behind it",
+                Containers = [ContainerKind.ImkhPs], Markers = ["IMKH"] });
+            Register(new DvrPlugin { Vendor = "DVRIP", Family = "DVRIP",
+                Level = SupportLevel.DetectionAndStreamCarving,
+                SupportNote = "transport streams and H.264/H.265 elementary streams carved",
+                Containers = [ContainerKind.MpegTs, ContainerKind.RawH264, ContainerKind.RawH265] });
+        }
         public static IReadOnlyList<IDvrPlugin> Plugins => _plugins;
         public static void Register(IDvrPlugin plugin) => _plugins.Add(plugin);
         public static IEnumerable<string> AllMarkers => _plugins.SelectMany(p => p.Markers).Distinct();

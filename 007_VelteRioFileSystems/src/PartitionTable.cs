@@ -1,6 +1,7 @@
 using System.Buffers.Binary;
 using System.Text;
 using VelteRio.Disk;
+using FileSystemKind = VelteRio.FileSystems.VolumeKind;
 
 namespace VelteRio.FileSystems;
 
@@ -305,6 +306,8 @@ public static class PartitionReader
         var vol = VolumeDetector.Detect(src, start);
         return new PartitionEntry(index, table, start, length, typeCode, typeName, name, vol);
     }
+
+    internal static byte[]? Read(IReadOnlySource src, long offset, int count) => ReadBytes(src, offset, count);
 
     internal static byte[]? ReadBytes(IReadOnlySource src, long offset, int count)
     {

@@ -4,23 +4,6 @@ using VelteRio.Disk;
 
 namespace VelteRio.FileSystems;
 
-/// <summary>A volume filesystem recognisable from the boot sector.</summary>
-public enum VolumeKind
-{
-    Unknown,
-    Fat16,
-    Fat12,
-    Fat32,
-    ExFat,
-    Ntfs,
-    Ext2,
-    Ext3,
-    Ext4,
-    Xfs,
-    Apfs,
-    Btrfs
-}
-
 public static class VolumeDetector
 {
     public static VolumeInfo Detect(IReadOnlySource src, long offset)

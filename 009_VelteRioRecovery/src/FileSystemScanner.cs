@@ -154,9 +154,9 @@ public static class FileSystemScanner
         var complete = probe is not null && probe.Complete && probe.Length >= local.Length * 95 / 100 && c.ReusedBytes == 0;
         // Without a recognised container there is nothing to assess, so confidence is Low
         // outright.
-        rec.Confidence = probe is null ? Confidence.Low : ConfidenceRules.Assess(rec, complete && rec.KeyFrameCount > 0);
-        if (c.ReusedBytes > 0 && rec.Confidence is Confidence.High or Confidence.Medium)
-            rec.Confidence = Confidence.Low;   // part is demonstrably not where the file system says it is
+        rec.Confidence = probe is null ? Confidence.Fragmented : ConfidenceRules.Assess(rec, complete && rec.KeyFrameCount > 0);
+        if (c.ReusedBytes > 0 && rec.Confidence is Confidence.Good or Confidence.Partial)
+            rec.Confidence = Confidence.Fragmented;   // part is demonstrably not where the file system says it is
 
         return rec;
     }

@@ -36,12 +36,12 @@ public sealed class VideoScanner
         if (formats.Contains(ContainerKind.Mp4) || formats.Contains(ContainerKind.Mov))
             _probes.Add((new Mp4Probe(), true));
         if (formats.Contains(ContainerKind.Avi)) _probes.Add((new AviProbe(), true));
-        if (formats.Contains(ContainerKind.Imkh)) _probes.Add((new ImkhProbe(), true));
-        if (formats.Contains(ContainerKind.TransportStream)) _probes.Add((new TsProbe(), true));
-        if (formats.Contains(ContainerKind.RawEsH265)) _probes.Add((new RawEsProbe(VideoCodec.Hevc), true));
-        if (formats.Contains(ContainerKind.RawEsH264)) _probes.Add((new RawEsProbe(VideoCodec.Avc), true));
+        if (formats.Contains(ContainerKind.ImkhPs)) _probes.Add((new ImkhProbe(), true));
+        if (formats.Contains(ContainerKind.MpegTs)) _probes.Add((new TsProbe(), true));
+        if (formats.Contains(ContainerKind.RawH265)) _probes.Add((new RawEsProbe(VideoCodec.H265), true));
+        if (formats.Contains(ContainerKind.RawH264)) _probes.Add((new RawEsProbe(VideoCodec.H264), true));
         if (formats.Contains(ContainerKind.Dhav)) _probes.Add((new DhavProbe(), false));
-        if (formats.Contains(ContainerKind.ProgramStream)) _probes.Add((new PsProbe(), false));
+        if (formats.Contains(ContainerKind.MpegPs)) _probes.Add((new PsProbe(), false));
     }
 
     public SourceReader Reader => _reader;
@@ -338,7 +338,7 @@ public sealed class VideoScanner
         };
         // Custom carves have no format check, so their confidence is at most low, and very low if
         // any unreadable bytes fall inside them.
-        rec.Confidence = rec.UnreadableBytes > 0 ? Confidence.VeryLow : Confidence.Low;
+        rec.Confidence = rec.UnreadableBytes > 0 ? Confidence.Corrupted : Confidence.Fragmented;
         return rec;
     }
 

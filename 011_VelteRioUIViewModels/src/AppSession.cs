@@ -291,7 +291,7 @@ public sealed class AppSession : ObservableObject
     }
 
     /// <summary>Сколько записей сохранено в дело.</summary>
-    public int SavedInCase => Exports.Count(e => e.Outcome.Status != RecordingStatus.Damaged);
+    public int SavedInCase => Exports.Count(e => e.Outcome.Status != RecordingStatus.Failed);
 
     /// <summary>
     /// Route to a wizard page by its tag. Pages stay stateless through this.

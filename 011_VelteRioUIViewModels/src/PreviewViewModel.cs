@@ -200,7 +200,7 @@ public sealed class PreviewViewModel : ObservableObject
     public void PlaybackFailed(string reason)
     {
         // With no recording selected this is false and the general message is shown.
-        var isHevc = Recording?.Codec == VideoCodec.Hevc;
+        var isHevc = Recording?.Codec == VideoCodec.H265;
         Status = (isHevc
                      ? "HEVC did not play (decoding is most likely off on this machine"
                      : "This recording's video did not play (the video track or its codec could not be read") +

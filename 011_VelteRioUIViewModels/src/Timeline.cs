@@ -121,9 +121,9 @@ public sealed class TimelineViewModel : ObservableObject
 
     private bool Show(Recording b) => TypeFilter switch
     {
-        "Observed" => b.Confidence is Confidence.HighConfidence or Confidence.Fragmentary,
-        "Reconstructed" => b.Reconstructed || b.Confidence is Confidence.Reconstructed,
-        "Damaged" => b.Confidence is Confidence.Damaged or Confidence.HeaderDamaged,
+        "Observed" => b.Confidence is Confidence.Excellent or Confidence.Good or Confidence.Partial,
+        "Reconstructed" => b.Reconstructed || b.Confidence is Confidence.Fragmented,
+        "Damaged" => b.Confidence is Confidence.Corrupted,
         _ => true
     };
 

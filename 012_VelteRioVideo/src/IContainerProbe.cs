@@ -16,5 +16,5 @@ public interface IContainerProbe
     bool LooksLikeStart(ReadOnlySpan<byte> head);
 
     /// <summary>Runs the full probe at an already-known start.</summary>
-    ProbeResult Probe(IByteReader reader, long offset, long maxLength, CancellationToken ct = default);
+    ProbeResult? Probe(IByteReader reader, long offset, long maxLength, CancellationToken ct = default);
 }

@@ -125,9 +125,9 @@ public sealed class AviProbe : IContainerProbe
                 res.Codec = comp switch
                 {
                     "H264" or "X264" or "AVC1" => VideoCodec.H264,
-                    "HEVC" or "H265" or "DXHE" => VideoCodec.Hevc,
+                    "HEVC" or "H265" or "DXHE" => VideoCodec.H265,
                     "MJPG" => VideoCodec.Mjpeg,
-                    "DIV3" or "M4S2" or "MP4V" => VideoCodec.Mpeg4,
+                    "DIV3" or "M4S2" or "MP4V" => VideoCodec.Mpeg4Part2,
                     _ => res.Codec,
                 };
             }
@@ -136,8 +136,8 @@ public sealed class AviProbe : IContainerProbe
                 res.Audio = BinaryPrimitives.ReadUInt16LittleEndian(payload) switch
                 {
                     0x0001 => AudioCodec.Pcm,
-                    0x0006 => AudioCodec.PcmAlaw,
-                    0x0007 => AudioCodec.PcmMulaw,
+                    0x0006 => AudioCodec.G711A,
+                    0x0007 => AudioCodec.G711U,
                     0x0045 => AudioCodec.Adpcm,
                     0x00FF => AudioCodec.Aac,
                     _ => AudioCodec.Unknown,
@@ -153,7 +153,7 @@ public sealed class AviProbe : IContainerProbe
     {
         // Only H.264 and HEVC carry Annex B parameter sets to summarise; other codecs need no
         // sample.
-        if (res.Codec is not (VideoCodec.H264 or VideoCodec.Hevc)) return;
+        if (res.Codec is not (VideoCodec.H264 or VideoCodec.H265)) return;
         // `##dc`: sample the first ~1 MiB of movi to extract parameter sets.
         var data = reader.ReadBytes(at, (int)Math.Min(length, 1024 * 1024));
         var scratch = new MemoryStream();

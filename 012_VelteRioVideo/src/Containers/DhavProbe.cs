@@ -162,7 +162,7 @@ public sealed class DhavProbe : IContainerProbe
         res.Complete = aligned && damaged == 0;
         if (first_t is { } a && last_t is { } bt)
         {
-            res.Start = a; res.End = bt; res.TimeSource = TimeSource.Embedded;
+            res.Start = a; res.End = bt; res.TimeSource = TimeSource.FrameHeaders;
             // Stamps have one-second resolution, so one second is added: stamps 10:00:00 to
             // 10:00:09 give 10 s, and 250 video frames give 25.0 fps.
             res.Duration = bt - a + TimeSpan.FromSeconds(1);

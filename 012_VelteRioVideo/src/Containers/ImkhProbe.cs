@@ -8,7 +8,7 @@ public sealed class ImkhProbe : IContainerProbe
     /// <summary>Length of the IMKH header in front of the program stream.</summary>
     public const int HeaderLength = 40;
 
-    public ContainerKind Kind => ContainerKind.Imkh;
+    public ContainerKind Kind => ContainerKind.ImkhPs;
 
     /// <summary>
     /// 40 header bytes plus a 14-byte MPEG-2 pack header must be readable.
@@ -21,7 +21,7 @@ public sealed class ImkhProbe : IContainerProbe
     {
         if (!LooksLikeStart(reader.ReadBytes(offset, HeaderLength + 16))) return null;
         // The header is excluded from the PS walk's budget.
-        var ps = PsProbe.Walk(reader, offset + HeaderLength, maxLength - HeaderLength, ContainerKind.Imkh, ct);
+        var ps = PsProbe.Walk(reader, offset + HeaderLength, maxLength - HeaderLength, ContainerKind.ImkhPs, ct);
         if (ps is null) return null;
         // Length is added back so it counts from offset, header included.
         ps.Length += HeaderLength;

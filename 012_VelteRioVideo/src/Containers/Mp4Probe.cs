@@ -37,7 +37,7 @@ public sealed class Mp4Probe : IContainerProbe {
 
         string brand = Encoding.ASCII.GetString(head, 8, 4);
         // The QuickTime brand is "qt" followed by two spaces.
-        var res = new ProbeResult { Kind = brand == "qt  " ? ContainerKind.Quicktime : ContainerKind.Mp4 };
+        var res = new ProbeResult { Kind = brand == "qt  " ? ContainerKind.Mov : ContainerKind.Mp4 };
         long pos = offset;
         bool gotSeq = false, sawMdat = false, sawMoof = false, unknownSize = false;
         long mdatBodyOffset = 0, mdatLength = 0;
@@ -145,7 +145,7 @@ public sealed class Mp4Probe : IContainerProbe {
                     // unset, and years outside 2000–2100 are ignored so that the header is not
                     // trusted as a time source.
                     var start = new DateTime(1904, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(creation);
-                    if (start.Year is >= 2000 and <= 2100) { res.Start = start; res.TimeSource = TimeSource.Header; }
+                    if (start.Year is >= 2000 and <= 2100) { res.Start = start; res.TimeSource = TimeSource.ContainerHeader; }
                 }
             } else if (boxType == "trak") {
                 ReadTrak(body, res, moovLength);
@@ -227,7 +227,7 @@ public sealed class Mp4Probe : IContainerProbe {
             res.Codec = sampleEntry switch {
                 "avc1" or "avc3" => VideoCodec.H264,
                 "hvc1" or "hev1" => VideoCodec.H265,
-                "mp4v" => VideoCodec.Mpeg4,
+                "mp4v" => VideoCodec.Mpeg4Part2,
                 "jpeg" or "mjpa" or "mjpb" => VideoCodec.Mjpeg,
                 _ => res.Codec,
             };
@@ -256,8 +256,8 @@ public sealed class Mp4Probe : IContainerProbe {
                 "mp4a" => AudioCodec.Aac,
                 "ulaw" => AudioCodec.G711U,
                 "alaw" => AudioCodec.G711A,
-                "twos" or "sowt" or "lpcm" => AudioCodec.PCM,
-                _ => AudioCodec.Other,
+                "twos" or "sowt" or "lpcm" => AudioCodec.Pcm,
+                _ => AudioCodec.Unknown,
             };
         }
     }

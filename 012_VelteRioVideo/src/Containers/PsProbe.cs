@@ -227,7 +227,7 @@ public sealed class PsProbe : IContainerProbe
                 }
                 else if (sid is >= 0xC0 and <= 0xDF) // audio PES
                 {
-                    if (res.Audio == AudioCodec.None) res.Audio = AudioCodec.Other;
+                    if (res.Audio == AudioCodec.None) res.Audio = AudioCodec.Unknown;
                 }
                 pos += total;
                 safe = pos;
@@ -249,19 +249,19 @@ public sealed class PsProbe : IContainerProbe
         // stream type from the program stream map wins over detection from the data itself
         var codec = videoType switch
         {
-            0x1B => VideoCodec.AvcH264,
-            0x24 => VideoCodec.HevcH265,
+            0x1B => VideoCodec.H264,
+            0x24 => VideoCodec.H265,
             0x10 => VideoCodec.Mpeg4Part2,
-            0x02 => VideoCodec.MpegVideo2,
+            0x02 => VideoCodec.Mpeg2,
             _ => AnnexB.DetectCodec(data)
         };
         // The fallback guess is used only when neither the map nor detection gave a codec.
-        if (codec == VideoCodec.None && (codec = AnnexB.GuessCodecFromHeaders(data)) != VideoCodec.None)
+        if (codec == VideoCodec.Unknown && (codec = AnnexB.GuessCodecFromHeaders(data)) != VideoCodec.Unknown)
         {
             res.Notes.Add($"codec {codec} guessed from NAL headers");
         }
         res.Codec = codec;
-        if (codec is VideoCodec.AvcH264 or VideoCodec.HevcH265)
+        if (codec is VideoCodec.H264 or VideoCodec.H265)
         {
             // For H.264/H.265 the counts from gop replace the PES-based keyframe count.
             res.ApplySequence(AnnexB.Summarize(data, codec).Sequence);
@@ -312,7 +312,7 @@ public sealed class PsProbe : IContainerProbe
                     0x91 => AudioCodec.G711A,
                     0x92 => AudioCodec.G726,
                     0x0F => AudioCodec.Aac,
-                    _ => AudioCodec.Other
+                    _ => AudioCodec.Unknown
                 };
             }
             // Each entry is 4 bytes plus its descriptor length.

@@ -9,15 +9,15 @@ public sealed class RawEsProbe(VideoCodec codec) : IContainerProbe
     /// <summary>Upper limit on a single NAL unit — anything bigger is a broken file.</summary>
     public const int MaxNalBytes = 4 * 1024 * 1024;
 
-    public ContainerKind Kind => codec == VideoCodec.HevcH265
-        ? ContainerKind.HevcElementaryStream : ContainerKind.H264ElementaryStream;
+    public ContainerKind Kind => codec == VideoCodec.H265
+        ? ContainerKind.RawH265 : ContainerKind.RawH264;
 
     public bool LooksLikeStart(ReadOnlySpan<byte> h)
     {
         // Only a 4-byte start code is accepted at the very start.
         var scl = h.Length >= 6 && h[0] == 0 && h[1] == 0 && h[2] == 0 && h[3] == 1 ? 4 : 0;
         if (scl == 0) return false;
-        if (codec == VideoCodec.AvcH264)
+        if (codec == VideoCodec.H264)
             // SPS NAL header followed by a known profile_idc
             return h[scl] is 0x67 or 0x47 or 0x27 && h[scl + 1] is 0x42 or 0x4D or 0x58 or 0x64 or 0x6E or 0x7A or 0xF4;
         return h[scl] == 0x40 && h[scl + 1] == 0x01; // H.265: VPS, zero layer id
@@ -86,7 +86,7 @@ public sealed class RawEsProbe(VideoCodec codec) : IContainerProbe
                     truncated = true;
             }
 
-            if (codec == VideoCodec.AvcH264)
+            if (codec == VideoCodec.H264)
             {
                 var type = raw & 0x1F;
                 var isVcl = type is 1 or 5;
@@ -140,7 +140,7 @@ public sealed class RawEsProbe(VideoCodec codec) : IContainerProbe
     {
         // forbidden_zero_bit must be clear
         if (payload.Length < 2 || (payload[0] & 0x80) != 0) return false;
-        if (codec == VideoCodec.AvcH264)
+        if (codec == VideoCodec.H264)
         {
             var type = payload[0] & 0x1F;
             return type >= 1 && type <= 15 || type is 19 or 20;

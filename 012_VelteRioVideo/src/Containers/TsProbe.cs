@@ -6,7 +6,7 @@ namespace VelteRio.Video.Containers;
 
 public sealed class TsProbe : IContainerProbe
 {
-    public ContainerKind Kind => ContainerKind.Mpeg;
+    public ContainerKind Kind => ContainerKind.MpegTs;
 
     /// <summary>
     /// A buffer is taken as a transport stream only when PacketSize finds aligned sync bytes.
@@ -43,7 +43,7 @@ public sealed class TsProbe : IContainerProbe
         if (psz == 0) return null;
         int delta = psz == 192 ? 4 : 0;
 
-        var res = new ProbeResult { Kind = ContainerKind.Mpeg };
+        var res = new ProbeResult { Kind = ContainerKind.MpegTs };
         int pmtPid = -1, videoPid = -1, audioPid = -1;
         byte videoStream = 0;
         long? firstPts = null, lastPts = null;
@@ -128,7 +128,7 @@ public sealed class TsProbe : IContainerProbe
             0x1B => VideoCodec.H264,
             0x24 => VideoCodec.H265,
             0x02 => VideoCodec.Mpeg2,
-            0x10 => VideoCodec.Mpeg4,
+            0x10 => VideoCodec.Mpeg4Part2,
             _ => Codecs.AnnexB.DetectCodec(raw),
         };
         if (res.Codec == VideoCodec.Unknown)
@@ -207,7 +207,7 @@ public sealed class TsProbe : IContainerProbe
             else if (isAudio)
             {
                 audio = esPid;
-                res.Audio = streamType switch { 0x0F => AudioCodec.AacLatm, 0x90 => AudioCodec.Mulaw, 0x91 => AudioCodec.Alaw, _ => AudioCodec.Mpeg };
+                res.Audio = streamType switch { 0x0F => AudioCodec.Aac, 0x90 => AudioCodec.G711U, 0x91 => AudioCodec.G711A, _ => AudioCodec.Mp2 };
             }
             // Each entry is 5 bytes plus its ES_info_length of descriptors.
             q += 5 + next;

@@ -15,15 +15,15 @@ public readonly record struct EsChunk(byte[] Data, long? Pts);
 public static class Demuxers
 {
     public static bool CanDemux(ContainerKind k) => k is
-        ContainerKind.MpegPs or ContainerKind.HeaderedPs or ContainerKind.MpegTs
-            or ContainerKind.Dav or ContainerKind.RawH264 or ContainerKind.RawH265;
+        ContainerKind.MpegPs or ContainerKind.ImkhPs or ContainerKind.MpegTs
+            or ContainerKind.Dhav or ContainerKind.RawH264 or ContainerKind.RawH265;
 
     public static IEnumerable<EsChunk> Video(ContainerKind kind, IByteReader r, CancellationToken ct = default) => kind switch
     {
         ContainerKind.MpegPs => Walk(new Ps(r, 0), ct),
-        ContainerKind.HeaderedPs => Walk(new Ps(r, 40), ct),
+        ContainerKind.ImkhPs => Walk(new Ps(r, 40), ct),
         ContainerKind.MpegTs => Walk(new Ts(r), ct),
-        ContainerKind.Dav => Walk(new Dhav(r), ct),
+        ContainerKind.Dhav => Walk(new Dhav(r), ct),
         ContainerKind.RawH264 or ContainerKind.RawH265 => Walk(new Preamble(r), ct),
         _ => throw new NotSupportedException($"{kind} does not carry re-muxable video (only DAV/MP4/MOV are accepted here)"),
     };

@@ -14,6 +14,76 @@ public static class Mp4Writer
 {
     private const uint TimescaleHz = 90_000; // 90kHz matches the RTP timestamp clock for both H.264 and H.265.
 
+    /// <summary>
+    ///     Writes <paramref name="stream"/> to a new MP4 at <paramref name="path"/>, the way AviWriter.Write writes an
+    ///     AVI: the camera's own bits, access units before the first keyframe dropped. Throws NotSupportedException for
+    ///     codecs other than H.264/H.265 and InvalidDataException when no keyframe or no parameter sets arrive (the
+    ///     partial file is deleted first).
+    /// </summary>
+    public static RemuxResult Write(string path, VideoCodec codec, IEnumerable<EsChunk> stream, double? fps,
+        CancellationToken ct = default)
+    {
+        if (codec is not (VideoCodec.H264 or VideoCodec.H265))
+            throw new NotSupportedException($"MP4 re-muxing handles H.264 and H.265, not {codec}.");
+
+        // The samples go to a scratch mdat first; their sizes and the moov are known only at the end.
+        var scratch = path + ".mdat.tmp";
+        var build = new BuildState
+        {
+            AccessUnits = new AccessUnitBuilder(codec),
+            Codec = codec,
+            ParamSets = new Dictionary<int, byte[]>(),
+            Mdat = new FileStream(scratch, FileMode.Create, FileAccess.ReadWrite, FileShare.None, 1 << 20,
+                FileOptions.DeleteOnClose),
+            LengthPrefix = new byte[4],
+            SampleOffsets = new List<long>(),
+            SampleSizes = new List<int>(),
+            SampleIsKey = new List<bool>(),
+            Pts = new List<long?>(),
+        };
+        using var mdat = build.Mdat;
+        foreach (var chunk in stream)
+        {
+            ct.ThrowIfCancellationRequested();
+            build.AccessUnits.Push(chunk.Data, chunk.Pts);
+            DrainChannel(ref build);
+        }
+        build.AccessUnits.Finish();
+        DrainChannel(ref build);
+
+        var (spsType, ppsType) = codec == VideoCodec.H264 ? (7, 8) : (33, 34);
+        if (build.SampleSizes.Count == 0 || !build.ParamSets.TryGetValue(spsType, out var sps)
+            || !build.ParamSets.TryGetValue(ppsType, out var pps)
+            || (codec == VideoCodec.H265 && !build.ParamSets.ContainsKey(32)))
+            throw new InvalidDataException("the recording contained no complete video frame to re-mux");
+        var vps = codec == VideoCodec.H265 ? build.ParamSets[32] : Array.Empty<byte>();
+        var sequence = codec == VideoCodec.H264 ? ParameterSets.ParseH264Sps(sps) : ParameterSets.ParseH265Sps(sps);
+
+        var (durations, ctts) = ComputeTimings(build.Pts, fps ?? sequence.Fps);
+        var durationTicks = durations.Sum(d => (long) d);
+
+        using var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 20);
+        AppendFtyp(output, codec);
+        // A 64-bit largesize header is used only when the mdat does not fit a 32-bit box size.
+        var large = mdat.Length + 8 > uint.MaxValue;
+        var header = new byte[large ? 16 : 8];
+        BinaryPrimitives.WriteUInt32BigEndian(header, large ? 1u : (uint) (mdat.Length + 8));
+        Encoding.ASCII.GetBytes("mdat", header.AsSpan(4));
+        if (large)
+            BinaryPrimitives.WriteUInt64BigEndian(header.AsSpan(8), (ulong) (mdat.Length + 16));
+        output.Write(header);
+        var dataStart = output.Position;
+        mdat.Position = 0;
+        mdat.CopyTo(output);
+        output.Write(BuildMoov(codec, sps, pps, vps, build.ParamSetsChanged, sequence.Width, sequence.Height,
+            build.SampleSizes, build.SampleIsKey, build.SampleOffsets.Select(o => o + dataStart).ToList(), durations,
+            ctts, durationTicks));
+
+        return new RemuxResult(path, build.SampleSizes.Count, build.SampleIsKey.Count(k => k),
+            TimeSpan.FromSeconds(durationTicks / (double) TimescaleHz), sequence.Width, sequence.Height,
+            build.SkippedLeadingFrames, build.AccessUnits.InvalidNals);
+    }
+
     // Derive per-sample durations from the presentation timestamps. With too few timestamps every sample gets the
     // nominal frame duration. Otherwise missing values are filled from the smallest observed step; monotonic
     // timestamps give per-step durations, while reordered ones get a uniform (median) duration plus composition

@@ -162,8 +162,8 @@ public static class ReportLayout
             }.Select((v, i) => new ReportCell(v, i == 8 ? ConfidenceTone(rec.Confidence)
                     : i == 9 ? (rec.Status switch
                     {
-                        RecordingStatus.Verified => CellTone.Good,
-                        RecordingStatus.ExportedUnverified => CellTone.Warn,
+                        RecordingStatus.Recovered => CellTone.Good,
+                        RecordingStatus.RecoveredPartially => CellTone.Warn,
                         RecordingStatus.Failed => CellTone.Bad,
                         _ => CellTone.Muted
                     }) : CellTone.Normal)).ToArray()).ToList();
@@ -201,9 +201,9 @@ public static class ReportLayout
             // The Copied count is the sum of Verified and ExportedUnverified, so it always equals
             // the next two rows added together.
             sections.Add(new ReportSection(ReportText.Section_Exports, Kv(
-                (ReportText.F_Copied, r.Exports.Count(e => e.Outcome.Status is RecordingStatus.Verified or RecordingStatus.ExportedUnverified).ToString(ReportText.NumberFormat)),
-                (ReportText.F_Verified, r.Exports.Count(e => e.Outcome.Status == RecordingStatus.Verified).ToString(ReportText.NumberFormat)),
-                (ReportText.Status_WrittenNotVerified, r.Exports.Count(e => e.Outcome.Status == RecordingStatus.ExportedUnverified).ToString(ReportText.NumberFormat))),
+                (ReportText.F_Copied, r.Exports.Count(e => e.Outcome.Status is RecordingStatus.Recovered or RecordingStatus.RecoveredPartially).ToString(ReportText.NumberFormat)),
+                (ReportText.F_Verified, r.Exports.Count(e => e.Outcome.Status == RecordingStatus.Recovered).ToString(ReportText.NumberFormat)),
+                (ReportText.Status_WrittenNotVerified, r.Exports.Count(e => e.Outcome.Status == RecordingStatus.RecoveredPartially).ToString(ReportText.NumberFormat))),
                 new[] { new ReportTable(
                     new[] { ReportText.T_Col_RecordingId, ReportText.T_Col_Format, ReportText.T_Col_File, ReportText.T_Col_Bytes, ReportText.T_Col_Sha256, ReportText.T_Col_Note },
                     exportRows,
@@ -212,7 +212,7 @@ public static class ReportLayout
         }
 
         // The support table is always emitted, whatever was found. It lists every registered
-        // plugin, and plugins with SupportLevel.None are shown in a warning tone.
+        // plugin, and plugins with SupportLevel.RequiresSamples are shown in a warning tone.
         sections.Add(new ReportSection(ReportText.Section_Support,
             Array.Empty<(string, string)>(),
             new[] { new ReportTable(
@@ -220,7 +220,7 @@ public static class ReportLayout
                 DvrRegistry.Plugins.Select(p => new[]
                 {
                     new ReportCell(p.Vendor, CellTone.Normal),
-                    new ReportCell(LevelName(p.Level), p.Level == SupportLevel.None ? CellTone.Warn : CellTone.Normal),
+                    new ReportCell(LevelName(p.Level), p.Level == SupportLevel.RequiresSamples ? CellTone.Warn : CellTone.Normal),
                     new ReportCell(p.SupportNote, CellTone.Normal)
                 }).ToList(),
                 new[] { 0.16, 0.20, 0.64 }, null) },
@@ -262,7 +262,7 @@ public static class ReportLayout
     /// </summary>
     public static string CodecName(Recording r) => r.Codec switch
     {
-        VideoCodec.Mpeg4 => ReportText.Codec_Mpeg4,
+        VideoCodec.Mpeg4Part2 => ReportText.Codec_Mpeg4,
         VideoCodec.RawIframe => ReportText.Codec_Raw,
         VideoCodec.Unknown => ReportText.NotReported,
         _ => r.Codec.ToString()
@@ -271,7 +271,7 @@ public static class ReportLayout
     /// <summary>
     /// Only ExportedUnverified has a custom label. Every other status prints its enum name.
     /// </summary>
-    public static string StatusName(RecordingStatus s) => s == RecordingStatus.ExportedUnverified
+    public static string StatusName(RecordingStatus s) => s == RecordingStatus.RecoveredPartially
         ? ReportText.Status_WrittenNotVerified
         : s.ToString();
 
@@ -281,8 +281,8 @@ public static class ReportLayout
     /// </summary>
     public static string LevelName(SupportLevel l) => l switch
     {
-        SupportLevel.Decodable => ReportText.Support_Decodable,
-        SupportLevel.Detected => ReportText.Support_Detected,
+        SupportLevel.NativeParserValidated => ReportText.Support_Decodable,
+        SupportLevel.DetectionAndStreamCarving => ReportText.Support_Detected,
         _ => ReportText.Support_None
     };
 
@@ -292,8 +292,8 @@ public static class ReportLayout
     /// </summary>
     private static CellTone ConfidenceTone(Confidence c) => c switch
     {
-        Confidence.Confirmed or Confidence.High => CellTone.Good,
-        Confidence.Medium or Confidence.Low => CellTone.Warn,
+        Confidence.Excellent or Confidence.Good => CellTone.Good,
+        Confidence.Partial or Confidence.Fragmented => CellTone.Warn,
         _ => CellTone.Bad
     };
 
