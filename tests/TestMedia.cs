@@ -198,3 +198,26 @@ public static class TestMedia
         }
     }
 }
+
+/// <summary>An MBR disk whose FAT32 volume holds CLIP.DAV (channel 1), the deleted OLD.DAV (channel 2), and a channel 3 DHAV stream in unallocated space.</summary>
+public sealed class FootageDisk
+{
+    public static readonly DateTime Start = new(2024, 5, 17, 10, 0, 0);
+    public byte[] Bytes { get; }
+    public long ClipOffset { get; }
+    public long OldOffset { get; }
+    public long FreeOffset { get; }
+    public byte[] Clip { get; } = TestMedia.Dhav(100, Start, channel: 1);
+    public byte[] Old { get; } = TestMedia.Dhav(60, Start.AddHours(1), channel: 2, seed: 2);
+    public byte[] Loose { get; } = TestMedia.Dhav(80, Start.AddHours(2), channel: 3, seed: 3);
+
+    public FootageDisk()
+    {
+        var volume = TestMedia.Fat32([("CLIP    DAV", Clip, false), ("OLD     DAV", Old, true)], 16, out var offsets, out var free);
+        Loose.CopyTo(volume, free);
+        Bytes = TestMedia.MbrDisk(volume);
+        ClipOffset = 2048 * 512 + offsets["CLIP    DAV"];
+        OldOffset = 2048 * 512 + offsets["OLD     DAV"];
+        FreeOffset = 2048 * 512 + free;
+    }
+}

@@ -84,7 +84,7 @@ public sealed class SourceReader : IByteReader
 
         // Got can be less than BlockBytes at the source end; that length is cached so Read stops
         // at it instead of copying stale bytes from a reused buffer.
-        var got = Safe.Read(idx * BlockBytes, data).Read;
+        var got = Safe.Read(idx * BlockBytes, data).Live;
         BytesReadFromSource += got;
         map[idx] = lru.AddFirst((idx, data, got));
         return (data, got);
