@@ -166,9 +166,9 @@ public static class Program
             .ToList();
         // Raw carving or any --sig signature requires AdvancedRecovery. The check comes before any
         // analysis, so an unlicensed run reads nothing.
-        if ((mode == ScanMode.RawCarving || customs.Count > 0) && !license.Allows(Feature.AdvancedRecovery))
+        if ((mode == ScanMode.RawCarving || customs.Count > 0) && !license.Allows(Feature.CustomScan))
         {
-            throw new InvalidOperationException(LicenseManager.Explain(Feature.AdvancedRecovery));
+            throw new InvalidOperationException(LicenseManager.Explain(Feature.CustomScan));
         }
 
         var scan = new ScanOptions
@@ -283,13 +283,13 @@ public static class Program
         var license = License();
         // WholeFile is masked off, so only conversion formats need VideoConversion. Export itself
         // is checked separately after this.
-        if ((formats & ~ExportFormats.WholeFile) != 0 && !license.Allows(Feature.VideoConversion))
+        if ((formats & ~ExportFormats.WholeFile) != 0 && !license.Allows(Feature.ConvertedExport))
         {
-            throw new InvalidOperationException(LicenseManager.Explain(Feature.VideoConversion));
+            throw new InvalidOperationException(LicenseManager.Explain(Feature.ConvertedExport));
         }
-        if (!license.Allows(Feature.Export))
+        if (!license.Allows(Feature.Recover))
         {
-            throw new InvalidOperationException(LicenseManager.Explain(Feature.Export));
+            throw new InvalidOperationException(LicenseManager.Explain(Feature.Recover));
         }
 
         // Space check up front: an export larger than the free space at the
@@ -329,9 +329,9 @@ public static class Program
         // Gibibytes become bytes by shifting left 30, so --split-gib 2 gives 2147483648. Leaving
         // the flag out gives null, which the imager receives as SplitBytes 0.
         var splitGib = Arg(args, "--split-gib") is { } gib ? (long?)long.Parse(gib) << 30 : null;
-        if (splitGib is not null && !license.Allows(Feature.SplitImaging))
+        if (splitGib is not null && !license.Allows(Feature.AdvancedForensics))
         {
-            throw new InvalidOperationException(LicenseManager.Explain(Feature.SplitImaging));
+            throw new InvalidOperationException(LicenseManager.Explain(Feature.AdvancedForensics));
         }
         if (!license.Allows(Feature.Imaging))
         {

@@ -58,7 +58,7 @@ public sealed class AppSession : ObservableObject
         // the site.
         OnlineCheck check = await LicenseService.ValidateAsync(License.PurchaseCode, License.MachineId, ct);
         // Offline changes nothing: a key that was fine yesterday must not be locked out.
-        if (check != OnlineCheck.Invalid) return;
+        if (check != OnlineCheck.Withdrawn) return;
 
         // Only an explicit Invalid answer removes the licence; any other result, such as no
         // connection, leaves it as it was.

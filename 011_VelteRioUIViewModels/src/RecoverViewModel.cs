@@ -169,9 +169,9 @@ public sealed class RecoverViewModel : ObservableObject
 
         // A run asking for nothing but original copies passes without the media licence; any MP4
         // or AVI choice needs it.
-        if (Formats != ExportFormats.Original && !session.License.Allows(Feature.ExportMedia))
+        if (Formats != ExportFormats.Original && !session.License.Allows(Feature.ConvertedExport))
         {
-            session.Ui.Inform(Strings.OriginalCopiesStillWork, LicenseManager.Explain(Feature.ExportMedia));
+            session.Ui.Inform(Strings.OriginalCopiesStillWork, LicenseManager.Explain(Feature.ConvertedExport));
             return;
         }
 

@@ -195,9 +195,9 @@ public sealed class ScanViewModel(AppSession session) : ObservableObject
             return;
 
         // The custom scan mode is a paid feature.
-        if (Mode == ScanMode.Custom && !fx.License.Allows(Feature.DeepScan))
+        if (Mode == ScanMode.Custom && !fx.License.Allows(Feature.CustomScan))
         {
-            fx.Ui.Inform(Strings.LicUxCustomScanUnavailable, LicenseManager.Explain(Feature.DeepScan));
+            fx.Ui.Inform(Strings.LicUxCustomScanUnavailable, LicenseManager.Explain(Feature.CustomScan));
             return;
         }
 
