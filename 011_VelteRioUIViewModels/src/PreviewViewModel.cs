@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using VelteRio.Core;
 using VelteRio.Disk;
 using VelteRio.Reports;
-using VelteRio.UI.Core;
 using VelteRio.Video;
 using VelteRio.Video.Remux;
 

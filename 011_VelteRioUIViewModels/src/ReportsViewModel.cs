@@ -62,9 +62,11 @@ public sealed class ReportsViewModel : ObservableObject
             var files = await Task.Run(() => ReportWriter.WriteAll(report, dir, fmt));
             Files.Clear();
             foreach (var f in files) Files.Add(f);
-            // The evidence log goes into the same folder as the first report file.
-            _s.Log.ExportText(Path.Combine(Path.GetDirectoryName(files[0])!, "evidence-log.txt"));
-            Status = $"{AppText.ReportPackageWrittenPrefix}{Path.GetDirectoryName(files[0])}{AppText.ReportPackageWrittenSuffix}";
+            // The evidence log goes into the same folder as the first report file; a CSV-only
+            // request without a scan writes no file, and the log then goes to the reports folder.
+            var folder = files.Count > 0 ? Path.GetDirectoryName(files[0])! : dir;
+            _s.Log.ExportText(Path.Combine(folder, "evidence-log.txt"));
+            Status = $"{AppText.ReportPackageWrittenPrefix}{folder}{AppText.ReportPackageWrittenSuffix}";
         }
         catch (IOException ex) { Status = $"{AppText.ReportFailedPrefix}{ex.Message}"; }
     }

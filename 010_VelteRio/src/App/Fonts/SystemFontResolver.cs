@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using PdfSharp.Fonts;
+using PdfSharpCore.Fonts;
 using Strings;
 namespace App.Fonts;
 /// <summary>
@@ -38,11 +38,13 @@ internal sealed class SystemFontResolver : IFontResolver
             // Once set, later calls return at once, even if another resolver was installed first
             // and this one never was.
             if (s_installed) return;
-            if (GlobalFontSettings.FontResolver == null)
+            if (GlobalFontSettings.FontResolver is null or PdfSharpCore.Utils.FontResolver)
                 GlobalFontSettings.FontResolver = new SystemFontResolver();
             s_installed = true;
         }
     }
+
+    public string DefaultFontName => StringTable.GetString226();
 
     public FontResolverInfo? ResolveTypeface(string familyName, bool bold, bool italic)
     {

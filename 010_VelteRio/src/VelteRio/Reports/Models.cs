@@ -1,6 +1,5 @@
 using System;
 using VelteRio.Core;
-using VelteRio.Core.Models;
 
 namespace VelteRio.Reports;
 

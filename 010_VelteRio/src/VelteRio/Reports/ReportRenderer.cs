@@ -1,8 +1,8 @@
 using VelteRio.Core;
 using VelteRio.Disk;
 using VelteRio.Export;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
 
 namespace VelteRio.Reports;
 

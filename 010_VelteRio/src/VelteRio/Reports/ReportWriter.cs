@@ -7,9 +7,9 @@ using VelteRio.Core.Safety;
 using VelteRio.Disk;
 using VelteRio.Export;
 
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 
 using Strings;
 
@@ -136,7 +136,7 @@ public static class ReportWriter
                 {
                     h.Append(StringTable.GetString201());
                     foreach (var cell in row)
-                        h.Append(cell.Tone == CellTone.None
+                        h.Append(cell.Tone == CellTone.Normal
                             ? StringTable.GetString204() + EncodeHtml(cell.Text) + StringTable.GetString203()
                             : $"{StringTable.GetString202()}{cell.Tone}{StringTable.GetString183()}{EncodeHtml(cell.Text)}{StringTable.GetString203()}");
                     h.Append(StringTable.GetString200());
@@ -249,7 +249,7 @@ public static class ReportWriter
     private static void WritePdfCore(CaseReport r, string path)
     {
         SystemFontResolver.EnsureFontResolver();
-        var renderer = new PdfDocumentRenderer { Document = BuildDocument(r) };
+        var renderer = new PdfDocumentRenderer(true) { Document = BuildDocument(r) };
         // The document metadata is set after rendering, on the finished PDF document, and before
         // it is saved.
         renderer.RenderDocument();
@@ -306,9 +306,10 @@ public static class ReportWriter
 
         if (LogoBytes() is { } logo)
         {
-            // MigraDoc takes the image inline from base64 as an image source string, so no
-            // temporary file is written.
-            var img = section.AddImage($"{StringTable.GetString229()}{Convert.ToBase64String(logo)}");
+            // The image is handed over as its bytes, so no temporary file is written.
+            MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes.ImageSource.ImageSourceImpl ??=
+                new PdfSharpCore.Utils.ImageSharpImageSource<SixLabors.ImageSharp.PixelFormats.Rgba32>();
+            var img = section.AddImage(MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes.ImageSource.FromBinary(StringTable.GetString229(), () => logo));
             img.Width = Unit.FromCentimeter(10.0);
         }
 
@@ -369,7 +370,7 @@ public static class ReportWriter
                     {
                         var p = pr.Cells[i].AddParagraph(Wrap(row[i].Text));
                         p.Format.Font.Size = 7.5;
-                        if (row[i].Tone != CellTone.None)
+                        if (row[i].Tone != CellTone.Normal)
                         {
                             p.Format.Font.Color = row[i].Tone switch
                             {
