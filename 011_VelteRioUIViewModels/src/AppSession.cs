@@ -4,6 +4,7 @@ using VelteRio.Core;
 using VelteRio.Disk;
 using VelteRio.Export;
 using VelteRio.Licensing;
+using VelteRio.Video;
 using VelteRio.Recovery;
 using VelteRio.Reports;
 
@@ -226,6 +227,33 @@ public sealed class AppSession : ObservableObject
     /// is chosen and is reset only by SetSource.
     /// </summary>
     private SourceReader? _reader;
+
+    /// <summary>The preview's reader, closed when the preview moves on.</summary>
+    private PreviewReader? _previewReader;
+
+    /// <summary>A reader over the source for the preview; disposing it, or <see cref="ClosePreviewReader"/>, closes it.</summary>
+    public PreviewReader RequireReader()
+    {
+        ClosePreviewReader();
+        return _previewReader = new PreviewReader(Reader);
+    }
+
+    /// <summary>Closes the preview's reader, so a superseded preview reads no more of the source.</summary>
+    public void ClosePreviewReader()
+    {
+        _previewReader?.Dispose();
+        _previewReader = null;
+    }
+
+    /// <summary>A reader over the session's source that refuses to read once closed.</summary>
+    public sealed class PreviewReader(IByteReader inner) : IByteReader, IDisposable
+    {
+        private bool _closed;
+        public long Length => inner.Length;
+        public int Read(long offset, Span<byte> buffer)
+            => _closed ? throw new ObjectDisposedException(nameof(PreviewReader)) : inner.Read(offset, buffer);
+        public void Dispose() => _closed = true;
+    }
 
     /// <summary>Параметры чтения текущей сессии.</summary>
     public SafeReadOptions ReadOptions() => new()

@@ -34,7 +34,7 @@ public sealed class CasesViewModel : ObservableObject
             _s.UseCase(info, log, folder);
             // restore the latest saved scan into the session
             var scans = Directory.Exists(Path.Combine(folder, FolderNames.Scans))
-                ? Directory.GetFiles(Path.Combine(folder, FolderNames.Scans), "*.scan.json").OrderBy(File.GetLastWriteTimeUtc).ToList()
+                ? Directory.GetFiles(Path.Combine(folder, FolderNames.Scans), "*.scan").OrderBy(File.GetLastWriteTimeUtc).ToList()
                 : new List<string>();
             // A scan file that fails to load is ignored, and any scan already in the session stays
             // in place.

@@ -95,25 +95,26 @@ public sealed class ImagingViewModel : ObservableObject
                 src,
                 new ImagingOptions
                 {
-                    OutputImage = Path.Combine(Folder, BaseName + ".dd"),
+                    OutputFolder = Folder,
+                    BaseName = BaseName,
                     SplitBytes = (long)(ParsingUtil.Double(SplitGiB) * 1073741824),
-                    Verify = Verify,
-                    MaximumRetries = ParsingUtil.Int(Retries, 5)
+                    VerifyImage = Verify,
+                    Read = new SafeReadOptions { RetryCount = ParsingUtil.Int(Retries, 5) }
                 },
                 prog, _cts.Token, _resume));
             Hashes.Clear();
-            Hashes.Add("MD5      " + result.Md5);
-            Hashes.Add("SHA-1    " + result.Sha1);
-            Hashes.Add("SHA-256  " + result.Sha256);
+            Hashes.Add("MD5      " + result.AcquisitionHashes.Md5);
+            Hashes.Add("SHA-1    " + result.AcquisitionHashes.Sha1);
+            Hashes.Add("SHA-256  " + result.AcquisitionHashes.Sha256);
             // Hashes go into the case and are saved straight away, but only when a case is open.
             if (_s.Case != null)
             {
-                _s.Case.SourceMd5 = result.Md5;
-                _s.Case.SourceSha1 = result.Sha1;
-                _s.Case.SourceSha256 = result.Sha256;
+                _s.Case.SourceMd5 = result.AcquisitionHashes.Md5;
+                _s.Case.SourceSha1 = result.AcquisitionHashes.Sha1;
+                _s.Case.SourceSha256 = result.AcquisitionHashes.Sha256;
                 _s.Cases.Save(_s.Case);
             }
-            _s.Log.Info("Disk", $"Image complete — MD5 {result.Md5} · SHA-1 {result.Sha1} · SHA-256 {result.Sha256}" +
+            _s.Log.Info("Disk", $"Image complete — MD5 {result.AcquisitionHashes.Md5} · SHA-1 {result.AcquisitionHashes.Sha1} · SHA-256 {result.AcquisitionHashes.Sha256}" +
                                  (_s.BadSectors.TotalBytes > 0 ? $" · bad sectors: {Units.Bytes(_s.BadSectors.TotalBytes)}" : " · clean"));
             Status = AppText.ImagingCompleteHashesReady;
         }

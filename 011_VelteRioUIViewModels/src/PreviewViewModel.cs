@@ -49,7 +49,7 @@ public sealed class PreviewViewModel : ObservableObject
             () =>
             {
                 // Checked again because the selection can change between CanExecute and Execute.
-                if (Recording is not null) session.Navigate("rows:" + Recording.Id);
+                if (Recording is not null) session.Navigate("RECOVER:" + Recording.Id);
             },
             () => Recording is not null);
     }

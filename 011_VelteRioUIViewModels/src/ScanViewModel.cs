@@ -13,13 +13,23 @@ namespace VelteRio.UI.ViewModels;
 /// be honest: a real progress bar driven by bytes, an ETA, and a live count
 /// of what has been found so far.
 /// </summary>
-public sealed class ScanViewModel(AppSession session) : ObservableObject
+public sealed class ScanViewModel : ObservableObject
 {
+    public ScanViewModel(AppSession session)
+    {
+        fx = session;
+        StartCommand = new AsyncRelayCommand(StartAsync, CanStart);
+        AnalyzeCommand = new AsyncRelayCommand(AnalyzeAsync, CanAnalyze);
+        PauseCommand = new RelayCommand(TogglePause, CanPause);
+        StopCommand = new RelayCommand(Stop, CanStop);
+        session.PropertyChanged += FxPropertyChanged;
+    }
+
     /// <summary>
     /// Session state shared with other screens; the scan result, analysis and case folder are
     /// written back into it.
     /// </summary>
-    private readonly AppSession fx = session;
+    private readonly AppSession fx;
     /// <summary>
     /// Recreated on every start; Stop cancels whichever scan is current and does nothing before the
     /// first start.
@@ -51,13 +61,12 @@ public sealed class ScanViewModel(AppSession session) : ObservableObject
     public bool IsCustom => Mode == ScanMode.Custom;
 
     public IReadOnlyList<ScanMode>? Modes { get; } =
-        [ScanMode.Quick, ScanMode.FileSystem, ScanMode.FullDisk, ScanMode.Deep, ScanMode.Custom];
+        [ScanMode.Quick, ScanMode.Signature, ScanMode.Deep, ScanMode.Custom];
     
     public string? ModeHelp => Mode switch
     {
         ScanMode.Quick => Strings.ModeHelpQuick,
-        ScanMode.FileSystem => Strings.ModeHelpFileSystem,
-        ScanMode.FullDisk => Strings.Режимhelpfulldisk,
+        ScanMode.Signature => Strings.Режимhelpfulldisk,
         ScanMode.Deep => Strings.ModeHelpDeep,
         _ => Strings.Режимhelpcustom,
     };
@@ -157,9 +166,10 @@ public sealed class ScanViewModel(AppSession session) : ObservableObject
         // Custom mode is only reached from StartAsync after a null check on the source, which the
         // null-forgiving operator relies on.
         int sector = fx.Source!.SectorSize;
-        // Blank lines are dropped; every other line, including the template's header, must split
-        // into exactly four colon-separated fields.
+        // Blank lines and '#' comment lines (the template's header) are dropped; every other line
+        // must split into exactly four colon-separated fields.
         var sigs = CustomSignatures.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Where(line => !line.StartsWith('#'))
             .Select(line =>
             {
                 // name : magic : extension : max-bytes

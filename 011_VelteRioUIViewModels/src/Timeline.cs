@@ -25,14 +25,14 @@ public sealed class TimelineViewModel : ObservableObject
         s.ResultsChanged += Rebuild;
         OpenCommand = new RelayCommand(o =>
         {
-            if (o is TimelineBar bar) { _session.PreviewRecording = bar.Recording; _session.Navigate("Video"); }
+            if (o is TimelineBar bar) { _session.PreviewRecording = bar.Recording; _session.Navigate("Preview"); }
         });
         RecoverShownCommand = new RelayCommand(() =>
         {
             // Only the bars that pass the current filters are sent on, in lane order.
             var ids = Lanes.SelectMany(d => d.Bars).Select(b => b.Recording.Id).ToList();
             if (ids.Count == 0) { _session.Ui.Inform("Nothing shown", "The current filters show no recordings."); return; }
-            _session.Navigate("Recover: " + string.Join(" ", ids));
+            _session.Navigate("RECOVER_IDS:" + string.Join(",", ids));
         });
         Rebuild();
     }

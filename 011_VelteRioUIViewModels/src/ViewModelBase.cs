@@ -40,6 +40,9 @@ public sealed class RelayCommand(Action<object?> run, Func<object?, bool>? can =
     private readonly Action<object?> run = run;
     private readonly Func<object?, bool>? can = can;
 
+    /// <summary>For commands that take no parameter.</summary>
+    public RelayCommand(Action run, Func<bool>? can = null) : this(_ => run(), can is null ? null : _ => can()) { }
+
     public event EventHandler? CanExecuteChanged;
 
     /// <summary>

@@ -13,18 +13,6 @@ using VelteRio.Reports;
 
 namespace VelteRio.UI.ViewModels;
 
-public class ObservableObject : INotifyPropertyChanged
-{
-    public event PropertyChangedEventHandler? PropertyChanged;
-    protected void OnPropertyChanged([CallerMemberName] string? n = null)
-        => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(n));
-    protected bool Set<T>(ref T field, T value, [CallerMemberName] string? n = null)
-    {
-        if (EqualityComparer<T>.Default.Equals(field, value)) return false;
-        field = value; OnPropertyChanged(n); return true;
-    }
-}
-
 /// <summary>
 /// Command that prevents concurrent execution. CanExecute returns false while the
 /// command is running, and re-raises CanExecuteChanged when it starts and finishes so
@@ -215,7 +203,7 @@ public sealed class ResultsViewModel : ObservableObject
             if (o is RecordingRow row) { _session.PreviewRecording = row.Recording; _session.Navigate("Preview"); }
             else if (Selected is { } sel) { _session.PreviewRecording = sel.Recording; _session.Navigate("Preview"); }
         });
-        RecoverCommand = new RelayCommand(() => _session.Navigate("Export"), () => true);
+        RecoverCommand = new RelayCommand(() => _session.Navigate("Recover"), () => true);
         // The backing fields are written directly so ApplyFilter runs once instead of once per
         // property setter.
         ClearDatesCommand = new RelayCommand(() => { _fromDate = null; _toDate = null; _fromTime = "00:00"; _toTime = "23:59";

@@ -118,16 +118,16 @@ public sealed class WizardViewModel : ObservableObject
     public void BuildVendors()
     {
         Vendors.Clear();
-        // Case-insensitive set; a vendor string holding several names separated by '/' counts as a
+        // Case-insensitive set; a vendor string holding several names joined by " · " (as DvrDetector joins them) counts as a
         // hit for each name.
         var detected = new HashSet<string>(
-            s.Analysis?.Recorders.SelectMany(e => e.Vendor.Split('/')) ?? [],
+            s.Analysis?.Recorders.SelectMany(e => e.Vendor.Split(" \u00b7 ")) ?? [],
             StringComparer.OrdinalIgnoreCase);
         // Detections from the scan are merged with those from analysis, so a recorder found only
         // while carving is still flagged.
         foreach (var d in s.Scan?.Recorders ?? new List<DvrDetection>())
         {
-            foreach (var v in d.Vendor.Split('/')) detected.Add(v);
+            foreach (var v in d.Vendor.Split(" \u00b7 ")) detected.Add(v);
         }
 
         foreach (var p in DvrRegistry.Plugins)
