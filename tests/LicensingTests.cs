@@ -30,7 +30,7 @@ public class LicensingTests
     public void ATrialIsAllowedOnlyItsFeatures()
     {
         var license = new LicenseManager(new LicenseStore(TestFiles.NewFolder()));
-        Assert.All(Enum.GetValues<Feature>(), f => Assert.False(license.Allows(f)));
+        Assert.Equal([Feature.Imaging], Enum.GetValues<Feature>().Where(license.Allows));
         Assert.Contains("Professional", LicenseManager.Explain(Feature.Recover));
         Assert.Contains("Enterprise", LicenseManager.Explain(Feature.AdvancedForensics));
     }

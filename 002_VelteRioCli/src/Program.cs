@@ -155,7 +155,7 @@ public static class Program
         }
         Directory.CreateDirectory(output);
 
-        var mode = Enum.Parse<ScanMode>(Arg(args, "--mode") ?? ScanMode.Full.ToString(), ignoreCase: true);
+        var mode = Enum.Parse<ScanMode>(Arg(args, "--mode") ?? ScanMode.Deep.ToString(), ignoreCase: true);
         var license = License();
 
         // custom signatures, each given as --sig NAME:MAGICHEX:EXT:SIZE
@@ -164,9 +164,9 @@ public static class Program
             .Where(x => x.t == "--sig" && x.i + 1 < args.Length)
             .Select(x => ParseCustom(args[x.i + 1]))
             .ToList();
-        // Raw carving or any --sig signature requires AdvancedRecovery. The check comes before any
+        // Raw carving or any --sig signature requires CustomScan. The check comes before any
         // analysis, so an unlicensed run reads nothing.
-        if ((mode == ScanMode.RawCarving || customs.Count > 0) && !license.Allows(Feature.CustomScan))
+        if ((mode == ScanMode.Signature || customs.Count > 0) && !license.Allows(Feature.CustomScan))
         {
             throw new InvalidOperationException(LicenseManager.Explain(Feature.CustomScan));
         }
@@ -199,7 +199,7 @@ public static class Program
         });
 
         var analysis = DiskAnalyzer.Analyze(src, log);
-        var result = ScanPipeline.Run(src, scan, analysis, log, progress: progress, cancel: cts.Token);
+        var result = ScanPipeline.Run(src, scan, analysis, log, progress: progress, ct: cts.Token);
         Console.Error.WriteLine();
 
         var resultPath = Path.Combine(output, ArtifactNames.ScanResult);
@@ -233,9 +233,9 @@ public static class Program
         }
         return new CustomSignature(
             Name: parts[0],
-            Magic: CustomSignature.ParseHex(parts[1]),
+            Pattern: CustomSignature.ParseHex(parts[1]),
             Extension: parts[2].StartsWith('.') ? parts[2] : Branding.Dot + parts[2],
-            SizeFallback: long.Parse(parts[3]));
+            MaxBytes: long.Parse(parts[3]));
     }
 
     private static int Export(string[] args)
@@ -271,19 +271,19 @@ public static class Program
         var formats = ExportFormats.None;
         foreach (var f in (Arg(args, "--format") ?? Branding.WholeFormat).Split(','))
         {
-            // Any name that is neither avi nor mp4 falls back to WholeFile, including typos. The
+            // Any name that is neither avi nor mp4 falls back to Original, including typos. The
             // flags OR together, so "avi,mp4" sets both.
             formats |= f.Trim().ToLowerInvariant() switch
             {
                 Branding.AviFormat => ExportFormats.Avi,
                 Branding.Mp4Format => ExportFormats.Mp4,
-                _ => ExportFormats.WholeFile,
+                _ => ExportFormats.Original,
             };
         }
         var license = License();
-        // WholeFile is masked off, so only conversion formats need VideoConversion. Export itself
+        // Original is masked off, so only conversion formats need ConvertedExport. Recover itself
         // is checked separately after this.
-        if ((formats & ~ExportFormats.WholeFile) != 0 && !license.Allows(Feature.ConvertedExport))
+        if ((formats & ~ExportFormats.Original) != 0 && !license.Allows(Feature.ConvertedExport))
         {
             throw new InvalidOperationException(LicenseManager.Explain(Feature.ConvertedExport));
         }
@@ -305,7 +305,7 @@ public static class Program
         }
 
         var log = Log(output);
-        var reader = new SourceReader(new SafeReader(src), cacheMb: 24);
+        var reader = new SourceReader(new SafeReader(src), cacheBlocks: 24);
         var exporter = new RecordingExporter(src, reader, log);
         var rows = new List<(Recording Rec, ExportOutcome Out)>();
         foreach (var rec in chosen)
@@ -468,7 +468,7 @@ public static class Program
         {
             throw new ArgumentException(ReportText.Get("CliVerifyFolderRequired"));
         }
-        var error = EvidenceLog.Verify(args[1]);
+        var error = EvidenceLog.Verify(Path.Combine(args[1], EvidenceLog.FileName));
         Console.WriteLine(error ?? ReportText.Get("CliVerifyIntact"));
         // Exit code 5 means the evidence log failed verification. Verify's message is printed
         // either way.

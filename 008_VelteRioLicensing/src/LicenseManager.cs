@@ -40,13 +40,13 @@ public sealed class LicenseManager
 
     private static readonly Dictionary<Edition, Feature[]> EditionFeatures = new()
     {
-        [Edition.Trial] = [],
+        [Edition.Trial] = [Feature.Imaging],
         [Edition.Professional] = [Feature.Recover, Feature.ConvertedExport, Feature.Imaging, Feature.CustomScan],
         [Edition.Enterprise] = Enum.GetValues<Feature>(),
     };
 
     private static readonly LicenseStatus Trial = new(false, Edition.Trial, "Trial",
-        "Trial: scanning, preview and reports work; recovery, export and imaging need a licence.");
+        "Trial: scanning, preview, imaging and reports work; recovery, export and custom scans need a licence.");
 
     private readonly LicenseStore _store;
 
@@ -73,7 +73,7 @@ public sealed class LicenseManager
     /// <summary>Which edition a refused feature needs.</summary>
     public static string Explain(Feature feature)
     {
-        var edition = EditionFeatures.First(e => e.Value.Contains(feature)).Key;
+        var edition = EditionFeatures.First(e => e.Key != Edition.Trial && e.Value.Contains(feature)).Key;
         return $"{feature} needs the {edition} edition or higher. Activate a licence key or purchase code to use it.";
     }
 
