@@ -78,7 +78,7 @@ public sealed partial class App
             }
         }
 
-        var pick = ArgValue(args, "--image");
+        var pick = GetArgValue(args, "--image");
         if (pick != null)
         {
             Log("(picked image)");
@@ -93,7 +93,7 @@ public sealed partial class App
             await shell.Scan.AnalyzeAsync();
             await Snap("03-wizard-analyzed");
             wizard.Step = 3;
-            var mode = ArgValue(args, "--mode");
+            var mode = GetArgValue(args, "--mode");
             if (mode != null)
                 shell.Scan.Mode = Enum.Parse<ScanMode>(mode,
                     ignoreCase: true);
@@ -121,7 +121,7 @@ public sealed partial class App
                 row.IsSelected = true;
             await Snap("08-options");
             wizard.Step = 9;
-            var dest = ArgValue(args, "--recover-dest");
+            var dest = GetArgValue(args, "--recover-dest");
             // Without --recover-dest nothing is recovered, but the recover page is still captured.
             if (dest != null)
             {

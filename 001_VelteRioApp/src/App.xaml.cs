@@ -96,7 +96,7 @@ public partial class App : Application
 
         // Automation starts only after the dashboard has refreshed, so it sees loaded data.
         if (autoDir is not null)
-            await AutomationRunner.RunAsync(this, win, Shell, autoDir, args);
+            await RunE2EAsync(this, win, Shell, autoDir, args);
     }
 
     /// <summary>

@@ -146,3 +146,19 @@ public static class Strings
         => $"{phase}: {percent:F1}% · {done} of {total} · {rate}/s" + (eta.Length > 0 ? $" · {eta} left" : "")
            + (unreadable.Length > 0 ? $" · {unreadable} unreadable" : "");
 }
+
+/// <summary>The desktop program's page names, each the key ShellViewModel.Navigate shows it under.</summary>
+public static class Pages
+{
+    public const string Home = "Dashboard";
+    public const string Ledger = "Cases";
+    public const string Sources = "Dashboard";
+    public const string Scan = "Wizard";
+    public const string Results = "Results";
+    public const string Preview = "Preview";
+    public const string Recover = "Recover";
+    public const string Reports = "Reports";
+    public const string Settings = "Settings";
+    public const string Logs = "Evidence";
+    public const string Wizard = "Wizard";
+}
