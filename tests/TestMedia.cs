@@ -71,6 +71,57 @@ public static class TestMedia
         return ms.ToArray();
     }
 
+    /// <summary>An MPEG-2 program stream: a pack header and one video PES (with its PTS) per frame, 25 a second.</summary>
+    public static byte[] Ps(int frames)
+    {
+        var ms = new MemoryStream();
+        for (int i = 0; i < frames; i++)
+        {
+            long scr = i * 3600L;
+            ms.Write([0, 0, 1, 0xBA, (byte)(0x44 | (scr >> 27 & 0x38) | (scr >> 28 & 3)), (byte)(scr >> 20),
+                (byte)((scr >> 12 & 0xF8) | 4 | (scr >> 13 & 3)), (byte)(scr >> 5), (byte)((scr << 3 & 0xF8) | 4), 1, 0x01, 0x89, 0xC3, 0xF8]);
+            ms.Write(Pes(AccessUnit(i, i % 10 == 0), scr, withLength: true));
+        }
+        return ms.ToArray();
+    }
+
+    /// <summary>An MPEG transport stream: PAT, PMT (one H.264 stream, type 0x1B) and one video PES per frame.</summary>
+    public static byte[] Ts(int frames)
+    {
+        var ms = new MemoryStream();
+        int cc = 0;
+        void Packet(int pid, bool start, ReadOnlySpan<byte> payload)
+        {
+            var p = new byte[188];
+            int stuffing = 184 - payload.Length;
+            p[0] = 0x47; p[1] = (byte)((start ? 0x40 : 0) | pid >> 8); p[2] = (byte)pid;
+            p[3] = (byte)((stuffing > 0 ? 0x30 : 0x10) | cc++ & 0x0F);
+            if (stuffing > 0)
+            {
+                p[4] = (byte)(stuffing - 1);   // adaptation field: flags 0, then stuffing bytes
+                if (stuffing > 2) p.AsSpan(6, stuffing - 2).Fill(0xFF);
+            }
+            payload.CopyTo(p.AsSpan(4 + stuffing));
+            ms.Write(p);
+        }
+        Packet(0, true, [0, 0x00, 0xB0, 0x0D, 0, 1, 0xC1, 0, 0, 0, 1, 0xE1, 0x00, 0, 0, 0, 0]);
+        Packet(0x100, true, [0, 0x02, 0xB0, 0x12, 0, 1, 0xC1, 0, 0, 0xE1, 0x01, 0xF0, 0, 0x1B, 0xE1, 0x01, 0xF0, 0, 0, 0, 0, 0]);
+        for (int i = 0; i < frames; i++)
+        {
+            var pes = Pes(AccessUnit(i, i % 10 == 0), i * 3600L, withLength: false);
+            for (int at = 0; at < pes.Length; at += 184)
+                Packet(0x101, at == 0, pes.AsSpan(at, Math.Min(184, pes.Length - at)));
+        }
+        return ms.ToArray();
+    }
+
+    private static byte[] Pes(byte[] payload, long pts, bool withLength)
+    {
+        var len = withLength ? payload.Length + 8 : 0;
+        return [0, 0, 1, 0xE0, (byte)(len >> 8), (byte)len, 0x80, 0x80, 5,
+            (byte)(0x21 | (pts >> 29 & 0x0E)), (byte)(pts >> 22), (byte)(pts >> 14 | 1), (byte)(pts >> 7), (byte)(pts << 1 | 1), .. payload];
+    }
+
     /// <summary>
     /// A FAT32 volume of 4 KiB clusters: each file is laid out contiguously from cluster 3 on (the root directory
     /// is cluster 2); a deleted file keeps its directory entry (first byte 0xE5) and its clusters are freed.

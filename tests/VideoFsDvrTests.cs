@@ -89,6 +89,19 @@ public class VideoFsDvrTests
         Assert.Equal((ContainerKind.Dhav, VideoCodec.H264, 320, 240, 50), (d.Kind, d.Codec, d.Width, d.Height, d.FrameCount));
         Assert.Equal((Start, Start.AddSeconds(1), TimeSource.FrameHeaders), (d.Start, d.End, d.TimeSource));
         Assert.Null(new DhavProbe().Probe(new ArrayByteReader(es), 0, es.Length));
+
+        var ps = TestMedia.Ps(30);
+        var imkh = new byte[ImkhProbe.HeaderLength + ps.Length];
+        "IMKH"u8.CopyTo(imkh);
+        ps.CopyTo(imkh, ImkhProbe.HeaderLength);
+        var ts = TestMedia.Ts(30);
+        foreach (var (probe, data, kind) in new (IContainerProbe, byte[], ContainerKind)[]
+                 { (new PsProbe(), ps, ContainerKind.MpegPs), (new ImkhProbe(), imkh, ContainerKind.ImkhPs), (new TsProbe(), ts, ContainerKind.MpegTs) })
+        {
+            Assert.True(probe.LooksLikeStart(data.AsSpan(0, Math.Min(data.Length, 2048))));
+            var r = probe.Probe(new ArrayByteReader(data), 0, data.Length)!;
+            Assert.Equal((kind, VideoCodec.H264, 320, 240, 0L, 29 * 3600L), (r.Kind, r.Codec, r.Width, r.Height, r.FirstPts, r.LastPts));
+        }
     }
 
     [Fact]
