@@ -20,6 +20,7 @@ public sealed class EvidenceLog
     private readonly List<EvidenceEntry> _entries = new();
     private readonly string? _path;
     private string _lastHash = "";
+    private const string TimeFormat = "yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'";
 
     /// <summary>A log kept in memory only.</summary>
     public EvidenceLog() { }
@@ -47,9 +48,9 @@ public sealed class EvidenceLog
         EvidenceEntry entry;
         lock (_gate)
         {
-            var time = DateTime.UtcNow;
-            var body = Body(time, level, Clean(category), Clean(message));
-            entry = new EvidenceEntry(time, level, Clean(category), Clean(message), HashOf(_lastHash, body));
+            var (time, cleanCategory, cleanMessage) = (DateTime.UtcNow, Clean(category), Clean(message));
+            entry = new EvidenceEntry(time, level, cleanCategory, cleanMessage,
+                HashOf(_lastHash, Body(time, level, cleanCategory, cleanMessage)));
             _entries.Add(entry);
             _lastHash = entry.Hash;
             if (_path is not null) File.AppendAllText(_path, FormatLine(entry) + "\n", Encoding.UTF8);
@@ -84,7 +85,7 @@ public sealed class EvidenceLog
     }
 
     private static string Body(DateTime time, EvidenceLevel level, string category, string message)
-        => $"{time.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'", CultureInfo.InvariantCulture)}\t{level}\t{category}\t{message}";
+        => $"{time.ToString(TimeFormat, CultureInfo.InvariantCulture)}\t{level}\t{category}\t{message}";
 
     private static string Clean(string text) => text.Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' ');
 
@@ -95,7 +96,7 @@ public sealed class EvidenceLog
     {
         var parts = line.Split('\t');
         if (parts.Length != 5 || !Enum.TryParse<EvidenceLevel>(parts[1], out var level)) return null;
-        var time = DateTime.ParseExact(parts[0], "yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'", CultureInfo.InvariantCulture,
+        var time = DateTime.ParseExact(parts[0], TimeFormat, CultureInfo.InvariantCulture,
             DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
         return new EvidenceEntry(time, level, parts[2], parts[3], parts[4]);
     }
