@@ -70,6 +70,9 @@ public class ViewModelTests
     {
         var shell = await ScannedShell();
         shell.Session.PreviewRecording = shell.Session.Recordings[0];
+        // A shorter file left in the cache is incomplete and is rebuilt.
+        Directory.CreateDirectory(PreviewViewModel.CacheFolder);
+        File.WriteAllBytes(Path.Combine(PreviewViewModel.CacheFolder, $"rec-{shell.Session.Recordings[0].Id}.mp4"), [1, 2, 3]);
 
         await shell.Preview.LoadAsync();
 

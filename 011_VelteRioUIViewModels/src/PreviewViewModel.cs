@@ -146,6 +146,8 @@ public sealed class PreviewViewModel : ObservableObject
             return;
         }
 
+        // The writers create the file new, so a shorter cached one is removed before it is rebuilt.
+        File.Delete(path);
         IsBusy = true;
         Status = $"Assembling {current} from {current.Extents.Count} extent(s)…";
         try
