@@ -156,7 +156,7 @@ public sealed class PreviewViewModel : ObservableObject
             var view = new ExtentByteReader(reader, current.Extents);
             if (current.Container == ContainerKind.Mp4)
             {
-                await Task.Run(() => Assemble(view, path, token), token);
+                await Task.Run(() => view.Assemble(path, token), token);
             }
             else
             {
@@ -207,31 +207,6 @@ public sealed class PreviewViewModel : ObservableObject
                      : "This recording's video did not play (the video track or its codec could not be read") +
                  "; the player reported: " + reason +
                  ").  The file is still saved as a plain .mp4 here.";
-    }
-
-    // ------------------------------------------------------------------
-    // Assemble — a synchronous copy loop, so cancellation is checked per
-    // 4 MiB chunk.
-    // ------------------------------------------------------------------
-
-    /// <summary>Copies the whole logical file to a new file, checking for cancellation per chunk.</summary>
-    private static void Assemble(IByteReader view, string path, CancellationToken ct)
-    {
-        // 4 << 20 = 4,194,304 bytes, so a cancel waits for at most one 4 MiB read and write.
-        var chunk = new byte[4 << 20];
-        // CreateNew throws if the file already exists rather than writing over it.
-        using var fs = new FileStream(path, FileMode.CreateNew, FileAccess.Write);
-        for (long pos = 0; pos < view.Length;)
-        {
-            ct.ThrowIfCancellationRequested();
-            // The last chunk is cut to what remains: a 10 MiB view is read as 4, 4 and 2 MiB.
-            var n = view.Read(pos, chunk.AsSpan(0, (int)Math.Min(chunk.Length, view.Length - pos)));
-            // A source that returns no bytes ends the copy early, leaving the file shorter than
-            // view.Length.
-            if (n <= 0) break;
-            fs.Write(chunk, 0, n);
-            pos += n;
-        }
     }
 
     /// <summary>Deletes the folder the temporary previews are assembled into.</summary>

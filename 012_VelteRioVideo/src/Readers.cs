@@ -82,6 +82,31 @@ public sealed class ExtentByteReader : IByteReader
 
 public static class ReaderExtensions
 {
+    // ------------------------------------------------------------------
+    // Assemble — a synchronous copy loop, so cancellation is checked per
+    // 4 MiB chunk.
+    // ------------------------------------------------------------------
+
+    /// <summary>Copies the whole logical file to a new file, checking for cancellation per chunk.</summary>
+    public static void Assemble(this IByteReader view, string path, CancellationToken ct)
+    {
+        // 4 << 20 = 4,194,304 bytes, so a cancel waits for at most one 4 MiB read and write.
+        var chunk = new byte[4 << 20];
+        // CreateNew throws if the file already exists rather than writing over it.
+        using var fs = new FileStream(path, FileMode.CreateNew, FileAccess.Write);
+        for (long pos = 0; pos < view.Length;)
+        {
+            ct.ThrowIfCancellationRequested();
+            // The last chunk is cut to what remains: a 10 MiB view is read as 4, 4 and 2 MiB.
+            var n = view.Read(pos, chunk.AsSpan(0, (int)Math.Min(chunk.Length, view.Length - pos)));
+            // A source that returns no bytes ends the copy early, leaving the file shorter than
+            // view.Length.
+            if (n <= 0) break;
+            fs.Write(chunk, 0, n);
+            pos += n;
+        }
+    }
+
     public static byte[] ReadBytes(this IByteReader r, long offset, int count)
     {
         // Out-of-range offsets give an empty array instead of throwing.

@@ -41,7 +41,7 @@ public sealed class RecordingExporter(IReadOnlySource source, SourceReader reade
         if (formats.HasFlag(ExportFormats.Original))
         {
             var path = PathSafety.UniquePath(Path.Combine(folder, stem + OriginalExtension(rec)));
-            WriteOriginal(stream, path, ct);
+            stream.Assemble(path, ct);
             var unreadable = rec.Extents.Sum(e => reader.UnreadableIn(e.Offset, e.Length));
             string? note = null;
             if (unreadable > 0)
@@ -116,20 +116,6 @@ public sealed class RecordingExporter(IReadOnlySource source, SourceReader reade
         var file = new ExportedFile(format, path, Sha256File(path), new FileInfo(path).Length, note);
         outcome.Files.Add(file);
         log.Info(Category, $"{rec.Id} -> {Path.GetFileName(path)} ({format}, {file.Bytes} bytes, sha256 {file.Sha256})");
-    }
-
-    private static void WriteOriginal(IByteReader stream, string path, CancellationToken ct)
-    {
-        using var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write);
-        var buffer = new byte[1 << 20];
-        for (long at = 0; at < stream.Length;)
-        {
-            ct.ThrowIfCancellationRequested();
-            var n = stream.Read(at, buffer.AsSpan(0, (int)Math.Min(buffer.Length, stream.Length - at)));
-            if (n <= 0) break;
-            output.Write(buffer, 0, n);
-            at += n;
-        }
     }
 
     private static string OriginalExtension(Recording rec)

@@ -18,7 +18,7 @@ public static class Mp4Writer
     ///     Writes <paramref name="stream"/> to a new MP4 at <paramref name="path"/>, the way AviWriter.Write writes an
     ///     AVI: the camera's own bits, access units before the first keyframe dropped. Throws NotSupportedException for
     ///     codecs other than H.264/H.265 and InvalidDataException when no keyframe or no parameter sets arrive (the
-    ///     partial file is deleted first).
+    ///     file is created only after that check, so none is left behind).
     /// </summary>
     public static RemuxResult Write(string path, VideoCodec codec, IEnumerable<EsChunk> stream, double? fps,
         CancellationToken ct = default)

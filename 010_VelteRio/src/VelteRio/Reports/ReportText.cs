@@ -72,7 +72,7 @@ public static class ReportText
     public const string PartialOrderNote = "Recordings are listed in the order they lie on the source.";
     public const string PartialScanNote = "Times come from the recordings themselves where they carry them, else from the file system.";
     public const string ProblemSeparator = ": ";
-    public const string Program = "VELTERIO DVR Recovery";
+    public const string Program = VelteRio.Core.Branding.ProductName;
     public const string RangePrefix = "bytes ";
     public const string RangeSeparator = " to ";
     public const string Section_Acquisition = "Acquisition";
