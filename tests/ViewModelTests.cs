@@ -69,10 +69,11 @@ public class ViewModelTests
     public async Task PreviewAssemblesAPlayableMp4()
     {
         var shell = await ScannedShell();
-        shell.Session.PreviewRecording = shell.Session.Recordings[0];
         // A shorter file left in the cache is incomplete and is rebuilt.
         Directory.CreateDirectory(PreviewViewModel.CacheFolder);
         File.WriteAllBytes(Path.Combine(PreviewViewModel.CacheFolder, $"rec-{shell.Session.Recordings[0].Id}.mp4"), [1, 2, 3]);
+        // The selection starts a load; the one awaited here supersedes it and waits for it to end.
+        shell.Session.PreviewRecording = shell.Session.Recordings[0];
 
         await shell.Preview.LoadAsync();
 

@@ -32,6 +32,7 @@ public sealed class PreviewViewModel : ObservableObject
 
     private readonly AppSession session;
     private CancellationTokenSource? cts;
+    private Task? running;
     private string? playablePath;
     private string status = "Select a file in the results to preview it.";
     private bool busy;
@@ -39,8 +40,8 @@ public sealed class PreviewViewModel : ObservableObject
     public PreviewViewModel(AppSession session)
     {
         this.session = session;
-        // Every change of PreviewRecording starts a new load without waiting for the last one;
-        // overlapping runs are kept apart only by cts.
+        // Every change of PreviewRecording starts a new load, which cancels the last one and waits
+        // for it to end before it touches the cache.
         session.PropertyChanged += async (_, e) =>
         {
             if (e.PropertyName == nameof(AppSession.PreviewRecording)) await LoadAsync();
@@ -98,60 +99,66 @@ public sealed class PreviewViewModel : ObservableObject
 
     /// <summary>
     /// Selection changed, or a cached file is asked for again: stop whatever is assembling,
-    /// then check the cache and start (or reuse) the one for the new selection.
+    /// wait for it to end, then check the cache and start (or reuse) the one for the new selection.
+    /// No exception leaves it; a superseded run changes neither PlayablePath nor Status.
     /// </summary>
     public async Task LoadAsync()
     {
         // Cancel the previous run before anything else, so its copy loop stops at the next chunk
         // and deletes its own partial file instead of finishing into the cache.
         cts?.Cancel();
-
-        var current = Recording;
-        if (current is null)
-        {
-            PlayablePath = null;
-            Status = "Select a file in the results to preview it.";
-            return;
-        }
-
-        // Close the source before touching the cache: the current file's .mp4 may be the one
-        // file the player can never let go of.
-        session.ClosePreviewReader();
-
         // Each load gets a fresh source whose token only the next LoadAsync cancels.
         var token = (cts = new CancellationTokenSource()).Token;
 
-        if (current.TotalBytes > PreviewLimitBytes)
-        {
-            // Reset here because the cancelled run may not yet have reached its finally block.
-            IsBusy = false;
-            PlayablePath = null;
-            Status = $"Too large to preview ({Units.Bytes(current.TotalBytes)} — the limit is " +
-                     $"{Units.Bytes(PreviewLimitBytes)}): recover it (Tools → Recovery) and look " +
-                     "there, or assemble a shorter range with the selection export.";
-            return;
-        }
+        // Close the source before touching the cache: the current file's .mp4 may be the one
+        // file the player can never let go of.  The previous run's reads now fail, which counts
+        // as its cancel.
+        session.ClosePreviewReader();
 
-        // Each selection gets its own file: recording ids are unique per session.
-        var path = Path.Combine(CacheFolder, $"rec-{current.Id}.mp4");
-        Directory.CreateDirectory(CacheFolder);
-
-        // A cached file shorter than the recording's TotalBytes is treated as incomplete and
-        // rebuilt; one at least that long is reused without reading the disk.
-        if (File.Exists(path) && new FileInfo(path).Length >= current.TotalBytes)
-        {
-            Status = $"Ready — {Path.GetFileName(path)}";
-            IsBusy = false;
-            PlayablePath = path;
-            return;
-        }
-
-        // The writers create the file new, so a shorter cached one is removed before it is rebuilt.
-        File.Delete(path);
-        IsBusy = true;
-        Status = $"Assembling {current} from {current.Extents.Count} extent(s)…";
+        var previous = running;
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        running = done.Task;
+        var current = Recording;
+        string? path = null;
         try
         {
+            // The cancelled run removes its own partial file before this one touches the cache.
+            if (previous is not null) await previous;
+            token.ThrowIfCancellationRequested();
+
+            if (current is null)
+            {
+                PlayablePath = null;
+                Status = "Select a file in the results to preview it.";
+                return;
+            }
+
+            if (current.TotalBytes > PreviewLimitBytes)
+            {
+                PlayablePath = null;
+                Status = $"Too large to preview ({Units.Bytes(current.TotalBytes)} — the limit is " +
+                         $"{Units.Bytes(PreviewLimitBytes)}): recover it (Tools → Recovery) and look " +
+                         "there, or assemble a shorter range with the selection export.";
+                return;
+            }
+
+            // Each selection gets its own file: recording ids are unique per session.
+            path = Path.Combine(CacheFolder, $"rec-{current.Id}.mp4");
+            Directory.CreateDirectory(CacheFolder);
+
+            // A cached file shorter than the recording's TotalBytes is treated as incomplete and
+            // rebuilt; one at least that long is reused without reading the disk.
+            if (File.Exists(path) && new FileInfo(path).Length >= current.TotalBytes)
+            {
+                Status = $"Ready — {Path.GetFileName(path)}";
+                PlayablePath = path;
+                return;
+            }
+
+            // The writers create the file new, so a shorter cached one is removed before it is rebuilt.
+            File.Delete(path);
+            IsBusy = true;
+            Status = $"Assembling {current} from {current.Extents.Count} extent(s)…";
             using var reader = session.RequireReader();
             var view = new ExtentByteReader(reader, current.Extents);
             if (current.Container == ContainerKind.Mp4)
@@ -175,22 +182,23 @@ public sealed class PreviewViewModel : ObservableObject
             Status = $"Ready — {Path.GetFileName(path)}";
             PlayablePath = path;
         }
-        catch (OperationCanceledException)
+        catch (Exception ex) when (ex is OperationCanceledException || token.IsCancellationRequested)
         {
-            // Superseded, or the drive went away mid-write: the torn file is swept and the
-            // player keeps whatever it was holding.
-            try { File.Delete(path); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            // Superseded (its reader closed), or the drive went away mid-write: the torn file is
+            // swept and the player keeps whatever it was holding.
+            try { if (path is not null) File.Delete(path); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         }
         catch (Exception ex)
         {
             // Clear the path so the player does not keep showing the previous recording as if it
             // were this one.
             PlayablePath = null;
-            Status = $"Could not preview this {current.Container} file: {ex.Message}";
+            Status = $"Could not preview this {current?.Container} file: {ex.Message}";
         }
         finally
         {
             IsBusy = false;
+            done.SetResult();
         }
     }
 
