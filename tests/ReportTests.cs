@@ -40,6 +40,7 @@ public class ReportTests
     public void WriteAllWritesPdfHtmlCsvAndJsonOfTheCase()
     {
         var report = Report(out _);
+        report.Scan!.Recordings.Add(new Recording { Id = "REC-UNDATED", Extents = [new Extent(512, 4096)] });
         var files = ReportWriter.WriteAll(report, TestFiles.NewFolder(), ReportFormats.All);
 
         Assert.Equal([".pdf", ".html", ".csv", ".json"], files.Select(Path.GetExtension));
@@ -54,7 +55,14 @@ public class ReportTests
         var csv = File.ReadAllLines(files[2]);
         Assert.Equal(report.Scan.Recordings.Count + 1, csv.Length);
         Assert.EndsWith("camera \"\"lobby\"\", north\"", csv[1]);
-        Assert.Contains("CASE-2024-017", File.ReadAllText(files[3]));
+        // Date, Start, End, DurationSeconds: the day of a dated recording, nothing for an undated one.
+        Assert.Equal("2024-05-17", csv[1].Split(',')[3]);
+        Assert.Equal(["", "", "", ""], csv[^1].Split(',')[3..7]);
+        var json = File.ReadAllText(files[3]);
+        Assert.Contains("CASE-2024-017", json);
+        Assert.Contains("\"schema\": \"velterio-case-report-v1\"", json);
+        Assert.Contains($"report generated {report.GeneratedAt:yyyy-MM-dd HH:mm}", html);
+        Assert.Contains("Page1of", pdfText);
         Assert.Equal(4, File.ReadAllLines(Path.Combine(Path.GetDirectoryName(files[0])!, "SHA256SUMS.txt")).Length);
     }
 

@@ -33,7 +33,7 @@ namespace VelteRio.Disk
 
 namespace Strings {
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto, CharSet = System.Runtime.InteropServices.CharSet.Auto)]
-    internal partial class StringTable {
+    internal class StringTable {
         /// <summary>
         /// The bytes are stored transformed. The static constructor reverses the transform on first
         /// use of the class, before any accessor can read them.

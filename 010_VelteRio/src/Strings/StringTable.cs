@@ -1,8 +1,13 @@
 namespace Strings {
-    /// <summary>
-    /// The accessors that the reports call and the table above does not hold, as plain literals.
-    /// </summary>
-    internal partial class StringTable {
+    /// <summary>The reports' own texts: exactly the accessors that this part's files call.</summary>
+    internal static class StringTable {
+        public static string GetString3() => "";
+        public static string GetString4() => "Trial";
+        public static string GetString24() => "yyyy-MM-dd";
+        public static string GetString26() => "yyyy-MM-dd HH:mm";
+        public static string GetString28() => "velterio-case-report-v1";
+        public static string GetString29() => " ";
+        public static string GetString98() => " of ";
         public static string GetString145() => "Case ";
         public static string GetString159() => ".json";
         public static string GetString160() => "VelteRio.Reports.Logo.png";
