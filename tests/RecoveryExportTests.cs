@@ -39,6 +39,20 @@ public class RecoveryExportTests
     }
 
     [Fact]
+    public void DvrModeFindsEachRecordersStreamInARawImage()
+    {
+        var raw = new byte[1 << 20];
+        TestMedia.Dhav(100, FootageDisk.Start, channel: 2).CopyTo(raw, 4096);
+        TestMedia.Dhav(100, FootageDisk.Start.AddHours(1), channel: 9, seed: 2).CopyTo(raw, 512 * 1024);
+        using var src = new MemorySource(raw);
+
+        var dvr = Scan(src, ScanMode.Dvr);
+
+        Assert.Equal([(2, FootageDisk.Start, FootageDisk.Start.AddSeconds(3)), (9, FootageDisk.Start.AddHours(1), FootageDisk.Start.AddHours(1).AddSeconds(3))],
+            dvr.Recordings.OrderBy(r => r.Channel).Select(r => (r.Channel!.Value, r.Start!.Value, r.End!.Value)));
+    }
+
+    [Fact]
     public void ACancelledScanReturnsIncompleteWithWhatItHad()
     {
         using var src = new MemorySource(new FootageDisk().Bytes);

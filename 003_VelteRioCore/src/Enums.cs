@@ -11,7 +11,6 @@ public enum ContainerKind {
     Dhav,
     RawH264,
     RawH265,
-    DvrStream,
     Qsv,
     Vcd
 }

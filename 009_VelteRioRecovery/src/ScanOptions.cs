@@ -47,7 +47,7 @@ public sealed class ScanOptions
     public IReadOnlySet<ContainerKind> EffectiveFormats
         => Formats ?? (Mode switch
         {
-            ScanMode.Dvr => [ContainerKind.DvrStream, ContainerKind.RawH265, ContainerKind.RawH264],
+            ScanMode.Dvr => [ContainerKind.Dhav, ContainerKind.ImkhPs, ContainerKind.RawH265, ContainerKind.RawH264],
             ScanMode.Quick => [],
             _ => Enum.GetValues<ContainerKind>().Where(k => k != ContainerKind.Unknown).ToHashSet()
         });
