@@ -54,6 +54,14 @@ public class LicensingTests
     }
 
     [Fact]
+    public void RemovingWhereNoLicenceWasEverStoredDoesNothing()
+    {
+        var license = new LicenseManager(new LicenseStore(Path.Combine(TestFiles.NewFolder(), "never-made")));
+        license.Remove();
+        Assert.Equal("Trial", license.Status.EditionName);
+    }
+
+    [Fact]
     public async Task TheLicenceServerStandInRefusesEveryCall()
     {
         using var server = LicenseServerStandIn.Start(out var url);

@@ -141,6 +141,23 @@ public class ViewModelTests
     }
 
     [Fact]
+    public void OnlyTheLogKeptBeforeAnyCaseIsCarriedIntoACase()
+    {
+        var session = Shell().Session;
+        session.Log.Info("test", "before any case");
+        void Use((CaseInfo Info, EvidenceLog Log, string Folder) c) => session.UseCase(c.Info, c.Log, c.Folder);
+
+        Use(session.Cases.Create(new CaseInfo { CaseNumber = "CASE-A" }));
+        session.Log.Info("test", "in case A");
+        Use(session.Cases.Create(new CaseInfo { CaseNumber = "CASE-B" }));
+        var b = session.Log;
+        Use(session.Cases.Open("CASE-A"));
+
+        Assert.DoesNotContain(b.Entries, e => e.Message.StartsWith("[до открытия дела]"));
+        Assert.Equal("[до открытия дела] before any case", Assert.Single(session.Log.Entries, e => e.Message.StartsWith("[до открытия дела]")).Message);
+    }
+
+    [Fact]
     public async Task ImagingWritesAnImageWithItsHashesAndSettingsReachTheScan()
     {
         var shell = Shell();

@@ -21,7 +21,8 @@ public sealed class LicenseStore(string folder)
 
     private void Write(string path, string? value)
     {
-        if (value is null) { File.Delete(path); return; }
+        // Removing what was never stored does nothing, even before the folder exists.
+        if (value is null) { if (File.Exists(path)) File.Delete(path); return; }
         Directory.CreateDirectory(folder);
         File.WriteAllText(path, value);
     }

@@ -116,8 +116,9 @@ public sealed class AppSession : ObservableObject
     public void UseCase(CaseInfo info, EvidenceLog log, string folder)
     {
         // Entries from the fallback log are copied into the case log with a prefix, so anything
-        // recorded before a case existed ends up in the case folder.
-        foreach (EvidenceEntry entry in Log.Entries) log.Write(entry.Level, entry.Category, $"[до открытия дела] {entry.Message}");
+        // recorded before a case existed ends up in the case folder.  Only that log is in use while
+        // no case is open; another case's log stays in its own folder.
+        if (Case is null) foreach (EvidenceEntry entry in Log.Entries) log.Write(entry.Level, entry.Category, $"[до открытия дела] {entry.Message}");
         Log = log;
         CaseFolder = folder;
         Case = info;
