@@ -58,7 +58,7 @@ namespace Strings {
         public static string GetString205() => "<p class=\"note\">";
         public static string GetString206() => "</p>\n";
         public static string GetString207() => "<footer class=\"note\"><p>";
-        public static string GetString208() => "VELTERIO DVR Recovery";
+        public static string GetString208() => VelteRio.Core.Branding.ProductName;
         public static string GetString209() => " · ";
         public static string GetString210() => "report generated";
         public static string GetString211() => " ";
@@ -73,8 +73,8 @@ namespace Strings {
         public static string GetString220() => "yes";
         public static string GetString221() => " | ";
         public static string GetString222() => "Recovery report ";
-        public static string GetString223() => "VELTERIO DVR Recovery";
-        public static string GetString224() => "VELTERIO DVR Recovery ";
+        public static string GetString223() => VelteRio.Core.Branding.ProductName;
+        public static string GetString224() => VelteRio.Core.Branding.ProductName + " ";
         public static string GetString225() => "Normal";
         public static string GetString226() => "DejaVu Sans";
         public static string GetString227() => "Heading1";
