@@ -193,7 +193,7 @@ public sealed class PreviewViewModel : ObservableObject
             // Clear the path so the player does not keep showing the previous recording as if it
             // were this one.
             PlayablePath = null;
-            Status = $"Could not preview this {current?.Container} file: {ex.Message}";
+            Status = $"Could not preview this {current.Container} file: {ex.Message}";
         }
         finally
         {
