@@ -6,8 +6,9 @@ using VelteRio.UI.ViewModels;
 namespace VelteRio.App;
 
 /// <summary>
-/// The shell's window: the page list hands the chosen page to NavigateCommand, the preview's player
-/// reports its failures, and the licence banner's link opens the shop.
+/// The shell's window: the page list follows CurrentKey and hands a newly chosen page to
+/// NavigateCommand, the preview's player reports its failures, and the licence banner's link opens
+/// the shop.
 /// </summary>
 public partial class MainWindow : Window
 {
@@ -15,7 +16,7 @@ public partial class MainWindow : Window
 
     private void OnPageSelected(object sender, SelectionChangedEventArgs e)
     {
-        if (DataContext is ShellViewModel shell && PageList.SelectedItem is NavItem item)
+        if (DataContext is ShellViewModel shell && PageList.SelectedItem is NavItem item && item.Key != shell.CurrentKey)
             shell.NavigateCommand.Execute(item);
     }
 

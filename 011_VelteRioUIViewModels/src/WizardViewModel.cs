@@ -106,6 +106,7 @@ public sealed class WizardViewModel : ObservableObject
         OnPropertyChanged(nameof(CanNext));
         OnPropertyChanged(nameof(NextLabel));
         OnPropertyChanged(nameof(DeviceText));
+        OnPropertyChanged(nameof(DetectionText));
         OnPropertyChanged(nameof(Partitions));
         OnPropertyChanged(nameof(Findings));
         NextCommand.Refresh();
