@@ -295,6 +295,11 @@ public static class Program
         // Space check up front: an export larger than the free space at the
         // destination is refused before the first byte copies.
         var estimate = RecordingExporter.EstimateBytes(chosen, formats);
+        // As in Scan, an output folder on the disk being read is refused before it is created.
+        if (DestinationGuard.Check(src, output) is { } safetyReport)
+        {
+            throw new InvalidOperationException(safetyReport);
+        }
         // The folder is created first so the path resolves to a real drive root for DriveInfo.
         // Space is compared before anything is copied.
         Directory.CreateDirectory(output);
