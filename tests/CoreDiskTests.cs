@@ -71,6 +71,11 @@ public class CoreDiskTests
         File.WriteAllBytes(imagePath, data);
         using var source = new ImageFileSource(imagePath);
         var output = Path.Combine(folder, "out");
+        // An earlier, finished and longer acquisition with a bad range leaves four parts and its map behind.
+        using (var earlier = new FailingSource(TestFiles.Pattern(6000 * 512), badFrom: 1024, badTo: 2048))
+        {
+            new DiskImager().Run(earlier, new ImagingOptions { OutputFolder = output, BaseName = "copy", SplitBytes = 1_000_000 });
+        }
 
         var result = new DiskImager().Run(source, new ImagingOptions
         {
@@ -88,6 +93,8 @@ public class CoreDiskTests
         Assert.True(result.Verified);
         Assert.True(result.Completed);
         Assert.Equal(3, result.ImageFiles.Count);
+        Assert.False(File.Exists(Path.Combine(output, "copy.004")));
+        Assert.Equal(0, result.UnreadableBytes);
         Assert.Equal(999_936, new FileInfo(result.ImageFiles[0]).Length);
         Assert.Equal(data, result.ImageFiles.SelectMany(File.ReadAllBytes).ToArray());
         Assert.Equal(result.AcquisitionHashes, DiskImager.HashSource(source));

@@ -140,7 +140,7 @@ public static class DiskEnumerator
         {
             // The volume is opened with read and write sharing so volumes already in use can still
             // be queried.
-            using var handle = File.OpenHandle(@"\\.\" + volumeName + ":\\", FileMode.Open,
+            using var handle = File.OpenHandle(@"\\.\" + volumeName + ":", FileMode.Open,
                 FileAccess.Read, FileShare.ReadWrite, FileOptions.None);
             return DiskQuery.GetPartitionNumbers(handle);
         }

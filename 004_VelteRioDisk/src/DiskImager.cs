@@ -36,7 +36,8 @@ public sealed class DiskImager
 
         var statePath = Path.Combine(o.OutputFolder, o.BaseName + ".state.json");
         var badMapPath = Path.Combine(o.OutputFolder, o.BaseName + ".badpos.txt");
-        var badMap = File.Exists(badMapPath) ? BadSectorMap.ReadCsv(badMapPath) : new BadSectorMap();
+        // Only a run being resumed carries its map on; a fresh run starts a new one.
+        var badMap = File.Exists(statePath) && File.Exists(badMapPath) ? BadSectorMap.ReadCsv(badMapPath) : new BadSectorMap();
         var reader = new SafeReader(source, o.Read, badMap);
 
         var written = 0L;
@@ -79,6 +80,11 @@ public sealed class DiskImager
             // Incremental hashes cannot be saved, so on resume the already-written image is read
             // back to rebuild MD5, SHA-1 and SHA-256 before new data is appended.
             FeedHash(o, splitBytes, written, md5, sha1, sha256, ct);
+        }
+        else
+        {
+            // A fresh run drops what an earlier, longer image left past the new data.
+            TruncateImage(o, splitBytes, 0);
         }
 
         var buf = new byte[blockSize];

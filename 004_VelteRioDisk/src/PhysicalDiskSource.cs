@@ -39,9 +39,9 @@ public sealed class PhysicalDiskSource : IReadOnlySource
             Removable = id?.Removable ?? false;
         }
         catch { _handle.Dispose(); throw; }
-        // The opening full-width parenthesis has no closing one; Model is empty when neither
-        // vendor nor product is known.
-        DisplayName = $"實體磁碟機 #{diskNumber}" + (Model.Length > 0 ? "（" + Model : "");
+        // The model follows in full-width parentheses; Model is empty when neither vendor nor
+        // product is known.
+        DisplayName = $"實體磁碟機 #{diskNumber}" + (Model.Length > 0 ? "（" + Model + "）" : "");
     }
 
     public int DiskNumber { get; }
