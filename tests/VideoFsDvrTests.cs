@@ -1,3 +1,5 @@
+using System.Buffers.Binary;
+using System.Text;
 using VelteRio.Core;
 using VelteRio.Disk;
 using VelteRio.Dvr;
@@ -37,6 +39,20 @@ public class VideoFsDvrTests
         }
         Assert.Equal("footage", g.Partitions[0].Name);
         Assert.Empty(g.Findings);
+
+        // The volume as a logical partition behind an EBR whose own slot is empty, its partition deleted.
+        var ext = TestMedia.MbrDisk(volume);
+        ext[446 + 4] = 0x05;
+        BinaryPrimitives.WriteUInt32LittleEndian(ext.AsSpan(446 + 8), 1);
+        foreach (var (ebr, slot, type, start, length) in new[] { (1, 1, 0x05, 2, 1), (3, 0, 0x0C, 2045, volume.Length / 512) })
+        {
+            var e = ext.AsSpan(ebr * 512 + 446 + slot * 16, 16);
+            e[4] = (byte)type;
+            BinaryPrimitives.WriteInt32LittleEndian(e[8..], start);
+            BinaryPrimitives.WriteInt32LittleEndian(e[12..], length);
+            ext[ebr * 512 + 510] = 0x55; ext[ebr * 512 + 511] = 0xAA;
+        }
+        Assert.Equal(2048 * 512, Assert.Single(PartitionReader.Read(new MemorySource(ext)).Partitions).StartOffset);
     }
 
     [Fact]
@@ -52,13 +68,29 @@ public class VideoFsDvrTests
     public void Fat32ReaderListsAFileAndADeletedOneWithTheirExtents()
     {
         var volume = Fat32Volume(out var offsets);
+        // The deleted file gets a long name of two entries, which deletion marks too, put before its short entry.
+        var root = volume.AsSpan((int)offsets["CLIP    264"] - 4096);
+        root.Slice(32, 32).CopyTo(root[96..]);
+        LongNameEntry(root.Slice(32, 32), "-2024.264");
+        LongNameEntry(root.Slice(64, 32), "old-recording");
         var files = Fat32Reader.TryOpen(new MemorySource(volume), 0)!.ListFiles(100, default);
 
         var clip = Assert.Single(files, f => !f.Deleted);
         var old = Assert.Single(files, f => f.Deleted);
         Assert.Equal("/CLIP.264", clip.Path);
+        Assert.Equal("/old-recording-2024.264", old.Path);
         Assert.Equal(new Extent(offsets["CLIP    264"], TestMedia.H264(50).Length), Assert.Single(clip.Extents));
         Assert.Equal(new Extent(offsets["OLD     264"], TestMedia.H264(30, seed: 2).Length), Assert.Single(old.Extents));
+    }
+
+    private static void LongNameEntry(Span<byte> e, string part)
+    {
+        e.Fill(0);
+        e[0] = 0xE5;
+        e[11] = 0x0F;
+        var chars = (part + "\0").PadRight(13, '\uFFFF');
+        int[] at = [1, 3, 5, 7, 9, 14, 16, 18, 20, 22, 24, 28, 30];
+        for (int i = 0; i < 13; i++) BinaryPrimitives.WriteUInt16LittleEndian(e[at[i]..], chars[i]);
     }
 
     [Theory]
@@ -75,6 +107,77 @@ public class VideoFsDvrTests
         var old = Assert.Single(files, f => f.Path.EndsWith("old.h264") && f.Deleted);
         Assert.Equal(TestMedia.DataFile(20000, 7, 3), clip.Extents.SelectMany(e => data.AsSpan((int)e.Offset, (int)e.Length).ToArray()));
         Assert.Equal(TestMedia.DataFile(30000, 11, 5), old.Extents.SelectMany(e => data.AsSpan((int)e.Offset, (int)e.Length).ToArray()));
+    }
+
+    [Fact]
+    public void NtfsReaderReadsResidentDataAndEverySegmentAnAttributeListNames()
+    {
+        var data = TestMedia.DataImage("ntfs.img.gz");
+        // 600 bytes from offset 192 cross the record's first sector end, where the disk holds the sequence number.
+        var small = TestMedia.DataFile(600, 13, 1);
+        MftRecord(data, 16, 0, FileName("small.h264"), ResidentAttribute(0x80, small));
+        var list = new byte[64];
+        for (int k = 0; k < 2; k++)
+        {
+            BinaryPrimitives.WriteInt32LittleEndian(list.AsSpan(k * 32), 0x80);
+            list[k * 32 + 4] = 32;
+            BinaryPrimitives.WriteInt64LittleEndian(list.AsSpan(k * 32 + 8), k);
+            BinaryPrimitives.WriteInt64LittleEndian(list.AsSpan(k * 32 + 16), 17 + k);
+        }
+        MftRecord(data, 17, 0, FileName("split.h264"), ResidentAttribute(0x20, list), DataSegment(0, 6000, 20));
+        MftRecord(data, 18, 17, DataSegment(1, 0, 30));
+
+        var files = NtfsReader.TryOpen(new MemorySource(data), 0)!.ListFiles(1000, default);
+
+        var resident = Assert.Single(files, f => f.Path.EndsWith("small.h264"));
+        Assert.Equal(small, resident.Extents.SelectMany(e => data.AsSpan((int)e.Offset, (int)e.Length).ToArray()));
+        Assert.Equal([new Extent(20 * 4096, 4096), new Extent(30 * 4096, 1904)], Assert.Single(files, f => f.Path.EndsWith("split.h264")).Extents);
+    }
+
+    /// <summary>Writes MFT record <paramref name="index"/> of ntfs.img (MFT at 16 KiB, 1 KiB records) with its fixups.</summary>
+    private static void MftRecord(byte[] image, int index, long baseRecord, params byte[][] attributes)
+    {
+        var r = image.AsSpan(16384 + index * 1024, 1024);
+        r.Clear();
+        "FILE"u8.CopyTo(r);
+        r[4] = 48; r[6] = 3; r[20] = 56; r[22] = 1;
+        BinaryPrimitives.WriteInt64LittleEndian(r[32..], baseRecord);
+        int p = 56;
+        foreach (var a in attributes) { a.CopyTo(r[p..]); p += a.Length; }
+        BinaryPrimitives.WriteUInt32LittleEndian(r[p..], 0xFFFFFFFF);
+        r[48] = 7;
+        for (int i = 1; i <= 2; i++) { r.Slice(i * 512 - 2, 2).CopyTo(r[(48 + i * 2)..]); r[i * 512 - 2] = 7; r[i * 512 - 1] = 0; }
+    }
+
+    private static byte[] ResidentAttribute(int type, byte[] value)
+    {
+        var a = new byte[(24 + value.Length + 7) & ~7];
+        BinaryPrimitives.WriteInt32LittleEndian(a, type);
+        BinaryPrimitives.WriteInt32LittleEndian(a.AsSpan(4), a.Length);
+        BinaryPrimitives.WriteInt32LittleEndian(a.AsSpan(16), value.Length);
+        a[20] = 24;
+        value.CopyTo(a, 24);
+        return a;
+    }
+
+    private static byte[] FileName(string name)
+    {
+        var v = new byte[66 + name.Length * 2];
+        v[0] = 5; v[64] = (byte)name.Length; v[65] = 1;
+        Encoding.Unicode.GetBytes(name).CopyTo(v, 66);
+        return ResidentAttribute(0x30, v);
+    }
+
+    /// <summary>A $DATA segment from <paramref name="startVcn"/> of one cluster at <paramref name="cluster"/>.</summary>
+    private static byte[] DataSegment(long startVcn, long size, byte cluster)
+    {
+        var a = new byte[72];
+        a[0] = 0x80; a[4] = 72; a[8] = 1; a[32] = 64;
+        BinaryPrimitives.WriteInt64LittleEndian(a.AsSpan(16), startVcn);
+        BinaryPrimitives.WriteInt64LittleEndian(a.AsSpan(24), startVcn);
+        BinaryPrimitives.WriteInt64LittleEndian(a.AsSpan(48), size);
+        a[64] = 0x11; a[65] = 1; a[66] = cluster;
+        return a;
     }
 
     [Fact]

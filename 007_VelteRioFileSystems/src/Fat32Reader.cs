@@ -141,6 +141,7 @@ public sealed class Fat32Reader : IFileSystemReader
 
 												foreach (var dc in dirClusters)
 												{
+																if (files.Count >= maxFiles) break;
 																var data = PartitionReader.Read(_src, ClusterOffset(dc), ClusterBytes); if (data is null) continue;
 																for (int off = 0; off + 32 <= data.Length; off += 32)
 																{
@@ -155,8 +156,10 @@ public sealed class Fat32Reader : IFileSystemReader
 																				{
 																								// Long-name entries store their order in the low 5
 																								// bits; the sorted dictionary puts the fragments
-																								// back in name order.
-																								int seq = e[0] & 0x1F;
+																								// back in name order. Deletion overwrites that byte,
+																								// so deleted fragments are keyed by their order on
+																								// disk, the last fragment first.
+																								int seq = del ? -lfn.Count : e[0] & 0x1F;
 																								var part = new StringBuilder();
 																								// Each long-name entry holds 13 UTF-16 characters in
 																								// three groups at byte offsets 1, 14 and 28.

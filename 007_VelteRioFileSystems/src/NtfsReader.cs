@@ -228,15 +228,19 @@ public sealed class NtfsReader : IFileSystemReader
                         break;
 
                     case 0x80:  // $DATA
-                        if (rec[off + 9] == 0 && !data.HasValue) data = ParseAttribute(rec, off, len);
+                        if (rec[off + 9] == 0 && !data.HasValue)
+                        {
+                            data = ParseAttribute(rec, off, len);
+                            if (data.Value.Resident) fr.residentExtents = ResidentExtents(i, rec, off + BinaryPrimitives.ReadUInt16LittleEndian(rec.AsSpan(off + 20)), data.Value.Size);
+                        }
                         break;
                 }
             }
 
             if (fr.name.Length == 0) continue;
 
-            // $DATA가 없으면 $ATTRIBUTE_LIST를 따라 다른 레코드에서 찾는다.
-            if (!data.HasValue && hasAttrList && !fr.isDir) data = ResolveAttrList(rec);
+            // With an $ATTRIBUTE_LIST the $DATA segments are gathered from every record it names.
+            if (hasAttrList && !fr.isDir) data = ResolveAttrList(rec) ?? data;
             if (data is { } d)
             {
                 fr.resident = d.Resident; fr.size = d.Size; fr.compressed = (d.Flags & 0x1) != 0; fr.encrypted = (d.Flags & 0x4000) != 0; fr.sparse = (d.Flags & 0x8000) != 0;
@@ -282,6 +286,7 @@ public sealed class NtfsReader : IFileSystemReader
                 }
                 remain -= want;
             }
+            if (fr.resident) extents.AddRange(fr.residentExtents);
             if (extents.Count == 0) continue;
 
             files.Add(new FsFile
@@ -331,6 +336,29 @@ public sealed class NtfsReader : IFileSystemReader
         }
         if (collected.Count != 0) return new AttrInfo(0x80, false, null, collected, totalSize, flags, 0);
         return null;
+    }
+
+    /// <summary>
+    /// Where the resident value at <paramref name="at"/> in record <paramref name="index"/> lies on the
+    /// disk. There each sector's last two bytes hold the update sequence number; the bytes they stand
+    /// for are taken from the update sequence array, as the fixup does.
+    /// </summary>
+    private List<Extent> ResidentExtents(long index, byte[] rec, int at, long length)
+    {
+        int usArray = BinaryPrimitives.ReadUInt16LittleEndian(rec.AsSpan(4));
+        var extents = new List<Extent>();
+        for (long end = at + length, pos = at; pos < end;)
+        {
+            long sector = pos / usOffset, tail = (sector + 1) * usOffset - 2;
+            long from = pos < tail ? pos : usArray + (sector + 1) * 2 + pos - tail;
+            long n = Math.Min(end, pos < tail ? tail : tail + 2) - pos;
+            long mft = index * recordSize + from, vcn = mft / bytesPerCluster;
+            var run = mftRuns.FirstOrDefault(r => vcn >= r.vcn && vcn < r.vcn + r.count);
+            if (run.count == 0 || run.lcn < 0) return [];
+            extents.Add(new Extent(volOffset + (run.lcn - run.vcn) * bytesPerCluster + mft, n));
+            pos += n;
+        }
+        return extents;
     }
 
     private byte[]? ReadRuns(List<(long vcn, long lcn, long count)> runs, long size)
@@ -388,6 +416,7 @@ public sealed class NtfsReader : IFileSystemReader
         public DateTime? modified;
         public long size;
         public bool resident;
+        public List<Extent> residentExtents = new();
         public bool compressed;
         public bool encrypted;
         public bool sparse;

@@ -170,6 +170,13 @@ public static class PartitionReader
                 return;
             }
             var (t, rel, len) = parsed[0];
+            // With the first slot empty, as after its logical partition is deleted, the link comes
+            // first: it is followed, not listed.
+            if (t is 0x05 or 0x0F or 0x85)
+            {
+                ebr = extStartLba + rel;
+                continue;
+            }
             // Worked example: an EBR at LBA 2048 with a relative start of 63 and 512-byte sectors
             // gives byte offset (2048 + 63) * 512 = 1,080,832.
             long startBytes = (ebr + rel) * ss;
