@@ -36,6 +36,13 @@ public class RecoveryExportTests
         Assert.Equal(Confidence.Excellent, loose.Confidence);
 
         Assert.Equal([disk.ClipOffset, disk.OldOffset], quick.Recordings.Select(r => r.SourceOffset).Order());
+
+        // On a 1536-byte step the aligned starts past the first MiB of a block are searched too.
+        var raw = new byte[2 << 20];
+        TestMedia.Ts(50).CopyTo(raw, 1536 * 700);
+        using var rawSrc = new MemorySource(raw);
+        var aligned = ScanPipeline.Run(rawSrc, new ScanOptions { Alignment = 1536, BlockBytes = 2 << 20 }, DiskAnalyzer.Analyze(rawSrc), new EvidenceLog());
+        Assert.Contains(aligned.Recordings, r => r.SourceOffset == 1536 * 700 && r.Container == ContainerKind.MpegTs);
     }
 
     [Fact]

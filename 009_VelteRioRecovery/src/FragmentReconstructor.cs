@@ -242,10 +242,10 @@ public static class FragmentReconstructor
         long lost = 0;
         for (int i = 1; i < parts.Count; i++)
             if (parts[i].FirstSequence is { } first_sequence && parts[i - 1].LastSequence is { } seq)
-                lost += Math.Max(0, first_sequence - seq - 2);
+                lost += Math.Max(0, first_sequence - seq - 1);
             else if (parts[i].FirstPts is { } first && parts[i - 1].LastPts is { } last &&
                      m.Fps is { } fps and > 0)
-                lost += Math.Max(0, (long)Math.Round((first - last) * fps / 90_000D) - 2);
+                lost += Math.Max(0, (long)Math.Round((first - last) * fps / 90_000D) - 1);
         // The lost count is clamped so that adding it to the int counter cannot overflow the cast.
         m.DamagedUnits += (int)Math.Min(int.MaxValue, lost);
 

@@ -227,7 +227,8 @@ public sealed class VideoScanner
                 var local = new List<SignatureMatch>();
                 int start = shard << 20;
                 int end = Math.Min(headerReadable, start + (1 << 20));
-                for (int rel = start; rel < end; rel += searchStep)
+                // The first position is the shard's first one on the step, which need not divide 1 MiB.
+                for (int rel = (start + searchStep - 1) / searchStep * searchStep; rel < end; rel += searchStep)
                 {
                     var header = block.AsSpan(rel, Math.Min(1024, total - rel));
                     // Headers whose first 16 bytes are all one value, such as zero fill, are
