@@ -21,7 +21,8 @@ public sealed class RecordingUi : IUiServices
     public bool Confirm(string title, string message) => true;
     public void Inform(string title, string message) => Shown.Add((title, message));
     public void Error(string title, string message) => Shown.Add((title, message));
-    public void OpenPath(string path) { }
+    public List<string> Opened { get; } = new();
+    public void OpenPath(string path) => Opened.Add(path);
     public void Dispatch(Action action) => action();
 }
 
@@ -73,7 +74,10 @@ public class ViewModelTests
         Directory.CreateDirectory(PreviewViewModel.CacheFolder);
         File.WriteAllBytes(Path.Combine(PreviewViewModel.CacheFolder, $"rec-{shell.Session.Recordings[0].Id}.mp4"), [1, 2, 3]);
         // The selection starts a load; the one awaited here supersedes it and waits for it to end.
+        var raised = new List<string?>();
+        shell.Preview.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
         shell.Session.PreviewRecording = shell.Session.Recordings[0];
+        Assert.Contains(nameof(PreviewViewModel.Info), raised);
 
         await shell.Preview.LoadAsync();
 
@@ -110,6 +114,11 @@ public class ViewModelTests
 
         Assert.Equal(2, shell.Reports.Files.Count);
         Assert.All(shell.Reports.Files, f => Assert.StartsWith(Path.Combine(shell.Session.CaseFolder!, FolderNames.Reports), f));
+        // The wizard's last step opens that folder.
+        shell.Wizard.Step = 10;
+        Assert.True(shell.Wizard.NextCommand.CanExecute(null));
+        await shell.Wizard.NextCommand.ExecuteAsync();
+        Assert.Equal(Path.Combine(shell.Session.CaseFolder!, FolderNames.Reports), Assert.Single(_ui.Opened));
 
         // A case number is the time to the second, so the second session keeps its cases apart.
         var empty = Shell(TestFiles.NewFolder());
@@ -166,7 +175,12 @@ public class ViewModelTests
         shell.Imaging.Folder = TestFiles.NewFolder();
         shell.Imaging.BaseName = "evidence";
 
-        await shell.Imaging.StartAsync();
+        // A run paused and then stopped leaves the next one free to run.
+        var stopped = shell.Imaging.StartAsync();
+        shell.Imaging.PauseCommand.Execute(null);
+        shell.Imaging.StopCommand.Execute(null);
+        await stopped;
+        await shell.Imaging.StartAsync().WaitAsync(TimeSpan.FromSeconds(60));
 
         var sha256 = Convert.ToHexString(SHA256.HashData(_disk.Bytes));
         Assert.Contains(shell.Imaging.Hashes, h => h.EndsWith(sha256, StringComparison.OrdinalIgnoreCase));

@@ -292,7 +292,7 @@ public sealed class DiskImager
     }
 
     /// <summary>Hash the whole source without writing an image.</summary>
-    public static ImageHashes HashSource(IReadOnlySource source, SafeReader? reader = null, IProgress<ImagingProgress>? progress = null, CancellationToken ct = default)
+    public static ImageHashes HashSource(IReadOnlySource source, SafeReader? reader = null, IProgress<ImagingProgress>? progress = null, CancellationToken ct = default, ManualResetEventSlim? pauseGate = null)
     {
         reader ??= new SafeReader(source, null, null);
         using var md5 = IncrementalHash.CreateHash(HashAlgorithmName.MD5);
@@ -303,6 +303,7 @@ public sealed class DiskImager
         while (offset < source.Length)
         {
             ct.ThrowIfCancellationRequested();
+            pauseGate?.Wait(ct);
             var (got, _) = reader.Read(offset, buf);
             // A read that returns nothing ends hashing early rather than looping forever at the
             // same offset.

@@ -120,7 +120,8 @@ public sealed class ImagingViewModel : ObservableObject
         }
         catch (OperationCanceledException) { Status = AppText.CancelledKeepsImage; }
         catch (IOException ex) { Status = $"{AppText.ImagingFailedPrefix}{ex.Message}"; }
-        finally { IsRunning = false; }
+        // A run that ends leaves no pause behind for the next one.
+        finally { _resume.Set(); IsPaused = false; IsRunning = false; }
     }
 
     public async Task HashSourceAsync()
@@ -137,7 +138,7 @@ public sealed class ImagingViewModel : ObservableObject
         {
             // Hashes the source through the session's reader options and bad-sector map, without
             // writing an image.
-            var h = await Task.Run(() => DiskImager.HashSource(src, new SafeReader(src, _s.ReadOptions(), _s.BadSectors), prog, _cts.Token));
+            var h = await Task.Run(() => DiskImager.HashSource(src, new SafeReader(src, _s.ReadOptions(), _s.BadSectors), prog, _cts.Token, _resume));
             Hashes.Clear();
             Hashes.Add(AppText.Md5Line + h.Md5);
             Hashes.Add(AppText.Sha1Line + h.Sha1);
@@ -155,6 +156,7 @@ public sealed class ImagingViewModel : ObservableObject
         }
         catch (OperationCanceledException) { Status = AppText.CancelledImageStopped; }
         catch (IOException ex) { Status = $"{AppText.SourceHashFailedPrefix}{ex.Message}"; }
-        finally { IsRunning = false; }
+        // A run that ends leaves no pause behind for the next one.
+        finally { _resume.Set(); IsPaused = false; IsRunning = false; }
     }
 }

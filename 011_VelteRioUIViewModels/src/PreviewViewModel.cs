@@ -44,7 +44,11 @@ public sealed class PreviewViewModel : ObservableObject
         // for it to end before it touches the cache.
         session.PropertyChanged += async (_, e) =>
         {
-            if (e.PropertyName == nameof(AppSession.PreviewRecording)) await LoadAsync();
+            if (e.PropertyName != nameof(AppSession.PreviewRecording)) return;
+            OnPropertyChanged(nameof(Recording));
+            OnPropertyChanged(nameof(Info));
+            ExportCommand.Refresh();
+            await LoadAsync();
         };
         ExportCommand = new RelayCommand(
             () =>

@@ -51,21 +51,23 @@ public sealed class RecoverViewModel : ObservableObject
         // ResultsChanged fires.
         foreach (RecordingRow b in results.AllRows)
         {
-            b.PropertyChanged += (_, _) => Recalc();
+            b.PropertyChanged += RowChanged;
         }
 
-        // Every ResultsChanged adds another handler to each row, so a row that survives several
-        // refreshes runs Recalc once per handler it has collected.
+        // A row that survives a refresh is unhooked first, so it keeps one handler.
         s.ResultsChanged += () =>
         {
             foreach (RecordingRow b in results.AllRows)
             {
-                b.PropertyChanged += (_, _) => Recalc();
+                b.PropertyChanged -= RowChanged;
+                b.PropertyChanged += RowChanged;
             }
 
             Recalc();
         };
     }
+
+    private void RowChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e) => Recalc();
 
     // The destination is the only thing the recovery is allowed to write to.
     public string Destination
@@ -211,12 +213,19 @@ public sealed class RecoverViewModel : ObservableObject
         catch (ArgumentException)
         {
         }
+        catch (IOException ex)
+        {
+            // A drive that is not ready or not found is reported, and nothing is written.
+            session.Ui.Error(Strings.IllegalDestination, ex.Message);
+            return;
+        }
 
         // Each run gets its own folder named from the case number (or the no-case text) and the
         // time to the minute, sanitised for the file system. Two runs in the same minute share a
         // folder.
         string output = Path.Combine(Destination, PathSafety.SanitizeFileName((session.Case?.CaseNumber ?? Strings.NoCase) + Strings.Underscore + DateTime.Now.ToString(Strings.StampNoSeconds), Strings.NoCase));
         IsRunning = true;
+        cancellation?.Dispose();
         cancellation = new CancellationTokenSource();
         Results.Clear();
         RecordingExporter exporter = new(e, session.Reader, session.Log);

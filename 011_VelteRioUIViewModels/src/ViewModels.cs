@@ -257,7 +257,7 @@ public sealed class ResultsViewModel : ObservableObject
         // size use only the filtered rows.
         long totalInImage = _all.Sum(r => r.Size);
         string range = DateWindow is { } w
-            ? $"  ·  {w.From:yyyy-MM-dd HH:mm} – {w.To:yyyy-MM-dd HH:mm}  ·  {_all.Count(r => r.Recording.Start is null):N0} undated"
+            ? $"{w.From:yyyy-MM-dd HH:mm} – {w.To:yyyy-MM-dd HH:mm}  ·  {_all.Count(r => r.Recording.Start is null):N0} undated  ·  "
             : "";
         // Count and sizes follow the filters; the on-disk total stays fixed.
         Summary = _all.Count == 0

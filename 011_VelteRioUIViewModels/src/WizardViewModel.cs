@@ -70,14 +70,14 @@ public sealed class WizardViewModel : ObservableObject
 
     /// <summary>
     /// Steps 2 and 5 match the default arm; only step 1 (needs a source) and step 10 (last step,
-    /// never advances) differ.
+    /// opens the reports folder instead of advancing) differ.
     /// </summary>
     public bool CanNext => Step switch
     {
         1 => s.HasSource,
         2 => !Scan.IsRunning,
         5 => !Scan.IsRunning,
-        10 => false,
+        10 => true,
         _ => !Scan.IsRunning,
     };
 
@@ -95,6 +95,12 @@ public sealed class WizardViewModel : ObservableObject
         // result exists, the same button moves on.
         if (Step == 2 && s.Analysis is null) await Scan.AnalyzeAsync();
         else if (Step == 5 && s.Scan is null) await Scan.StartAsync();
+        else if (Step == 10)
+        {
+            s.EnsureCase();
+            var reports = Directory.CreateDirectory(Path.Combine(s.CaseFolder!, FolderNames.Reports)).FullName;
+            s.Ui.OpenPath(reports);
+        }
         else Step++;
         // Raised again after the await because analysis or scan state may have changed while it
         // ran, even when Step did not.
@@ -181,9 +187,8 @@ public sealed class WizardViewModel : ObservableObject
         }
 
         SummaryLines.Add($"{r.Recordings.Count:N0} video container(s) assembled from {r.FragmentsFound:N0} fragments; {r.RecordingsReconstructed:N0} carved directly from slack.");
-        // Elapsed is formatted as minutes and seconds only, so a run of an hour or more shows just
-        // its minute remainder, e.g. 75 minutes shows as 15:00.
-        SummaryLines.Add($"Contiguous recovered video data: {Units.Bytes(r.Recordings.Sum(e => e.TotalBytes))}; scan took {r.Elapsed:mm\\:ss}{(r.Completed ? " (whole selected range)" : " (session budget ended the run)")}.");
+        // Elapsed is shown as whole minutes and seconds, so 75 minutes shows as 75:00.
+        SummaryLines.Add($"Contiguous recovered video data: {Units.Bytes(r.Recordings.Sum(e => e.TotalBytes))}; scan took {(int)r.Elapsed.TotalMinutes:00}:{r.Elapsed:ss}{(r.Completed ? " (whole selected range)" : " (session budget ended the run)")}.");
 
         foreach (var g in r.Recordings.GroupBy(e => e.Confidence).OrderBy(e => e.Key))
         {
