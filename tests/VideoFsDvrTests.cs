@@ -186,6 +186,10 @@ public class VideoFsDvrTests
         var es = TestMedia.H264(40);
         var raw = new RawEsProbe(VideoCodec.H264).Probe(new ArrayByteReader(es), 0, es.Length)!;
         Assert.Equal((ContainerKind.RawH264, VideoCodec.H264, 320, 240), (raw.Kind, raw.Codec, raw.Width, raw.Height));
+        // A one-byte end-of-stream unit closes the stream whole.
+        byte[] ended = [.. es, 0, 0, 1, 0x0B];
+        var end = new RawEsProbe(VideoCodec.H264).Probe(new ArrayByteReader(ended), 0, ended.Length)!;
+        Assert.Equal((true, (long)ended.Length), (end.Complete, end.Length));
 
         var dhav = TestMedia.Dhav(50, Start);
         var d = new DhavProbe().Probe(new ArrayByteReader(dhav), 0, dhav.Length)!;
@@ -205,6 +209,17 @@ public class VideoFsDvrTests
             var r = probe.Probe(new ArrayByteReader(data), 0, data.Length)!;
             Assert.Equal((kind, VideoCodec.H264, 320, 240, 0L, 29 * 3600L), (r.Kind, r.Codec, r.Width, r.Height, r.FirstPts, r.LastPts));
         }
+        // A stream map naming MPEG-2 video: its pictures are counted from their timestamps.
+        byte[] mpeg2 = [.. ps[..14], 0, 0, 1, 0xBC, 0, 14, 0x80, 1, 0, 0, 0, 4, 0x02, 0xE0, 0, 0, 0, 0, 0, 0, .. ps[14..]];
+        Assert.Equal((VideoCodec.Mpeg2, 30), new PsProbe().Probe(new ArrayByteReader(mpeg2), 0, mpeg2.Length) is { } m2 ? (m2.Codec, m2.FrameCount) : default);
+
+        // A movie header of version 1 whose duration is all ones, the mark of an unknown one.
+        var v1 = new byte[16 + 48 + 16];
+        "\0\0\0\u0010ftypisom\0\0\0\0\0\0\0\u0030moov\0\0\0\u0028mvhd\u0001"u8.CopyTo(v1);
+        BinaryPrimitives.WriteUInt32BigEndian(v1.AsSpan(16 + 16 + 20), 1000);
+        v1.AsSpan(16 + 16 + 24, 8).Fill(0xFF);
+        "\0\0\0\u0010mdat"u8.CopyTo(v1.AsSpan(64));
+        Assert.Null(new Mp4Probe().Probe(new ArrayByteReader(v1), 0, v1.Length)!.Duration);
     }
 
     [Fact]
@@ -215,13 +230,19 @@ public class VideoFsDvrTests
         var mp4 = Mp4Writer.Write(Path.Combine(folder, "a.mp4"), VideoCodec.H264, chunks, 25, default);
         var avi = AviWriter.Write(Path.Combine(folder, "a.avi"), VideoCodec.H264, chunks, 25, 320, 240);
 
+        // A packet on the PAT's PID whose pointer field runs past its payload is passed over.
+        var badPat = new byte[188];
+        badPat[0] = 0x47; badPat[1] = 0x40; badPat[3] = 0x10; badPat[4] = 0xF0;
+        Assert.Equal(30, Demuxers.Video(ContainerKind.MpegTs, new ArrayByteReader([.. badPat, .. TestMedia.Ts(30)])).Count());
+        // A random access box at the end, as fragmented files carry, belongs to the file.
+        File.AppendAllBytes(mp4.Path, [0, 0, 0, 16, .. "mfra"u8, 0, 0, 0, 8, .. "mfro"u8]);
         using var mp4Reader = new StreamByteReader(mp4.Path);
         using var aviReader = new StreamByteReader(avi.Path);
         var m = new Mp4Probe().Probe(mp4Reader, 0, mp4Reader.Length)!;
         var a = new AviProbe().Probe(aviReader, 0, aviReader.Length)!;
 
         Assert.Equal((30, 3, 320, 240), (mp4.Frames, mp4.KeyFrames, mp4.Width, mp4.Height));
-        Assert.Equal((ContainerKind.Mp4, VideoCodec.H264, 30, 320, 240), (m.Kind, m.Codec, m.FrameCount, m.Width, m.Height));
+        Assert.Equal((ContainerKind.Mp4, VideoCodec.H264, 30, 320, 240, mp4Reader.Length), (m.Kind, m.Codec, m.FrameCount, m.Width, m.Height, m.Length));
         Assert.Equal((ContainerKind.Avi, VideoCodec.H264, 30), (a.Kind, a.Codec, a.FrameCount));
         Assert.Equal(TimeSpan.FromSeconds(1.2), m.Duration);
     }

@@ -116,12 +116,14 @@ public sealed class DhavProbe : IContainerProbe
                     continue;
                 }
                 // aligned means the walk stopped on a clean boundary or at a foreign frame, not
-                // inside a broken one.
-                aligned = true;
+                // inside a broken one: a valid header whose frame does not close is broken.
+                aligned = !TryHeader(w.Get(p, HeaderLength), out _, out _);
                 break;
             }
 
             var f = frame.Value;
+            // A frame whose body runs past the probed extent is left out.
+            if (p + f.Length > end) break;
             if (f.Channel != res.Channel) { aligned = true; break; }
             if (f.Time is { } tt)
             {

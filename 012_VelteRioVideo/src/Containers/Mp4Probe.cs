@@ -27,7 +27,7 @@ public sealed class Mp4Probe : IContainerProbe {
         return true;
     }
 
-    private static readonly HashSet<string> Boxes = new() { "ftyp", "moov", "mdat", "moof", "wide", "free", "skip", "mvhd", "trak", "mdia", "minf", "stbl", "stsd", "mvex", "edts", "uuid" };
+    private static readonly HashSet<string> Boxes = new() { "ftyp", "moov", "mdat", "moof", "wide", "free", "skip", "mvhd", "trak", "mdia", "minf", "stbl", "stsd", "mvex", "edts", "uuid", "sidx", "mfra" };
 
     public ProbeResult? Probe(IByteReader r, long offset, long maxLength, CancellationToken ct = default) {
         long end = Math.Min(r.Length, offset + maxLength);
@@ -137,9 +137,9 @@ public sealed class Mp4Probe : IContainerProbe {
                 long creation = v == 1 ? (long)BinaryPrimitives.ReadUInt64BigEndian(body[4..]) : BinaryPrimitives.ReadUInt32BigEndian(body[4..]);
                 uint ts = BinaryPrimitives.ReadUInt32BigEndian(body[(v == 1 ? 20 : 12)..]);
                 ulong dur = v == 1 ? BinaryPrimitives.ReadUInt64BigEndian(body[24..]) : BinaryPrimitives.ReadUInt32BigEndian(body[16..]);
-                // An all-ones 32-bit duration means unknown, so it is skipped. For example, a
-                // duration of 90000 at a timescale of 1000 gives 90 s.
-                if (ts > 0 && dur > 0 && dur != 0xFFFFFFFFUL) res.Duration = TimeSpan.FromSeconds((double)dur / ts);
+                // An all-ones duration (32 or 64 bits) means unknown, so it is skipped. For example,
+                // a duration of 90000 at a timescale of 1000 gives 90 s.
+                if (ts > 0 && dur > 0 && dur != 0xFFFFFFFFUL && dur != ulong.MaxValue) res.Duration = TimeSpan.FromSeconds((double)dur / ts);
                 if (creation > 0) {
                     // Header times count seconds from 1904-01-01 UTC. A zero creation time means
                     // unset, and years outside 2000–2100 are ignored so that the header is not
@@ -239,7 +239,7 @@ public sealed class Mp4Probe : IContainerProbe {
             res.FrameCount = sampleCount;
             // When there is no stss box, every sample is a sync sample.
             res.KeyFrameCount = syncCount < 0 ? sampleCount : syncCount;
-            if (timescale > 0 && duration > 0 && sampleCount > 0 && duration != 0xFFFFFFFFUL) {
+            if (timescale > 0 && duration > 0 && sampleCount > 0 && duration != 0xFFFFFFFFUL && duration != ulong.MaxValue) {
                 double seconds = (double)duration / timescale;
                 // ??= keeps values already set, so a duration from mvhd wins over the track's own
                 // duration. For example, 1500 samples over 60000 units at timescale 1000 give 25

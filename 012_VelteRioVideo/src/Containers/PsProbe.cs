@@ -147,7 +147,7 @@ public sealed class PsProbe : IContainerProbe
                     break;
                 }
                 damaged++;
-                res.Notes.Add($"resynced after {r - pos} stray bytes at {pos - offset:0.x}");
+                res.Notes.Add($"resynced after {r - pos} stray bytes at 0x{pos - offset:X}");
                 pos = r;
                 continue;
             }
@@ -188,6 +188,8 @@ public sealed class PsProbe : IContainerProbe
             }
             else
             {
+                // The data ends inside the packet's length field.
+                if (head.Length < 6) break;
                 var plen = BinaryPrimitives.ReadUInt16BigEndian(head[4..]);
                 var total = 6 + plen;
                 // A packet that runs past the end stops the walk without setting truncated, so
@@ -269,7 +271,8 @@ public sealed class PsProbe : IContainerProbe
             keyFrames = gop.Keys(codec);
         }
 
-        res.FrameCount = frames;
+        // Other codecs count one picture per new PTS.
+        res.FrameCount = codec is VideoCodec.H264 or VideoCodec.H265 ? frames : pesCount;
         res.KeyFrameCount = keyFrames;
 
         // Frame rate from the distribution of PTS deltas.

@@ -138,8 +138,8 @@ public sealed class RawEsProbe(VideoCodec codec) : IContainerProbe
     /// <summary>Checks that the NAL unit header is valid for the codec.</summary>
     private bool PlausibleNal(ReadOnlySpan<byte> payload)
     {
-        // forbidden_zero_bit must be clear
-        if (payload.Length < 2 || (payload[0] & 0x80) != 0) return false;
+        // forbidden_zero_bit must be clear; an H.264 header is one byte, an H.265 one two
+        if (payload.Length < (codec == VideoCodec.H264 ? 1 : 2) || (payload[0] & 0x80) != 0) return false;
         if (codec == VideoCodec.H264)
         {
             var type = payload[0] & 0x1F;

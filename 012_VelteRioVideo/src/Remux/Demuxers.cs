@@ -198,14 +198,14 @@ public static class Demuxers
             {
                 // The first payload byte is the pointer field; the first program's PMT PID is read
                 // at fixed offsets of the PAT section.
-                var pat = pl[(1 + pl[0])..];
+                var pat = pl[Math.Min(pl.Length, 1 + pl[0])..];
                 if (pat.Length >= 12 && pat[0] == 0)
                 {
                     pmt = ((pat[10] & 0x1F) << 8) | pat[11];
                 }
             } else if (pid == pmt && pusi && elementary < 0)
             {
-                var sl = pl[(1 + pl[0])..];
+                var sl = pl[Math.Min(pl.Length, 1 + pl[0])..];
                 if (sl.Length < 16 || sl[0] != 0x02)
                 {
                     return true;

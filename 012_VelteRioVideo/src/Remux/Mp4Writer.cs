@@ -324,7 +324,7 @@ public static class Mp4Writer
         sampleEntry.Append((ushort) 24); // depth
         sampleEntry.Append((ushort) 0xFFFF); // pre_defined
         // The parameter sets captured at this point are the only ones in the sample description.
-        sampleEntry.Append(Codec == VideoCodec.H264 ? BuildAvcC(Sps, Pps) : BuildHvcC(Vps, Sps, Pps));
+        sampleEntry.Append(Codec == VideoCodec.H264 ? BuildAvcC(Sps, Pps) : BuildHvcC(Vps, Sps, Pps, !ParamSetsChanged));
         stsd.Append(sampleEntry);
         stbl.Append(stsd);
 
@@ -441,7 +441,7 @@ public static class Mp4Writer
         return avcC;
     }
 
-    private static BoxWriter BuildHvcC(byte[] Vps, byte[] Sps, byte[] Pps)
+    private static BoxWriter BuildHvcC(byte[] Vps, byte[] Sps, byte[] Pps, bool Complete)
     {
         const int HevcNalHeaderSize = 2;
         const int SpsConfigOffset = 1; // skip vps id / max sub-layers / temporal nesting byte
@@ -471,8 +471,8 @@ public static class Mp4Writer
         foreach (var (nalType, nal) in new[] { (32, Vps), (33, Sps), (34, Pps) })
         {
             // The top bit is array_completeness: every parameter set of that type is in the
-            // description.
-            hvcC.Append((byte) (0x80 | nalType));
+            // description, which is not so when the sets change inside the samples (hev1).
+            hvcC.Append((byte) ((Complete ? 0x80 : 0) | nalType));
             hvcC.Append((ushort) 1);
             hvcC.Append((ushort) nal.Length);
             hvcC.Append(nal);
