@@ -66,7 +66,7 @@ public sealed class CaseStore
         var info = JsonSerializer.Deserialize<CaseInfo>(json, _json)
             ?? throw new InvalidDataException("Case file is empty or invalid.");
         var log = new EvidenceLog(folder);
-        log.Info("case-created", $"Case {info.CaseNumber} opened");
+        log.Info("case-opened", $"Case {info.CaseNumber} opened");
         return (info, log, folder);
     }
 
