@@ -155,18 +155,25 @@ public sealed class NtfsReader : IFileSystemReader
         var buf = new byte[recordSize];
         for (int done = 0; done < recordSize;)
         {
-            long vcn = (off + done) / bytesPerCluster;
-            var run = mftRuns.FirstOrDefault(r => vcn >= r.vcn && vcn < r.vcn + r.count);
-            if (run.count == 0 || run.lcn < 0) return null;          // MFT 런은 희소일 수 없다
+            long at = MftOffset(off + done);
+            if (at < 0) return null;          // MFT 런은 희소일 수 없다
             long within = (off + done) % bytesPerCluster;
             int n = (int)Math.Min(recordSize - done, bytesPerCluster - within);
-            var part = PartitionReader.Read(disk, volOffset + (run.lcn + vcn - run.vcn) * bytesPerCluster + within, n);
+            var part = PartitionReader.Read(disk, at, n);
             if (part == null) return null;
             part.CopyTo(buf, done);
             done += n;
         }
         if (!ApplyFixup(buf, usOffset)) return null;
         return buf;
+    }
+
+    /// <summary>Disk offset of byte <paramref name="pos"/> of the $MFT; -1 where no run maps it.</summary>
+    private long MftOffset(long pos)
+    {
+        long vcn = pos / bytesPerCluster;
+        var run = mftRuns.FirstOrDefault(r => vcn >= r.vcn && vcn < r.vcn + r.count);
+        return run.count == 0 || run.lcn < 0 ? -1 : volOffset + (run.lcn - run.vcn) * bytesPerCluster + pos;
     }
 
     private bool IsAllocated(long lcn)
@@ -352,10 +359,9 @@ public sealed class NtfsReader : IFileSystemReader
             long sector = pos / usOffset, tail = (sector + 1) * usOffset - 2;
             long from = pos < tail ? pos : usArray + (sector + 1) * 2 + pos - tail;
             long n = Math.Min(end, pos < tail ? tail : tail + 2) - pos;
-            long mft = index * recordSize + from, vcn = mft / bytesPerCluster;
-            var run = mftRuns.FirstOrDefault(r => vcn >= r.vcn && vcn < r.vcn + r.count);
-            if (run.count == 0 || run.lcn < 0) return [];
-            extents.Add(new Extent(volOffset + (run.lcn - run.vcn) * bytesPerCluster + mft, n));
+            long onDisk = MftOffset(index * recordSize + from);
+            if (onDisk < 0) return [];
+            extents.Add(new Extent(onDisk, n));
             pos += n;
         }
         return extents;
