@@ -23,22 +23,22 @@ public sealed partial class App
         var listener = new BindingTraceCollector();
         // Registering the listener and raising the level to Warning, then calling Refresh, makes
         // WPF report binding errors from here on into listener.Lines.
-        System.Diagnostics.PresentationTraceSources.DataBindingSource.Listeners.Add(listener);
-        System.Diagnostics.PresentationTraceSources.DataBindingSource.Switch.Level =
+        PresentationTraceSources.DataBindingSource.Listeners.Add(listener);
+        PresentationTraceSources.DataBindingSource.Switch.Level =
             SourceLevels.Warning;
-        System.Diagnostics.PresentationTraceSources.Refresh();
+        PresentationTraceSources.Refresh();
 
         // A fixed window size keeps screenshots comparable between runs.
         window.Width = 1360; window.Height = 860;
         var log = new List<string>();
-        var stage = Path.Combine(outDir, "dump.log");
+        var dumpLog = Path.Combine(outDir, "dump.log");
 
         void Log(string line)
         {
             log.Add(line);
             // Each step is appended to dump.log at once, so the file shows how far a run got even
             // if it hangs or crashes.
-            File.AppendAllText(stage, $"{DateTime.Now:HH:mm:ss.fff} {line}{Environment.NewLine}");
+            File.AppendAllText(dumpLog, $"{DateTime.Now:HH:mm:ss.fff} {line}{Environment.NewLine}");
         }
 
         async Task Snap(string name)
@@ -78,12 +78,12 @@ public sealed partial class App
             }
         }
 
-        var pick = GetArgValue(args, "--image");
-        if (pick != null)
+        var imagePath = GetArgValue(args, "--image");
+        if (imagePath != null)
         {
             Log("(picked image)");
             shell.Session.SetSource(
-                new ImageFileSource(pick, 512), null);
+                new ImageFileSource(imagePath, 512), null);
             Log("(session source set)");
             var wizard = shell.Wizard;
             shell.Navigate(Pages.Wizard);
@@ -110,7 +110,7 @@ public sealed partial class App
             wizard.Step = 7;
             // Step 7 loads the preview in the background; wait up to 20 seconds for either a
             // playable file or a "No preview" status before the capture.
-            await Before(() => shell.Preview.PlayablePath != null
+            await WaitUntil(() => shell.Preview.PlayablePath != null
                 || shell.Preview.Status.StartsWith("No preview"), 20_000);
             await Task.Delay(1500);
             await Snap("07-wizard-final");
@@ -162,12 +162,12 @@ public sealed partial class App
         app.Shutdown();
     }
 
-    private static async Task Before(Func<bool> until, int timeoutMs)
+    private static async Task WaitUntil(Func<bool> condition, int timeoutMs)
     {
-        var sw = System.Diagnostics.Stopwatch.StartNew();
+        var sw = Stopwatch.StartNew();
         // Returns silently on timeout, so callers cannot tell a met condition from an expired
         // wait.
-        while (!until() && sw.ElapsedMilliseconds < timeoutMs)
+        while (!condition() && sw.ElapsedMilliseconds < timeoutMs)
             await Task.Delay(100);
     }
 
