@@ -195,7 +195,7 @@ public static class Program
         {
             // Carriage return progress line on stderr, scripting friendly.
             Console.Error.Write(
-                $"\r{p.Percent,6:0.0}%  {Units.Bytes((long)p.BytesPerSecond)}/s  found {p.Found}  {(p.Remaining is { } r ? r.ToString(@"hh\:mm\:ss") : ReportText.Get("DashIos"))}   ");
+                $"\r{p.Percent,6:0.0}%  {Units.Bytes((long)p.BytesPerSecond)}/s  found {p.Found}  {(p.Remaining is { } r ? r.ToString(@"hh\:mm\:ss") : ReportText.Get("DashTime"))}   ");
         });
 
         var analysis = DiskAnalyzer.Analyze(src, log);
@@ -343,7 +343,6 @@ public static class Program
             throw new InvalidOperationException(LicenseManager.Explain(Feature.Imaging));
         }
 
-        var length = (long?)null;
         var log = Log(output);
         var progress = new Progress<ImagingProgress>(p =>
         {
@@ -359,7 +358,7 @@ public static class Program
                 OutputFolder = output,
                 BaseName = name,
                 SplitBytes = splitGib ?? 0,
-                Length = length,
+                Length = null,
                 VerifyImage = !Flag(args, "--no-verify"),
                 Read = new SafeReadOptions { RetryCount = int.Parse(Arg(args, "--retries") ?? "2") },
             },

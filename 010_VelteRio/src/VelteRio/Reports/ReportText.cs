@@ -161,7 +161,7 @@ public static class ReportText
         ["CliVerifyFolderRequired"] = "Give the folder that holds the evidence log.",
         ["CliVerifyIntact"] = "The evidence log is intact.",
         ["Dash"] = "-",
-        ["DashIos"] = "--:--:--",
+        ["DashTime"] = "--:--:--",
         ["DiskListColCapacity"] = "Capacity",
         ["DiskListColDrives"] = "Drives",
         ["DiskListColModel"] = "Model",
