@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using DiskInfo2;
 using Microsoft.Win32.SafeHandles;
 
 namespace VelteRio.Disk;
@@ -120,7 +119,7 @@ public static class DiskEnumerator
     private static Dictionary<string, int[]> BuildDriveMap()
     {
         var map = new Dictionary<string, int[]>();
-        foreach (var drive in System.IO.DriveInfo.GetDrives())
+        foreach (var drive in DriveInfo.GetDrives())
         {
             // "C:\" becomes "C", the form DisksOfVolume and the map keys expect.
             var name = drive.Name.TrimEnd('\\', ':');
@@ -142,7 +141,7 @@ public static class DiskEnumerator
             // be queried.
             using var handle = File.OpenHandle(@"\\.\" + volumeName + ":", FileMode.Open,
                 FileAccess.Read, FileShare.ReadWrite, FileOptions.None);
-            return DiskQuery.GetPartitionNumbers(handle);
+            return DiskQuery.GetVolumeDiskNumbers(handle);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
         {

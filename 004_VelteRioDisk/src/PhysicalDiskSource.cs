@@ -1,6 +1,5 @@
 using Microsoft.Win32.SafeHandles;
 using System.Buffers;
-using DiskInfo2;
 
 namespace VelteRio.Disk;
 
@@ -28,15 +27,15 @@ public sealed class PhysicalDiskSource : IReadOnlySource
             var sizes = DiskQuery.GetSectorSizes(_handle);
             // Falls back to 512-byte logical sectors when the size query gives nothing, and uses
             // the logical size as physical too.
-            SectorSize = sizes?.Item1 ?? 512;
-            PhysicalSectorSize = sizes?.Item2 ?? SectorSize;
+            SectorSize = sizes?.Logical ?? 512;
+            PhysicalSectorSize = sizes?.Physical ?? SectorSize;
 
-            var id = DiskQuery.GetDeviceDescriptor(_handle);
-            Model = string.Join(' ', new[] { id?.Vendor, id?.Product }.Where(s => !string.IsNullOrEmpty(s)));
-            Serial = id?.Serial;
-            Firmware = id?.Revision;
-            Bus = id is null ? "Unknown" : DiskQuery.GetLabelForCode(id.BusType);
-            Removable = id?.Removable ?? false;
+            var device = DiskQuery.GetDeviceDescriptor(_handle);
+            Model = string.Join(' ', new[] { device?.Vendor, device?.Product }.Where(s => !string.IsNullOrEmpty(s)));
+            Serial = device?.Serial;
+            Firmware = device?.Revision;
+            Bus = device is null ? "Unknown" : DiskQuery.BusTypeName(device.BusType);
+            Removable = device?.Removable ?? false;
         }
         catch { _handle.Dispose(); throw; }
         // The model follows in full-width parentheses; Model is empty when neither vendor nor

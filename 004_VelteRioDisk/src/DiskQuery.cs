@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
 
-namespace DiskInfo2
+namespace VelteRio.Disk
 {
     /// <summary>
     /// Low-level disk queries issued through DeviceIoControl:
@@ -91,18 +91,18 @@ namespace DiskInfo2
         public static (int Logical, int Physical)? GetSectorSizes(SafeFileHandle h)
         {
             // The buffer is sized to exactly one alignment descriptor.
-            byte[] id = QueryProperty(h, 
+            byte[] reply = QueryProperty(h, 
                 StorageAccessAlignmentProperty, 
                 Marshal.SizeOf<AlignmentDescriptor>());
-            if (id == null) return null;
-            AlignmentDescriptor g = MemoryMarshal.Read<AlignmentDescriptor>(id);
-            uint bps = g.BytesPerLogicalSector;
+            if (reply == null) return null;
+            AlignmentDescriptor alignment = MemoryMarshal.Read<AlignmentDescriptor>(reply);
+            uint bps = alignment.BytesPerLogicalSector;
             // Only 512 and 4096 are accepted as logical sizes; any other value yields null, as a
             // failed query does.
             if (bps != 512u && bps != 4096u) return null;
             // Physical size is raised to at least the logical size, so a zero or smaller physical
             // value reported as 0 with logical 512 comes back as (512, 512).
-            return ((int)g.BytesPerLogicalSector, (int)Math.Max(g.BytesPerPhysicalSector, g.BytesPerLogicalSector));
+            return ((int)alignment.BytesPerLogicalSector, (int)Math.Max(alignment.BytesPerPhysicalSector, alignment.BytesPerLogicalSector));
         }
 
         /// <summary>
@@ -110,23 +110,23 @@ namespace DiskInfo2
         /// </summary>
         public static DeviceDescriptor GetDeviceDescriptor(SafeFileHandle h)
         {
-            QueryBuffer inv;
+            QueryBuffer reply;
             // 1024 bytes hold the fixed header plus the trailing vendor, product, revision and
             // serial strings; longer replies are cut to this size.
-            inv.Data = QueryProperty(h, StorageDeviceProperty, 1024);
+            reply.Data = QueryProperty(h, StorageDeviceProperty, 1024);
             // A reply shorter than the fixed header cannot be read as a descriptor, so null is
             // returned instead of reading past the end.
-            if (inv.Data == null || inv.Data.Length < Marshal.SizeOf<RawDeviceDescriptor>())
+            if (reply.Data == null || reply.Data.Length < Marshal.SizeOf<RawDeviceDescriptor>())
                 return null;
 
-            RawDeviceDescriptor d = MemoryMarshal.Read<RawDeviceDescriptor>(inv.Data);
+            RawDeviceDescriptor d = MemoryMarshal.Read<RawDeviceDescriptor>(reply.Data);
             // String fields are offsets from the start of the returned bytes; an offset of 0 means
             // the field is absent and becomes null.
             return new DeviceDescriptor(
-                ReadString(d.VendorIdOffset, ref inv),
-                ReadString(d.ProductIdOffset, ref inv),
-                ReadString(d.ProductRevisionOffset, ref inv),
-                ReadString(d.SerialNumberOffset, ref inv),
+                ReadString(d.VendorIdOffset, ref reply),
+                ReadString(d.ProductIdOffset, ref reply),
+                ReadString(d.ProductRevisionOffset, ref reply),
+                ReadString(d.SerialNumberOffset, ref reply),
                 (int)d.BusType,
                 d.RemovableMedia != 0);
         }
@@ -134,7 +134,7 @@ namespace DiskInfo2
         /// <summary>
         /// Query the disk numbers backing a volume's extents.
         /// </summary>
-        public static int[] GetPartitionNumbers(SafeFileHandle h)
+        public static int[] GetVolumeDiskNumbers(SafeFileHandle h)
         {
             // Space for the 8-byte header (count plus padding) and 32 extents of 24 bytes each: 8
             // + 32 * 24 = 776.
@@ -151,7 +151,7 @@ namespace DiskInfo2
                 // because the array is sized from n. At 24 bytes per extent after an 8-byte
                 // header, 8 + 32 * 24 = 776 bytes, the buffer size used above.
                 for (int i = 0; i < n && i < 32; i++)
-                    result[i] = Marshal.ReadInt32(buf, 8 + ((int)i) * 24);
+                    result[i] = Marshal.ReadInt32(buf, 8 + i * 24);
                 
                 return result;
             }
@@ -208,7 +208,7 @@ namespace DiskInfo2
         /// <summary>
         /// Resolve a display label for a numeric code.
         /// </summary>
-        public static string GetLabelForCode(int id)
+        public static string BusTypeName(int id)
         {
             string r;
             switch (id)
@@ -240,15 +240,15 @@ namespace DiskInfo2
         /// Read ASCII string from buffer at offset with null-termination.
         /// </summary>
         private static string ReadString(uint off, 
-            ref QueryBuffer inv)
+            ref QueryBuffer reply)
         {
             // Offsets at or past the copied length are treated as absent rather than read.
-            if (off == 0 || (long)off >= inv.Data.Length) return null;
-            int nul = Array.IndexOf(inv.Data, (byte)0, (int)off);
+            if (off == 0 || off >= reply.Data.Length) return null;
+            int nul = Array.IndexOf(reply.Data, (byte)0, (int)off);
             // Without a terminating zero the string runs to the end of the copied data.
-            if (nul < 0) nul = inv.Data.Length;
+            if (nul < 0) nul = reply.Data.Length;
             string s = System.Text.Encoding.ASCII.GetString(
-                inv.Data, (int)off, nul - (int)off).Trim();
+                reply.Data, (int)off, nul - (int)off).Trim();
             // A string that is empty after trimming becomes null, so callers see null for both
             // absent and blank fields.
             return s.Length > 0 ? s : null;
