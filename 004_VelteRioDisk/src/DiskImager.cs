@@ -27,12 +27,12 @@ public sealed class DiskImager
         var length = o.Length ?? source.Length - o.StartOffset;
         if (o.StartOffset < 0 || length < 0 || o.StartOffset + length > source.Length)
             throw new ArgumentOutOfRangeException(nameof(o), "Read range is outside the source.");
-        var blockBytes = source.SectorSize;
+        var sectorSize = source.SectorSize;
         // Split size is rounded down to a whole number of sectors, with at least one sector. With
         // 512-byte sectors, 1,000,000 becomes 999,936. A non-positive value means a single .img
         // file (split 0).
-        var splitBytes = o.SplitBytes <= 0 ? 0L : Math.Max(blockBytes, o.SplitBytes / blockBytes * blockBytes);
-        var blockSize = Math.Max(blockBytes, o.BlockBytes / blockBytes * blockBytes);
+        var splitBytes = o.SplitBytes <= 0 ? 0L : Math.Max(sectorSize, o.SplitBytes / sectorSize * sectorSize);
+        var blockSize = Math.Max(sectorSize, o.BlockBytes / sectorSize * sectorSize);
 
         var statePath = Path.Combine(o.OutputFolder, o.BaseName + ".state.json");
         var badMapPath = Path.Combine(o.OutputFolder, o.BaseName + ".badpos.txt");
@@ -114,7 +114,7 @@ public sealed class DiskImager
                 unreadable += bad;
                 // The bad-sector map is rewritten only when this block had unreadable bytes. This
                 // keeps it in step with the checkpoint for a later resume.
-                if (bad > 0) badMap.WriteCsv(badMapPath, blockBytes);
+                if (bad > 0) badMap.WriteCsv(badMapPath, sectorSize);
                 // The checkpoint is saved only after the block is written and hashed, so BytesDone
                 // never counts bytes that are not on disk.
                 WriteState(statePath, source, o, length, splitBytes, written);
@@ -126,7 +126,7 @@ public sealed class DiskImager
         finally
         {
             // always persist the defect map, even if cancelled/faulted
-            badMap.WriteCsv(badMapPath, blockBytes);
+            badMap.WriteCsv(badMapPath, sectorSize);
         }
 
         var acquisition = HashesOf(md5, sha1, sha256);
@@ -134,13 +134,13 @@ public sealed class DiskImager
         if (o.VerifyImage)
         {
             progress?.Report(new ImagingProgress(0, length, unreadable, 0, "Verifying written image…"));
-            using var m2 = IncrementalHash.CreateHash(HashAlgorithmName.MD5);
-            using var s2 = IncrementalHash.CreateHash(HashAlgorithmName.SHA1);
-            using var sh2 = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+            using var verifyMd5 = IncrementalHash.CreateHash(HashAlgorithmName.MD5);
+            using var verifySha1 = IncrementalHash.CreateHash(HashAlgorithmName.SHA1);
+            using var verifySha256 = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             // The written files are read back independently and compared against the acquisition
             // hashes. ImagingResult.Verified reports the outcome of that comparison.
-            FeedHash(o, splitBytes, length, m2, s2, sh2, ct, progress);
-            verified = HashesOf(m2, s2, sh2);
+            FeedHash(o, splitBytes, length, verifyMd5, verifySha1, verifySha256, ct, progress);
+            verified = HashesOf(verifyMd5, verifySha1, verifySha256);
         }
 
         // The checkpoint is removed only after the loop has finished. A cancelled or failed run

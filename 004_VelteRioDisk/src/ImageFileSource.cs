@@ -19,7 +19,7 @@ public sealed class ImageFileSource : IReadOnlySource
     public ImageFileSource(string path, int sectorSize = 512)
     {
         var paths = SplitParts(path);
-        var opened = new List<(SafeFileHandle, long, long, string)>();
+        var opened = new List<(SafeFileHandle Handle, long Start, long Length, string Path)>();
         long total = 0;
         try
         {
@@ -35,7 +35,7 @@ public sealed class ImageFileSource : IReadOnlySource
         {
             // Any failure while opening a later part closes the handles already opened, so a
             // half-built source never leaks them.
-            foreach (var o in opened) o.Item1.Dispose();
+            foreach (var o in opened) o.Handle.Dispose();
             throw;
         }
         _parts = opened.ToArray();

@@ -133,10 +133,10 @@ public sealed class SafeReader
             catch (IOException) { /* fall through: 逐塊 mode */ }
         }
         // In per-sector mode every byte is either read or filled, so Live is always want here.
-        return (want, ReadSectorByBlock(offset, buffer));
+        return (want, ReadSectorBySector(offset, buffer));
     }
 
-    private long ReadSectorByBlock(long offset, Span<byte> buffer)
+    private long ReadSectorBySector(long offset, Span<byte> buffer)
     {
         int sector = Source.SectorSize;
         long skipped = 0;
