@@ -115,21 +115,21 @@ namespace VelteRio.Dvr {
         /// with the evidence for each.</summary>
         public static IReadOnlyList<DvrDetection> Conclude(
             Dictionary<string, List<DvrEvidence>> hits) {
-            var outDef = new List<DvrDetection>();
-            foreach (var plugin in DvrRegistry.Plugins.GroupBy(p => p.Family)) {
+            var detections = new List<DvrDetection>();
+            foreach (var family in DvrRegistry.Plugins.GroupBy(p => p.Family)) {
                 // A marker shared by vendors of one family counts once for that family. Families
                 // with no hits yield no candidate.
-                var evidence = plugin
+                var evidence = family
                     .SelectMany(p => p.Markers).Distinct()
                     .Where(hits.ContainsKey)
                     .SelectMany(m => hits[m]).ToList();
                 if (evidence.Count == 0) continue;
-                string note = string.Join(" \u00b7 ",
-                    plugin.Select(p => p.Vendor));
-                outDef.Add(new(note, plugin.Key, evidence,
-                    $"{plugin.Key} candidate ({note}): {evidence.Count} marker hits"));
+                string vendors = string.Join(" \u00b7 ",
+                    family.Select(p => p.Vendor));
+                detections.Add(new(vendors, family.Key, evidence,
+                    $"{family.Key} candidate ({vendors}): {evidence.Count} marker hits"));
             }
-            return outDef;
+            return detections;
         }
     }
 }
