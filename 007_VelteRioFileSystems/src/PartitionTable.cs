@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
 using VelteRio.Disk;
-using FileSystemKind = VelteRio.FileSystems.VolumeKind;
 
 namespace VelteRio.FileSystems;
 
@@ -47,8 +46,8 @@ public static class PartitionReader
         }
 
         bool hasBootSig = sector0[510] == 0x55 && sector0[511] == 0xAA;
-        var mbrEntries = hasBootSig ? ParseMbrEntries(sector0) : new List<(byte t, long s, long l)>();
-        bool hasProtective = mbrEntries.Any(e => e.t == 0xEE);
+        var mbrEntries = hasBootSig ? ParseMbrEntries(sector0) : new List<(byte type, long lba, long sectors)>();
+        bool hasProtective = mbrEntries.Any(e => e.type == 0xEE);
 
         // A protective MBR means a real GPT. Without a boot signature or any
         // MBR entries, a GPT is still tried.
@@ -75,15 +74,15 @@ public static class PartitionReader
             int index = 1;
             foreach (var e in mbrEntries)
             {
-                bool extended = e.t is 0x05 or 0x0F or 0x85;
+                bool extended = e.type is 0x05 or 0x0F or 0x85;
                 if (extended)
                 {
-                    WalkExtended(src, e.s, list, ref index, findings);
+                    WalkExtended(src, e.lba, list, ref index, findings);
                 }
                 else
                 {
                     list.Add(BuildEntry(src, index++, TableKind.Mbr,
-                        e.s * ss, e.l * ss, $"0x{e.t:X2}", MbrTypeName(e.t), null, findings));
+                        e.lba * ss, e.sectors * ss, $"0x{e.type:X2}", MbrTypeName(e.type), null, findings));
                 }
             }
             return new DiskLayout(TableKind.Mbr, list, findings, ss);
@@ -92,7 +91,7 @@ public static class PartitionReader
         // No table: a filesystem may start at sector 0 bare, or the sector-0
         // signature could be the partition's own boot sector.
         var root = VolumeDetector.Detect(src, 0);
-        if (root.Kind != FileSystemKind.Unknown)
+        if (root.Kind != VolumeKind.Unknown)
         {
             findings.Add("no partition table: filesystem begins at sector 0");
             // The single entry spans the entire source from offset 0.
@@ -106,7 +105,7 @@ public static class PartitionReader
     }
 
     /// <summary>MBR entries as (typeId, relativeLbaStart, sectorCount), skipping empties.</summary>
-    private static List<(byte t, long s, long l)> ParseMbrEntries(byte[] sector)
+    private static List<(byte type, long lba, long sectors)> ParseMbrEntries(byte[] sector)
     {
         var list = new List<(byte, long, long)>();
         for (int i = 0; i < 4; i++)
@@ -189,7 +188,7 @@ public static class PartitionReader
             }
             // The next-EBR link is relative to the start of the outer extended partition, whereas
             // the logical partition's start is relative to the current EBR.
-            ebr = extStartLba + parsed[1].s;
+            ebr = extStartLba + parsed[1].lba;
         }
     }
 
@@ -263,33 +262,33 @@ public static class PartitionReader
     private static (long entriesLba, int count, int size, uint arrayCrc)? ReadGptHeader(
         IReadOnlySource src, int ss, long offset)
     {
-        byte[]? d = ReadBytes(src, offset, ss);
-        if (d is null || Encoding.ASCII.GetString(d, 0, 8) != "EFI PART")
+        byte[]? header = ReadBytes(src, offset, ss);
+        if (header is null || Encoding.ASCII.GetString(header, 0, 8) != "EFI PART")
         {
             return null;
         }
-        int headerSize = (int)BinaryPrimitives.ReadUInt32LittleEndian(d.AsSpan(12));
+        int headerSize = (int)BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(12));
         // Below 92 bytes the fields read below would fall outside the header, and above one sector
         // the CRC would cover bytes never read.
         if (headerSize < 92 || headerSize > ss)
         {
             return null;
         }
-        uint stored = BinaryPrimitives.ReadUInt32LittleEndian(d.AsSpan(16));
+        uint storedCrc = BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(16));
 
-        var copy = d.AsSpan(0, headerSize).ToArray();
-        // The CRC field is zeroed in a copy before hashing, because the stored checksum was
+        var copy = header.AsSpan(0, headerSize).ToArray();
+        // The CRC field is zeroed in a copy before hashing, because the storedCrc checksum was
         // computed with that field set to zero.
         copy[16] = copy[17] = copy[18] = copy[19] = 0;
-        if (Crc32.Compute(copy) != stored)
+        if (Crc32.Compute(copy) != storedCrc)
         {
             return null;
         }
         return (
-            BinaryPrimitives.ReadInt64LittleEndian(d.AsSpan(72)),
-            (int)BinaryPrimitives.ReadUInt32LittleEndian(d.AsSpan(80)),
-            (int)BinaryPrimitives.ReadUInt32LittleEndian(d.AsSpan(84)),
-            BinaryPrimitives.ReadUInt32LittleEndian(d.AsSpan(88))
+            BinaryPrimitives.ReadInt64LittleEndian(header.AsSpan(72)),
+            (int)BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(80)),
+            (int)BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(84)),
+            BinaryPrimitives.ReadUInt32LittleEndian(header.AsSpan(88))
         );
     }
 
@@ -314,9 +313,7 @@ public static class PartitionReader
         return new PartitionEntry(index, table, start, length, typeCode, typeName, name, vol);
     }
 
-    internal static byte[]? Read(IReadOnlySource src, long offset, int count) => ReadBytes(src, offset, count);
-
-    internal static byte[]? ReadBytes(IReadOnlySource src, long offset, int count)
+        internal static byte[]? ReadBytes(IReadOnlySource src, long offset, int count)
     {
         // The offset is compared against Length - count, not offset + count, so that a huge offset
         // cannot overflow past the bound.
