@@ -13,9 +13,9 @@ public sealed class ExFatReader : IFileSystemReader
 {
 				private readonly Disk.IReadOnlySource _src;
 				private readonly long _vol;
-				private readonly int _bpsTotal;
-				private readonly long _fatRel;
-				private readonly long _dataRel;
+				private readonly int _bytesPerSector;
+				private readonly long _fatOffset;
+				private readonly long _dataOffset;
 				private readonly uint _rootCluster;
 				private readonly uint _maxCluster;
 				private readonly int _clusterBytes;
@@ -27,12 +27,12 @@ public sealed class ExFatReader : IFileSystemReader
 								_src = src; _vol = vol;
 								int bpsShift = bs[108];
 								int spcShift = bs[109];
-								_bpsTotal = 1 << bpsShift;
+								_bytesPerSector = 1 << bpsShift;
 								// Both sizes are stored as powers of two; shifts 9 and 3 give
 								// 512-byte sectors and 4096-byte clusters.
 								_clusterBytes = 1 << (bpsShift + spcShift);
-								_fatRel = vol + BinaryPrimitives.ReadUInt32LittleEndian(bs.AsSpan(80)) * (long)_bpsTotal;
-								_dataRel = vol + BinaryPrimitives.ReadUInt32LittleEndian(bs.AsSpan(88)) * (long)_bpsTotal;
+								_fatOffset = vol + BinaryPrimitives.ReadUInt32LittleEndian(bs.AsSpan(80)) * (long)_bytesPerSector;
+								_dataOffset = vol + BinaryPrimitives.ReadUInt32LittleEndian(bs.AsSpan(88)) * (long)_bytesPerSector;
 								_maxCluster = BinaryPrimitives.ReadUInt32LittleEndian(bs.AsSpan(92));
 								_rootCluster = BinaryPrimitives.ReadUInt32LittleEndian(bs.AsSpan(96));
 				}
@@ -41,7 +41,7 @@ public sealed class ExFatReader : IFileSystemReader
 
 				public static ExFatReader? TryOpen(Disk.IReadOnlySource src, long vol)
 				{
-								var bs = PartitionReader.Read(src, vol, 512); if (bs is null) return null;
+								var bs = PartitionReader.ReadBytes(src, vol, 512); if (bs is null) return null;
 								if (Encoding.ASCII.GetString(bs, 3, 8) != "EXFAT   ") return null;
 								byte shift = bs[108];
 								// Sector shift is limited to 512 to 4096 bytes, and the cluster to
@@ -50,7 +50,7 @@ public sealed class ExFatReader : IFileSystemReader
 								return new ExFatReader(src, vol, bs);
 				}
 
-				private long ClusterOffset(uint c) => _dataRel + (c - 2) * (long)_clusterBytes;
+				private long ClusterOffset(uint c) => _dataOffset + (c - 2) * (long)_clusterBytes;
 
 				/// <summary>
 				/// Here the cluster count comes straight from the boot sector field.
@@ -59,11 +59,11 @@ public sealed class ExFatReader : IFileSystemReader
 
 				private uint ReadFat(uint c)
 				{
-								long abs = _fatRel + c * 4L;
-								long sec = abs / _bpsTotal * _bpsTotal;
+								long abs = _fatOffset + c * 4L;
+								long sec = abs / _bytesPerSector * _bytesPerSector;
 								if (!_fat.TryGetValue(sec, out var b))
 								{
-												b = PartitionReader.Read(_src, sec, _bpsTotal) ?? new byte[_bpsTotal];
+												b = PartitionReader.ReadBytes(_src, sec, _bytesPerSector) ?? new byte[_bytesPerSector];
 												if (_fat.Count > 4096) _fat.Clear();
 												_fat[sec] = b;
 								}
@@ -139,7 +139,7 @@ public sealed class ExFatReader : IFileSystemReader
 												var buf = new MemoryStream();
 												foreach (var c in dirClusters)
 												{
-																var d = PartitionReader.Read(_src, ClusterOffset(c), _clusterBytes);
+																var d = PartitionReader.ReadBytes(_src, ClusterOffset(c), _clusterBytes);
 																if (d is not null) buf.Write(d);
 												}
 												var data = buf.ToArray();
@@ -158,7 +158,7 @@ public sealed class ExFatReader : IFileSystemReader
 																				long len = (long)BinaryPrimitives.ReadUInt64LittleEndian(data.AsSpan(i + 24));
 																				// Bitmaps of 512 MiB or more are not loaded.
 																				if (InRange(f) && len > 0 && len < (512L << 20))
-																								_bitmap = PartitionReader.Read(_src, ClusterOffset(f), (int)len);
+																								_bitmap = PartitionReader.ReadBytes(_src, ClusterOffset(f), (int)len);
 																				continue;
 																}
 																if ((t & 0x7F) != 0x05) continue;
@@ -167,38 +167,38 @@ public sealed class ExFatReader : IFileSystemReader
 																// everything under a deleted directory counts as
 																// deleted too.
 																bool del = (t & 0x80) == 0 || parentDel;
-																int n2 = data[i + 1];
+																int secondaryCount = data[i + 1];
 																// The secondary count must cover at least the stream
 																// and one name entry, and the whole set must lie in
 																// the buffer.
-																if (n2 < 2 || i + 32 * (n2 + 1) > data.Length) continue;
+																if (secondaryCount < 2 || i + 32 * (secondaryCount + 1) > data.Length) continue;
 																ushort attr = BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(i + 4));
 																DateTime? created = FromStamp(BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(i + 8)));
 																DateTime? modified = FromStamp(BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(i + 12)));
 
-																var ses = data.AsSpan(i + 32, 32);
+																var stream = data.AsSpan(i + 32, 32);
 																// The first secondary entry must be the stream
 																// extension, which carries the flags, length, first
 																// cluster and size.
-																if ((ses[0] & 0x7F) != 0x40) continue;
-																bool noFat = (ses[1] & 0x02) != 0;
-																int nameLen = ses[3];
-																uint first = BinaryPrimitives.ReadUInt32LittleEndian(ses[20..]);
-																long size = (long)BinaryPrimitives.ReadUInt64LittleEndian(ses[24..]);
+																if ((stream[0] & 0x7F) != 0x40) continue;
+																bool noFat = (stream[1] & 0x02) != 0;
+																int nameLen = stream[3];
+																uint first = BinaryPrimitives.ReadUInt32LittleEndian(stream[20..]);
+																long size = (long)BinaryPrimitives.ReadUInt64LittleEndian(stream[24..]);
 
 																var nb = new StringBuilder();
 																// Names are taken 15 characters per name entry until
 																// the stored length is reached.
-																for (int k = 2; k <= n2 && nb.Length < nameLen; k++)
+																for (int k = 2; k <= secondaryCount && nb.Length < nameLen; k++)
 																{
-																				var fs = data.AsSpan(i + 32 * k, 32);
-																				if ((fs[0] & 0x7F) != 0x41) break;
+																				var nameEntry = data.AsSpan(i + 32 * k, 32);
+																				if ((nameEntry[0] & 0x7F) != 0x41) break;
 																				for (int j = 0; j < 15 && nb.Length < nameLen; j++)
-																								nb.Append((char)BinaryPrimitives.ReadUInt16LittleEndian(fs[(2 + j * 2)..]));
+																								nb.Append((char)BinaryPrimitives.ReadUInt16LittleEndian(nameEntry[(2 + j * 2)..]));
 																}
 																// Skips the secondary entries so the loop resumes at
 																// the next set.
-																i += 32 * n2;
+																i += 32 * secondaryCount;
 																string name = prefix + "/" + nb;
 
 																if ((attr & 0x10) != 0)
@@ -211,31 +211,31 @@ public sealed class ExFatReader : IFileSystemReader
 																long count = (size + _clusterBytes - 1) / _clusterBytes;
 																// The run is clipped to the end of the cluster heap.
 																long runLimit = Math.Min(count, _maxCluster + 2L - first);
-																IEnumerable<uint> cs;
+																IEnumerable<uint> clusters;
 																string method;
 																if (noFat)
 																{
-																				cs = ContiguousRun(first, runLimit);
+																				clusters = ContiguousRun(first, runLimit);
 																				method = del ? "no-fat-chain" : "contiguous";
 																}
 																else if (!del)
 																{
-																				cs = ChainWalk(first, count);
+																				clusters = ChainWalk(first, count);
 																				method = "chain";
 																}
 																else
 																{
-																				cs = ContiguousRun(first, runLimit);
+																				clusters = ContiguousRun(first, runLimit);
 																				method = "cluster-chain";
 																}
 																// A deleted file's clusters marked allocated in the
 																// bitmap are counted as reused.
-																long reused = del ? cs.LongCount(InUse) * _clusterBytes : 0;
+																long reused = del ? clusters.LongCount(InUse) * _clusterBytes : 0;
 																files.Add(new FsFile
 																{
 																				Path = name,
 																				Size = size,
-																				Extents = ToExtents(cs.Where(InRange), size),
+																				Extents = ToExtents(clusters.Where(InRange), size),
 																				Deleted = del,
 																				Created = created,
 																				Modified = modified,

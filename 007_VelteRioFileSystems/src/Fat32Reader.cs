@@ -14,8 +14,8 @@ public sealed class Fat32Reader : IFileSystemReader
 				private readonly long _vol;
 				private readonly int _bps;
 				private readonly int _spc;
-				private readonly long _fatRel;
-				private readonly long _dataRel;
+				private readonly long _fatOffset;
+				private readonly long _dataOffset;
 				private readonly uint _rootCluster;
 				private readonly uint _maxCluster;
 				private readonly Dictionary<long, byte[]> _fatSec = new();
@@ -30,8 +30,8 @@ public sealed class Fat32Reader : IFileSystemReader
 								uint fatSz = BinaryPrimitives.ReadUInt32LittleEndian(bs.AsSpan(36));
 								uint totSec = BinaryPrimitives.ReadUInt32LittleEndian(bs.AsSpan(32));
 								_rootCluster = BinaryPrimitives.ReadUInt32LittleEndian(bs.AsSpan(44));
-								_fatRel = vol + reserved * (long)_bps;
-								_dataRel = _fatRel + nFats * (long)fatSz * _bps;
+								_fatOffset = vol + reserved * (long)_bps;
+								_dataOffset = _fatOffset + nFats * (long)fatSz * _bps;
 								// Count of data clusters: sectors left after reserved and FAT
 								// areas, divided by sectors per cluster. Valid cluster numbers run
 								// from 2 to this plus 1.
@@ -43,7 +43,7 @@ public sealed class Fat32Reader : IFileSystemReader
 
 				public static Fat32Reader? TryOpen(Disk.IReadOnlySource src, long vol)
 				{
-								var bs = PartitionReader.Read(src, vol, 512); if (bs is null) return null;
+								var bs = PartitionReader.ReadBytes(src, vol, 512); if (bs is null) return null;
 								if (Encoding.ASCII.GetString(bs, 82, 5) != "FAT32") return null;
 								int bps = BinaryPrimitives.ReadUInt16LittleEndian(bs.AsSpan(11));
 								// A zero sectors-per-cluster or FAT count would divide by zero or
@@ -56,19 +56,19 @@ public sealed class Fat32Reader : IFileSystemReader
 				/// <summary>
 				/// Cluster numbering starts at 2, so cluster 2 is the first byte of the data area.
 				/// </summary>
-				private long ClusterOffset(uint c) => _dataRel + (c - 2) * ClusterBytes;
+				private long ClusterOffset(uint c) => _dataOffset + (c - 2) * ClusterBytes;
 
 				private uint ReadFat(uint c)
 				{
 								// Each FAT32 entry is 4 bytes; cluster 1000 with 512-byte sectors
 								// sits 4000 bytes in, in the sector at 3584, offset 416.
-								long abs = _fatRel + c * 4L;
+								long abs = _fatOffset + c * 4L;
 								long sec = abs / _bps * _bps;
 								if (!_fatSec.TryGetValue(sec, out var b))
 								{
 												// An unreadable FAT sector reads as zeros, which the
 												// chain walk treats as free.
-												b = PartitionReader.Read(_src, sec, _bps) ?? new byte[_bps];
+												b = PartitionReader.ReadBytes(_src, sec, _bps) ?? new byte[_bps];
 												// The cache is dropped wholesale past 4096 sectors
 												// to bound memory on large volumes.
 												if (_fatSec.Count > 4096) _fatSec.Clear();
@@ -142,7 +142,7 @@ public sealed class Fat32Reader : IFileSystemReader
 												foreach (var dc in dirClusters)
 												{
 																if (files.Count >= maxFiles) break;
-																var data = PartitionReader.Read(_src, ClusterOffset(dc), ClusterBytes); if (data is null) continue;
+																var data = PartitionReader.ReadBytes(_src, ClusterOffset(dc), ClusterBytes); if (data is null) continue;
 																for (int off = 0; off + 32 <= data.Length; off += 32)
 																{
 																				var e = data.AsSpan(off, 32);
@@ -165,11 +165,11 @@ public sealed class Fat32Reader : IFileSystemReader
 																								// three groups at byte offsets 1, 14 and 28.
 																								var groups = new[] { (1, 5), (14, 6), (28, 2) };
 																								bool ended = false;
-																								foreach (var (o_, n) in groups)
+																								foreach (var (start, n) in groups)
 																								{
 																												for (int i = 0; i < n; i++)
 																												{
-																																char ch = (char)BinaryPrimitives.ReadUInt16LittleEndian(e[(o_ + i * 2)..]);
+																																char ch = (char)BinaryPrimitives.ReadUInt16LittleEndian(e[(start + i * 2)..]);
 																																if (ch == 0 || ch == 0xFFFF) { ended = true; break; }
 																																part.Append(ch);
 																												}
@@ -233,7 +233,7 @@ public sealed class Fat32Reader : IFileSystemReader
 																												.Select(i => (uint)(first + i)).Where(InRange).ToList();
 																								// Any nonzero FAT value means the cluster has been
 																								// allocated again since deletion.
-																								long reused = declared.LongCount(c => ReadFat(c) != 0) * (long)ClusterBytes;
+																								long reused = declared.LongCount(c => ReadFat(c) != 0) * ClusterBytes;
 																								files.Add(new FsFile
 																								{
 																												Path = path,

@@ -16,20 +16,20 @@ public sealed class NtfsReader : IFileSystemReader
     private readonly long volOffset;
     private readonly int bytesPerCluster;
     private readonly int recordSize;
-    private readonly int usOffset;
+    private readonly int sectorSize;
     private readonly List<(long vcn, long lcn, long count)> mftRuns;
     private readonly long mftSize;
     private byte[]? bitmap;
 
-    private NtfsReader(IReadOnlySource d, long o, int bpc, int rs, int us,
+    private NtfsReader(IReadOnlySource d, long o, int bpc, int rs, int bps,
                        List<(long, long, long)> r, long ms)
-    { disk = d; volOffset = o; bytesPerCluster = bpc; recordSize = rs; usOffset = us; mftRuns = r; mftSize = ms; }
+    { disk = d; volOffset = o; bytesPerCluster = bpc; recordSize = rs; sectorSize = bps; mftRuns = r; mftSize = ms; }
 
     public string Name => "NTFS";
 
     public static NtfsReader? TryOpen(IReadOnlySource src, long vol)
     {
-        var boot = PartitionReader.Read(src, vol, 512);
+        var boot = PartitionReader.ReadBytes(src, vol, 512);
         if (boot is null || Encoding.ASCII.GetString(boot, 3, 8) != "NTFS    ") return null;
 
         int bps = BinaryPrimitives.ReadUInt16LittleEndian(boot.AsSpan(11));
@@ -42,12 +42,12 @@ public sealed class NtfsReader : IFileSystemReader
         int rs = rv > 0 ? rv * bpc : 1 << -rv;
         if (rs is < 512 or > 65536) return null;
 
-        var rec0 = PartitionReader.Read(src, vol + mftLcn * bpc, rs);
+        var rec0 = PartitionReader.ReadBytes(src, vol + mftLcn * bpc, rs);
         if (rec0 is null || !ApplyFixup(rec0, bps)) return null;
-        var m = FindAttribute(rec0, 0x80, onlyUnnamed: true);
-        if (m is null || m.Value.Resident) return null;
+        var mftData = FindAttribute(rec0, 0x80, onlyUnnamed: true);
+        if (mftData is null || mftData.Value.Resident) return null;
 
-        return new NtfsReader(src, vol, bpc, rs, bps, m.Value.Runs!, m.Value.Size);
+        return new NtfsReader(src, vol, bpc, rs, bps, mftData.Value.Runs!, mftData.Value.Size);
     }
 
     /// <summary>NTFS fixup 적용. 다중 섹터 레코드(rs &gt; 한 섹터)도 처리한다.</summary>
@@ -91,8 +91,7 @@ public sealed class NtfsReader : IFileSystemReader
         {
             if (type != wantType) continue;
             if (onlyUnnamed && rec[off + 9] != 0) continue;
-            var hit = ParseAttribute(rec, off, len);
-            return hit;
+            return ParseAttribute(rec, off, len);
         }
         return null;
     }
@@ -100,21 +99,21 @@ public sealed class NtfsReader : IFileSystemReader
     private static AttrInfo ParseAttribute(byte[] rec, int off, int len)
     {
         int type = (int)BinaryPrimitives.ReadUInt32LittleEndian(rec.AsSpan(off));
-        int flags = BinaryPrimitives.ReadUInt16LittleEndian(rec.AsSpan(off + 12));
+        ushort flags = BinaryPrimitives.ReadUInt16LittleEndian(rec.AsSpan(off + 12));
         if (rec[off + 8] == 0)
         {
-            if (len < 24) return new AttrInfo(type, true, [], null, 0, (ushort)flags, 0);
+            if (len < 24) return new AttrInfo(type, true, [], null, 0, flags, 0);
             long vlen = BinaryPrimitives.ReadUInt32LittleEndian(rec.AsSpan(off + 16));
             int voff = BinaryPrimitives.ReadUInt16LittleEndian(rec.AsSpan(off + 20));
             var v = voff + vlen <= len ? rec.AsSpan(off + voff, (int)vlen).ToArray() : [];
-            return new AttrInfo(type, true, v, null, v.Length, (ushort)flags, 0);
+            return new AttrInfo(type, true, v, null, v.Length, flags, 0);
         }
-        if (len < 64) return new AttrInfo(type, false, null, new List<(long, long, long)>(), 0, (ushort)flags, 0);
+        if (len < 64) return new AttrInfo(type, false, null, new List<(long, long, long)>(), 0, flags, 0);
         long start = BinaryPrimitives.ReadInt64LittleEndian(rec.AsSpan(off + 16));
         int runOff = BinaryPrimitives.ReadUInt16LittleEndian(rec.AsSpan(off + 32));
         long dataSize = BinaryPrimitives.ReadInt64LittleEndian(rec.AsSpan(off + 48));
         var runBytes = runOff <= len ? rec.AsSpan(off + runOff, len - runOff) : ReadOnlySpan<byte>.Empty;
-        return new AttrInfo(type, false, null, ParseDataRuns(runBytes, start), dataSize, (ushort)flags, start);
+        return new AttrInfo(type, false, null, ParseDataRuns(runBytes, start), dataSize, flags, start);
     }
 
     /// <summary>
@@ -159,12 +158,12 @@ public sealed class NtfsReader : IFileSystemReader
             if (at < 0) return null;          // MFT 런은 희소일 수 없다
             long within = (off + done) % bytesPerCluster;
             int n = (int)Math.Min(recordSize - done, bytesPerCluster - within);
-            var part = PartitionReader.Read(disk, at, n);
+            var part = PartitionReader.ReadBytes(disk, at, n);
             if (part == null) return null;
             part.CopyTo(buf, done);
             done += n;
         }
-        if (!ApplyFixup(buf, usOffset)) return null;
+        if (!ApplyFixup(buf, sectorSize)) return null;
         return buf;
     }
 
@@ -319,15 +318,15 @@ public sealed class NtfsReader : IFileSystemReader
         var seen = new HashSet<long>();
         for (int q = 0; q + 26 <= list.Length;)
         {
-            int at = (int)BinaryPrimitives.ReadUInt32LittleEndian(list.AsSpan(q));
-            int rl = BinaryPrimitives.ReadUInt16LittleEndian(list.AsSpan(q + 4));
-            if (rl < 26) break;
-            if (at == 0x80 && list[q + 6] == 0)                       // unnamed $DATA
+            int type = (int)BinaryPrimitives.ReadUInt32LittleEndian(list.AsSpan(q));
+            int entryLength = BinaryPrimitives.ReadUInt16LittleEndian(list.AsSpan(q + 4));
+            if (entryLength < 26) break;
+            if (type == 0x80 && list[q + 6] == 0)                       // unnamed $DATA
             {
-                long rn = BinaryPrimitives.ReadInt64LittleEndian(list.AsSpan(q + 16)) & 0xFFFFFFFFFFFFL;
-                if (seen.Add(rn))
+                long recordNumber = BinaryPrimitives.ReadInt64LittleEndian(list.AsSpan(q + 16)) & 0xFFFFFFFFFFFFL;
+                if (seen.Add(recordNumber))
                 {
-                    var child = ReadRecord(rn);
+                    var child = ReadRecord(recordNumber);
                     if (child != null)
                     {
                         var r = FindAttribute(child, 0x80, onlyUnnamed: true);
@@ -339,7 +338,7 @@ public sealed class NtfsReader : IFileSystemReader
                     }
                 }
             }
-            q += rl;
+            q += entryLength;
         }
         if (collected.Count != 0) return new AttrInfo(0x80, false, null, collected, totalSize, flags, 0);
         return null;
@@ -356,7 +355,7 @@ public sealed class NtfsReader : IFileSystemReader
         var extents = new List<Extent>();
         for (long end = at + length, pos = at; pos < end;)
         {
-            long sector = pos / usOffset, tail = (sector + 1) * usOffset - 2;
+            long sector = pos / sectorSize, tail = (sector + 1) * sectorSize - 2;
             long from = pos < tail ? pos : usArray + (sector + 1) * 2 + pos - tail;
             long n = Math.Min(end, pos < tail ? tail : tail + 2) - pos;
             long onDisk = MftOffset(index * recordSize + from);
@@ -376,18 +375,18 @@ public sealed class NtfsReader : IFileSystemReader
             long at = vcn * bytesPerCluster;
             if (at >= size || lcn < 0) continue;
             int n = (int)Math.Min(size - at, count * bytesPerCluster);
-            var part = PartitionReader.Read(disk, volOffset + lcn * bytesPerCluster, n);
+            var part = PartitionReader.ReadBytes(disk, volOffset + lcn * bytesPerCluster, n);
             part?.CopyTo(buf, at);
         }
         return buf;
     }
 
-    private static string BuildPath(Dictionary<long, FileRec> m, long id)
+    private static string BuildPath(Dictionary<long, FileRec> meta, long id)
     {
         var parts = new List<string>();
         var seen = new HashSet<long>();
         long cur = id;
-        while (m.TryGetValue(cur, out var r) && cur != 5 && seen.Add(cur) && parts.Count < 64)
+        while (meta.TryGetValue(cur, out var r) && cur != 5 && seen.Add(cur) && parts.Count < 64)
         {
             parts.Add(r.name);
             cur = r.parent;

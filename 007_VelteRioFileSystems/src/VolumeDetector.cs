@@ -10,7 +10,7 @@ public static class VolumeDetector
     {
         // Reads up to 4 KiB, clamped to what remains of the source, so a short source yields a
         // short buffer rather than a read past the end.
-        byte[]? boot = PartitionReader.Read(src, offset, (int)Math.Min(4096L, Math.Max(0L, src.Length - offset)));
+        byte[]? boot = PartitionReader.ReadBytes(src, offset, (int)Math.Min(4096L, Math.Max(0L, src.Length - offset)));
         // Every layout below reads inside the first 512 bytes at least, so anything shorter cannot
         // be identified.
         if (boot == null || boot.Length < 512) return VolumeInfo.None;
@@ -69,21 +69,21 @@ public static class VolumeDetector
         // The ext superblock starts at byte 1024 of the partition, with its magic 56 bytes in.
         if (boot.Length >= 2048 && BinaryPrimitives.ReadUInt16LittleEndian(boot.AsSpan(1080)) is 0xEF53) // Linux-style fields
         {
-            var se = boot.AsSpan(1024);
-            long totalBlocks = BinaryPrimitives.ReadUInt32LittleEndian(se[4..]);
-            int blockShift = (int)BinaryPrimitives.ReadUInt32LittleEndian(se[24..]);
+            var superblock = boot.AsSpan(1024);
+            long totalBlocks = BinaryPrimitives.ReadUInt32LittleEndian(superblock[4..]);
+            int blockShift = (int)BinaryPrimitives.ReadUInt32LittleEndian(superblock[24..]);
             // Block size is 1024 shifted left; the shift is capped at 6 (64 KiB) so a garbage
             // value cannot overflow the shift.
             if (blockShift <= 6)
             {
                 int blockSize = 1024 << blockShift;
-                uint compat = BinaryPrimitives.ReadUInt32LittleEndian(se[92..]);
-                uint incompat = BinaryPrimitives.ReadUInt32LittleEndian(se[96..]);
+                uint compat = BinaryPrimitives.ReadUInt32LittleEndian(superblock[92..]);
+                uint incompat = BinaryPrimitives.ReadUInt32LittleEndian(superblock[96..]);
                 // With flag 0x80 set, the high 32 bits of the block count are stored separately
                 // and merged here.
-                if ((incompat & 0x80) != 0) totalBlocks |= (long)BinaryPrimitives.ReadUInt32LittleEndian(se[336..]) << 32;
+                if ((incompat & 0x80) != 0) totalBlocks |= (long)BinaryPrimitives.ReadUInt32LittleEndian(superblock[336..]) << 32;
                 VolumeKind kind = (incompat & 0x40) != 0 || (incompat & 0x80) != 0 ? VolumeKind.Ext4 : (compat & 4) != 0 ? VolumeKind.Ext3 : VolumeKind.Ext2;
-                string label = Encoding.UTF8.GetString(se.Slice(120, 16)).TrimEnd('\0');
+                string label = Encoding.UTF8.GetString(superblock.Slice(120, 16)).TrimEnd('\0');
                 return new VolumeInfo(kind, label.Length > 0 ? label : null, blockSize, totalBlocks * blockSize, $"{kind.ToString().ToUpperInvariant()}, {blockSize} B/block");
             }
         }
@@ -91,7 +91,7 @@ public static class VolumeDetector
         {
             // Btrfs lies past the 4 KiB buffer, so its magic needs a separate read: 64 KiB plus 64
             // bytes is 65600.
-            byte[]? magic = PartitionReader.Read(src, offset + 65600L, 8);
+            byte[]? magic = PartitionReader.ReadBytes(src, offset + 65600L, 8);
             if (magic != null && Encoding.ASCII.GetString(magic) == "_BHRfS_M") return new VolumeInfo(VolumeKind.Btrfs, null, 0, 0, "Btrfs");
         }
         return VolumeInfo.None;
