@@ -56,7 +56,7 @@ public static class FragmentReconstructor
         int ambiguous = 0;
 
         // QSV fragments keyed by (channel, first sequence number).
-        var by_slot = new Dictionary<(int channel, long sequence), List<int>>();
+        var bySlot = new Dictionary<(int channel, long sequence), List<int>>();
         for (int i = 0; i < n; i++)
         {
             var f = fragments[i];
@@ -66,8 +66,8 @@ public static class FragmentReconstructor
 
             if (f.Channel is { } c && f.FirstSequence is { } sequence)
             {
-                if (!by_slot.TryGetValue((c, sequence), out var list))
-                    by_slot[(c, sequence)] = list = [];
+                if (!bySlot.TryGetValue((c, sequence), out var list))
+                    bySlot[(c, sequence)] = list = [];
                 list.Add(i);
             }
         }
@@ -89,23 +89,23 @@ public static class FragmentReconstructor
                 // MaxSequenceGap past it, so the gap recorded is always between 1 and 512.
                 for (long s = last + 1; s <= last + MaxSequenceGap; s++)
                 {
-                    if (!by_slot.TryGetValue((channel, s), out var hits)) continue;
+                    if (!bySlot.TryGetValue((channel, s), out var hits)) continue;
                     foreach (int j in hits)
                         if (j != i && ClockCompatible(f, fragments[j]))
                             found.Add((j, s - last));
                 }
             }
-            else if (f.LastPts is { } last_pts && HasStreamClock(f.Container))
+            else if (f.LastPts is { } lastPts && HasStreamClock(f.Container))
             {
                 // Two fragments of one recording are separated by an amount of stream time
                 // proportional to the missing fragments.
-                int pos = Array.BinarySearch(pts, last_pts + 1);
+                int pos = Array.BinarySearch(pts, lastPts + 1);
                 if (pos < 0) pos = ~pos;
-                for (; pos < pts.Length && pts[pos] <= last_pts + MaxPtsGap; pos++)
+                for (; pos < pts.Length && pts[pos] <= lastPts + MaxPtsGap; pos++)
                 {
                     int j = order[pos];
                     if (j != i && SameStream(f, fragments[j]))
-                        found.Add((j, pts[pos] - last_pts));
+                        found.Add((j, pts[pos] - lastPts));
                 }
             }
             candidates[i] = found;
@@ -180,7 +180,7 @@ public static class FragmentReconstructor
                 RecoveryStrings.ReconstructedSummary, joined, n - (merged.Count - joined)));
         if (ambiguous > 0)
             log?.Warn(RecoveryStrings.Verb, string.Format(CultureInfo.InvariantCulture,
-                RecoveryStrings.DecodedTagBreak, ambiguous));
+                RecoveryStrings.AmbiguousSuccessors, ambiguous));
 
         // Runs are appended in order of their first index, so the result is re-sorted by source
         // offset.
@@ -241,8 +241,8 @@ public static class FragmentReconstructor
         // from the stream clock otherwise.
         long lost = 0;
         for (int i = 1; i < parts.Count; i++)
-            if (parts[i].FirstSequence is { } first_sequence && parts[i - 1].LastSequence is { } seq)
-                lost += Math.Max(0, first_sequence - seq - 1);
+            if (parts[i].FirstSequence is { } firstSequence && parts[i - 1].LastSequence is { } lastSequence)
+                lost += Math.Max(0, firstSequence - lastSequence - 1);
             else if (parts[i].FirstPts is { } first && parts[i - 1].LastPts is { } last &&
                      m.Fps is { } fps and > 0)
                 lost += Math.Max(0, (long)Math.Round((first - last) * fps / 90_000D) - 1);
@@ -251,8 +251,8 @@ public static class FragmentReconstructor
 
         if (a.Start is { } start && b.End is { } end)
             m.Duration = end - start + TimeSpan.FromSeconds(a.Container == ContainerKind.Qsv ? 1 : 0);
-        else if (a.FirstPts is { } first_pts && b.LastPts is { } last_pts)
-            m.Duration = TimeSpan.FromSeconds((last_pts - first_pts) / 90_000D +
+        else if (a.FirstPts is { } firstPts && b.LastPts is { } lastPts)
+            m.Duration = TimeSpan.FromSeconds((lastPts - firstPts) / 90_000D +
                 (m.Fps is { } rate && rate > 0 ? 1 / rate : 0));
 
         m.Notes.Add(string.Format(CultureInfo.InvariantCulture,

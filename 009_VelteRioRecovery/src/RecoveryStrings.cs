@@ -5,7 +5,7 @@ public static class RecoveryStrings
 {
     public const string Verb = "reconstruct";
     public const string ReconstructedSummary = "{0} recordings reconstructed from {1} fragments";
-    public const string DecodedTagBreak = "{0} fragments had more than one possible successor and were left unjoined";
+    public const string AmbiguousSuccessors = "{0} fragments had more than one possible successor and were left unjoined";
     public const string ReconstructedNote = "Reconstructed from {0} fragments at {1}, joined by {2} ({3} joins)";
     public const string JoinedBySequence = "sequence number";
     public const string JoinedByTimestamp = "stream timestamp";
@@ -15,7 +15,7 @@ public static class RecoveryStrings
 }
 
 /// <summary>Texts the video scanner writes to the evidence log, its progress and its findings.</summary>
-public static class Strings
+public static class ScannerStrings
 {
     public const string ScannerInfo = "scanner";
     public const string ScannerOff = "off";
@@ -27,5 +27,5 @@ public static class Strings
     public const string BootScanFat = "FAT";
     public const string BootScanExt = "ext2/3/4";
     public const string BootScanExtHint = "ext superblock";
-    public const string BootScanVisionHardSecondary = "boot sector found while carving";
+    public const string BootScanCarvedHint = "boot sector found while carving";
 }

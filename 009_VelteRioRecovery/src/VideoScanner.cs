@@ -63,23 +63,23 @@ public sealed class VideoScanner
         // The search step is the alignment rounded down to whole sectors, and never less than one
         // sector. With 512-byte sectors, an alignment of 1536 gives 1536, and an alignment of 100
         // gives 512.
-        int block = Math.Max(_source.SectorSize, _options.Alignment / _source.SectorSize * _source.SectorSize);
+        int step = Math.Max(_source.SectorSize, _options.Alignment / _source.SectorSize * _source.SectorSize);
         // The block size is a multiple of the step and at least 1 MiB. With an 8 MiB request and a
         // 4096 step the block stays 8 MiB.
-        int blockBytes = Math.Max(1 << 20, _options.BlockBytes / block * block);
+        int blockBytes = Math.Max(1 << 20, _options.BlockBytes / step * step);
 
         var result = new ScanResult
         {
             SourceName = _source.DisplayName, Mode = _options.Mode, ScannedFrom = start, ScannedTo = start
         };
         var sw = Stopwatch.StartNew();
-        _log?.Info(Strings.ScannerInfo,
+        _log?.Info(ScannerStrings.ScannerInfo,
             $"Mode={_options.Mode}, Source={_source.DisplayName}, Range={start:X}-{end:X}, Block={blockBytes >> 20}MiB, " +
             $"Containers={string.Join(",", _options.EffectiveFormats.OrderBy(c => c))}, " +
-            $"Custom={(_options.CustomSignatures.Count > 0 ? $"{_options.CustomSignatures.Count} off" : Strings.ScannerOff)}");
+            $"Custom={(_options.CustomSignatures.Count > 0 ? $"{_options.CustomSignatures.Count} off" : ScannerStrings.ScannerOff)}");
 
         var markers = _options.FindMarkers ? DvrRegistry.AllMarkers.Where(m => m.Length >= 7).Select(m => (m, Encoding.ASCII.GetBytes(m))).ToList() : new();
-        var markerHits = new Dictionary<string, List<global::VelteRio.Dvr.DvrEvidence>>();
+        var markerHits = new Dictionary<string, List<DvrEvidence>>();
 
         var recordings = new List<Recording>();
         // The extra 4096 bytes past the block let a header that starts near the end of the block
@@ -111,16 +111,16 @@ public sealed class VideoScanner
                 int headerReadable = (int)Math.Min(Math.Min(blockBytes, got), end - cursor);
                 var slice = window.AsSpan(0, got);
 
-                var matches = FindMatches(window, got, headerReadable, cursor, block);
+                var matches = FindMatches(window, got, headerReadable, cursor, step);
 
                 if (_options.FindBootSectors)
-                    FindBootSectors(slice, headerReadable, cursor, block, result);
+                    FindBootSectors(slice, headerReadable, cursor, step, result);
 
                 // DVR işaretçi taraması
                 if (markers.Count > 0)
                 {
                     foreach (var d in DvrDetector.Find(slice[..headerReadable], cursor, markers))
-                        DvrDetector.Add(markerHits, d.Item1, d.Item2);
+                        DvrDetector.Add(markerHits, d.label, d.offset);
                 }
 
                 foreach (var m in matches)
@@ -139,7 +139,7 @@ public sealed class VideoScanner
                     coveredUntil = rec.Extents[0].End;
                     RecordingFound?.Invoke(rec);
                     if (recordings.Count <= 20 || recordings.Count % 500 == 0)
-                        _log?.Info(Strings.ScannerInfo,
+                        _log?.Info(ScannerStrings.ScannerInfo,
                             $"{rec.Container} {rec.Codec} {rec.Resolution} {Units.Bytes(rec.TotalBytes)} @{rec.SourceOffset:X}" +
                             (rec.Channel.HasValue ? $" CH:{rec.ChannelLabel}" : string.Empty) +
                             (rec.Start is { } ts ? $" Time={ts:yyyy-MM-dd HH:mm:ss}" : string.Empty) +
@@ -148,12 +148,12 @@ public sealed class VideoScanner
 
                 long nextCursor = cursor + headerReadable;
                 if (coveredUntil > nextCursor)
-                    nextCursor = coveredUntil / block * block;
+                    nextCursor = coveredUntil / step * step;
                 // Always moves forward by at least one alignment step, so a block whose readable
                 // length is zero or rounds down cannot stall the loop. A carved recording that
                 // reaches past this block pulls the cursor up to its end, rounded down to the
                 // step, so the next block starts inside it rather than after it.
-                cursor = Math.Max(nextCursor, cursor + block);
+                cursor = Math.Max(nextCursor, cursor + step);
                 result.ScannedTo = Math.Min(cursor, end);
 
                 if (progress is not null && (DateTime.UtcNow - lastProgress).TotalMilliseconds > 250)
@@ -162,7 +162,7 @@ public sealed class VideoScanner
                     double bps = (result.ScannedTo - start) / Math.Max(0.001, sw.Elapsed.TotalSeconds);
                     TimeSpan? eta = bps > 0 ? TimeSpan.FromSeconds((end - result.ScannedTo) / bps) : null;
                     progress.Report(new ScanProgress(result.ScannedTo - start, end - start, recordings.Count, bps, eta,
-                        Strings.ScannerStageCarving, BadSectors.TotalBytes));
+                        ScannerStrings.ScannerStageCarving, BadSectors.TotalBytes));
                 }
             }
 
@@ -173,7 +173,7 @@ public sealed class VideoScanner
             result.Cancelled = true;
             // Cancelling still returns the recordings found so far; they go through reconstruction
             // and into the result below.
-            _log?.Warn(Strings.ScannerInfo, $"Offset={result.ScannedTo:X}, Progress={100.0 * (result.ScannedTo - start) / Math.Max(1, end - start):F1}%");
+            _log?.Warn(ScannerStrings.ScannerInfo, $"Offset={result.ScannedTo:X}, Progress={100.0 * (result.ScannedTo - start) / Math.Max(1, end - start):F1}%");
         }
 
         // This records how many pieces were carved, before reconstruction lowers the count.
@@ -185,7 +185,7 @@ public sealed class VideoScanner
             // Progress is reported as complete here even after a cancel, because reconstruction
             // runs over whatever was found.
             progress?.Report(new ScanProgress(end - start, end - start, recordings.Count, 0, TimeSpan.Zero,
-                Strings.ScannerStageReconstructing, BadSectors.TotalBytes));
+                ScannerStrings.ScannerStageReconstructing, BadSectors.TotalBytes));
             var merged = FragmentReconstructor.Reconstruct(recordings, _reader, _log);
             result.RecordingsReconstructed = merged.Count(r => r.Reconstructed);
             recordings = merged;
@@ -198,9 +198,9 @@ public sealed class VideoScanner
         result.UnreadableBytes = BadSectors.TotalBytes;
         result.BadRanges = BadSectors.Count;
         result.Elapsed = sw.Elapsed;
-        _log?.Info(Strings.ScannerInfo, $"Completed={result.Completed}, Elapsed={sw.Elapsed:c}, Fragments={result.FragmentsFound}, Recordings={result.Recordings.Count}, Reconstructed={result.RecordingsReconstructed}, Unreadable={Units.Bytes(result.UnreadableBytes)}, BadRanges={result.BadRanges}");
+        _log?.Info(ScannerStrings.ScannerInfo, $"Completed={result.Completed}, Elapsed={sw.Elapsed:c}, Fragments={result.FragmentsFound}, Recordings={result.Recordings.Count}, Reconstructed={result.RecordingsReconstructed}, Unreadable={Units.Bytes(result.UnreadableBytes)}, BadRanges={result.BadRanges}");
         foreach (var det in result.Recorders)
-            _log?.Info(Strings.ScannerDvrInfo, det.Summary);
+            _log?.Info(ScannerStrings.ScannerDvrInfo, det.Summary);
 
         return result;
     }
@@ -333,7 +333,7 @@ public sealed class VideoScanner
             Id = $"REC{_nextId++:D4}",
             Container = ContainerKind.Unknown,
             Extents = new[] { new Extent(offset, bytes) },
-            Notes = { string.Format(Strings.ScannerCustomCarveNoteTemplate, sig.Name!, sig.Extension!) },
+            Notes = { string.Format(ScannerStrings.ScannerCustomCarveNoteTemplate, sig.Name, sig.Extension) },
             UnreadableBytes = _reader.UnreadableIn(offset, bytes),
             FileName = sig.Name + sig.Extension,
         };
@@ -366,9 +366,9 @@ public sealed class VideoScanner
             {
                 string oem = Encoding.ASCII.GetString(sec.Slice(3, 8));
                 if (oem == "NTFS    ")
-                    fileSystem = Strings.BootScanNtfs;
+                    fileSystem = ScannerStrings.BootScanNtfs;
                 else if (oem == "MSDOS5.0")
-                    fileSystem = Strings.BootScanFat;
+                    fileSystem = ScannerStrings.BootScanFat;
                 else
                 {
                     bool fat32 = Encoding.ASCII.GetString(sec.Slice(82, 5)) == "FAT32";
@@ -384,7 +384,7 @@ public sealed class VideoScanner
                 }
 
                 if (fileSystem is not null)
-                    hint = Strings.BootScanVisionHardSecondary;
+                    hint = ScannerStrings.BootScanCarvedHint;
             }
             else
             {
@@ -402,8 +402,8 @@ public sealed class VideoScanner
                         BinaryPrimitives.ReadUInt32LittleEndian(superBlock[4..]) > 0 &&
                         BinaryPrimitives.ReadUInt32LittleEndian(superBlock) > 0)
                     {
-                        fileSystem = Strings.BootScanExt;
-                        hint = Strings.BootScanExtHint;
+                        fileSystem = ScannerStrings.BootScanExt;
+                        hint = ScannerStrings.BootScanExtHint;
                     }
                 }
             }
