@@ -56,7 +56,7 @@ public static class FileSystemScanner
         var listed = 0;
         // Ids run across all partitions and only count accepted files, so they stay consecutive
         // from F000001 regardless of how many non-video files were listed.
-        var n = 1;
+        var nextId = 1;
 
         foreach (var p in analysis.Layout.Partitions)
         {
@@ -82,9 +82,9 @@ public static class FileSystemScanner
             foreach (var f in files)
             {
                 ct.ThrowIfCancellationRequested();
-                var rec = TryMake(f, reader, $"F{n:D6}");
+                var rec = TryMake(f, reader, $"F{nextId:D6}");
                 if (rec is null) continue;
-                n++;
+                nextId++;
                 videos++;
                 if (f.Deleted) deleted++;
                 recordings.Add(rec);
@@ -102,11 +102,11 @@ public static class FileSystemScanner
     /// hide an intact recording. A file whose name says footage but whose content matches
     /// no format is kept — reported as an unrecognised recording rather than dropped.
     /// </summary>
-    private static Recording? TryMake(FsFile c, SourceReader reader, string id)
+    private static Recording? TryMake(FsFile file, SourceReader reader, string id)
     {
         // Reads through the file's extents, so offset 0 here is the file's first byte wherever its
         // clusters lie on the disk.
-        IByteReader local = new ExtentByteReader(reader, c.Extents);
+        IByteReader local = new ExtentByteReader(reader, file.Extents);
         if (local.Length == 0) return null;
 
         // Only the head is given to the cheap start check; a full probe runs only when the check
@@ -121,7 +121,7 @@ public static class FileSystemScanner
             try { probe = pr.Probe(local, 0, local.Length); } catch (Exception ex) when (ex is FormatException or IndexOutOfRangeException or ArgumentException or InvalidDataException) { probe = null; }
             if (probe is not null) break;
         }
-        var byName = VideoExtensions.Contains(Path.GetExtension(c.Name));
+        var byName = VideoExtensions.Contains(Path.GetExtension(file.Name));
         // A file is kept if either its content or its extension says footage; with neither it is
         // not a recording.
         if (probe is null && !byName) return null;
@@ -130,32 +130,32 @@ public static class FileSystemScanner
         {
             Id = id,
             Container = probe?.Kind ?? ContainerKind.Unknown,
-            Extents = c.Extents,
-            FileName = c.Path,
-            Deleted = c.Deleted,
+            Extents = file.Extents,
+            FileName = file.Path,
+            Deleted = file.Deleted,
         };
         if (probe is not null) RecordingFactory.Apply(rec, probe);
         // File-system times are used only when the stream itself gave no start time. Created is
         // preferred as the start; if only Modified exists it becomes the start as well as the end.
-        if (rec.Start is null && (c.Modified ?? c.Created) is DateTime stamp)
+        if (rec.Start is null && (file.Modified ?? file.Created) is DateTime stamp)
         {
-            rec.Start = c.Created ?? stamp;
-            rec.End = c.Modified;
+            rec.Start = file.Created ?? stamp;
+            rec.End = file.Modified;
             rec.StartSource = TimeSource.FileSystem;
         }
-        rec.UnreadableBytes = c.Extents.Sum(e => reader.UnreadableIn(e.Offset, e.Length));
-        rec.Notes.Add($"Found in the file system as `{c.Path}`" + (c.Deleted ? " (deleted)" : "") + $" — {c.Method}");
-        if (c.ReusedBytes > 0) rec.Notes.Add(Units.Bytes(c.ReusedBytes) + " of its clusters had been handed to a later file, so that whole run is the newer footage");
+        rec.UnreadableBytes = file.Extents.Sum(e => reader.UnreadableIn(e.Offset, e.Length));
+        rec.Notes.Add($"Found in the file system as `{file.Path}`" + (file.Deleted ? " (deleted)" : "") + $" — {file.Method}");
+        if (file.ReusedBytes > 0) rec.Notes.Add(Units.Bytes(file.ReusedBytes) + " of its clusters had been handed to a later file, so that whole run is the newer footage");
         if (probe is null) rec.Notes.Add("Not in a container format this tool decodes — kept as an opaque file; see the raw extents in the session folder");
 
         // Complete needs the parsed stream to cover at least 95% of the file: for a
         // 10,000,000-byte file the probe must reach 9,500,000 bytes. Any reused clusters rule it
         // out.
-        var complete = probe is not null && probe.Complete && probe.Length >= local.Length * 95 / 100 && c.ReusedBytes == 0;
+        var complete = probe is not null && probe.Complete && probe.Length >= local.Length * 95 / 100 && file.ReusedBytes == 0;
         // Without a recognised container there is nothing to assess, so confidence is Low
         // outright.
         rec.Confidence = probe is null ? Confidence.Fragmented : ConfidenceRules.Assess(rec, complete && rec.KeyFrameCount > 0);
-        if (c.ReusedBytes > 0 && rec.Confidence is Confidence.Good or Confidence.Partial)
+        if (file.ReusedBytes > 0 && rec.Confidence is Confidence.Good or Confidence.Partial)
             rec.Confidence = Confidence.Fragmented;   // part is demonstrably not where the file system says it is
 
         return rec;
