@@ -33,5 +33,5 @@ public sealed class CaseReport
     /// rendered.
     /// </summary>
     public DateTime GeneratedAt { get; init; } = DateTime.Now;
-    public string SoftwareVersion { get; init; } = VelteRio.Core.Branding.Version;
+    public string SoftwareVersion { get; init; } = Branding.Version;
 }

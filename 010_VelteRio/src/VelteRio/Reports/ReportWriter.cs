@@ -349,26 +349,26 @@ public static class ReportWriter
                 // The column count comes from the widths, while header and body cells are indexed
                 // by the header count, so each table needs at least as many widths as headers.
                 foreach (var w in tbl.Widths) t.AddColumn(Unit.FromPoint(contentW * w));
-                var header1 = t.AddRow();
+                var headerRow = t.AddRow();
                 // Marking this as a heading row repeats the column headers on each page when a
                 // table breaks across pages.
-                header1.HeadingFormat = true;
-                header1.Shading.Color = TintBg;
+                headerRow.HeadingFormat = true;
+                headerRow.Shading.Color = TintBg;
                 for (int i = 0; i < tbl.Headers.Count; i++)
                 {
-                    var p = header1.Cells[i].AddParagraph(tbl.Headers[i]);
+                    var p = headerRow.Cells[i].AddParagraph(tbl.Headers[i]);
                     p.Format.Font.Bold = true;
                     p.Format.Font.Color = Ink;
                 }
 
                 foreach (var row in tbl.Rows)
                 {
-                    var pr = t.AddRow();
+                    var bodyRow = t.AddRow();
                     // Cells beyond the header count are dropped, so a longer row never indexes a
                     // column that does not exist. Shorter rows leave the trailing cells empty.
                     for (int i = 0; i < row.Count && i < tbl.Headers.Count; i++)
                     {
-                        var p = pr.Cells[i].AddParagraph(Wrap(row[i].Text));
+                        var p = bodyRow.Cells[i].AddParagraph(Wrap(row[i].Text));
                         p.Format.Font.Size = 7.5;
                         if (row[i].Tone != CellTone.Normal)
                         {
