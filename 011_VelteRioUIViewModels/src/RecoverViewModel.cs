@@ -31,10 +31,10 @@ public sealed class RecoverViewModel : ObservableObject
         this.results = results;
         BrowseCommand = new RelayCommand(() =>
         {
-            string? d = s.Ui.PickFolder(Strings.RecForSafeCopy, Destination);
-            if (d is not null)
+            string? folder = s.Ui.PickFolder(Strings.RecForSafeCopy, Destination);
+            if (folder is not null)
             {
-                Destination = d;
+                Destination = folder;
             }
         });
         RecoverCommand = new AsyncRelayCommand(RecoverAsync, () => !IsRunning);
@@ -49,18 +49,18 @@ public sealed class RecoverViewModel : ObservableObject
         // Each row's change (selection or otherwise) re-runs Recalc so the estimate follows the
         // ticks. Rows in place before construction are hooked here; later sets are hooked when
         // ResultsChanged fires.
-        foreach (RecordingRow b in results.AllRows)
+        foreach (RecordingRow row in results.AllRows)
         {
-            b.PropertyChanged += RowChanged;
+            row.PropertyChanged += RowChanged;
         }
 
         // A row that survives a refresh is unhooked first, so it keeps one handler.
         s.ResultsChanged += () =>
         {
-            foreach (RecordingRow b in results.AllRows)
+            foreach (RecordingRow row in results.AllRows)
             {
-                b.PropertyChanged -= RowChanged;
-                b.PropertyChanged += RowChanged;
+                row.PropertyChanged -= RowChanged;
+                row.PropertyChanged += RowChanged;
             }
 
             Recalc();
@@ -124,7 +124,7 @@ public sealed class RecoverViewModel : ObservableObject
     public void Recalc()
     {
         List<Recording> list = results.SelectedRows.Select(row => row.Recording).ToList();
-        long d = RecordingExporter.EstimateBytes(list, Formats);
+        long bytes = RecordingExporter.EstimateBytes(list, Formats);
         string free = Strings.Empty;
         try
         {
@@ -144,13 +144,13 @@ public sealed class RecoverViewModel : ObservableObject
         {
         }
 
-        Estimate = $"{list.Count} {Strings.SelectedLower} · {Units.Bytes(d)}{Strings.Comma}{free}";
+        Estimate = $"{list.Count} {Strings.SelectedLower} · {Units.Bytes(bytes)}{Strings.Comma}{free}";
     }
 
     public async Task RecoverAsync()
     {
-        IReadOnlySource? e = session.Source;
-        if (e is null)
+        IReadOnlySource? source = session.Source;
+        if (source is null)
         {
             session.Ui.Inform(Strings.OpenAnImage, Strings.OpenAnImageBody);
             return;
@@ -185,7 +185,7 @@ public sealed class RecoverViewModel : ObservableObject
 
         // The guard sees the open source and the destination together; a non-null answer is the
         // reason shown to the user and nothing is written.
-        string? refusal = DestinationGuard.Check(e, Destination);
+        string? refusal = DestinationGuard.Check(source, Destination);
         if (refusal is not null)
         {
             session.Ui.Error(Strings.IllegalDestination, refusal);
@@ -228,18 +228,18 @@ public sealed class RecoverViewModel : ObservableObject
         cancellation?.Dispose();
         cancellation = new CancellationTokenSource();
         Results.Clear();
-        RecordingExporter exporter = new(e, session.Reader, session.Log);
+        RecordingExporter exporter = new(source, session.Reader, session.Log);
         var made = new List<(Recording Recording, ExportOutcome Outcome)>();
         // The formats are captured once so ticking a box during the run cannot change what later
         // recordings produce.
         ExportFormats formats = Formats;
-        session.Log.Info(Strings.EvidenceLog, Strings.RecoverStarted + list.Count + Strings.RecoverStartedInto + output + Strings.RecoverStartedFormats + formats + Strings.Dot);
+        session.Log.Info(Strings.RecoverCategory, Strings.RecoverStarted + list.Count + Strings.RecoverStartedInto + output + Strings.RecoverStartedFormats + formats + Strings.Dot);
         try
         {
             for (int i = 0; i < list.Count; i++)
             {
                 Recording recording = list[i];
-                Status = Strings.Copying + recording.Id + Strings.Ratio + (i + 1) + Strings.Of + list.Count + Strings.Dot;
+                Status = Strings.Copying + recording.Id + Strings.Dash + (i + 1) + Strings.Of + list.Count + Strings.Dot;
                 // Export runs off the UI thread; cancellation is checked inside it, and a cancel
                 // stops the loop after the recordings already done.
                 ExportOutcome outcome = await Task.Run(() => exporter.Export(recording, output, formats, cancellation.Token));
@@ -247,14 +247,14 @@ public sealed class RecoverViewModel : ObservableObject
                 // The outcome is also kept on the session, so it survives after this screen is
                 // left.
                 session.Exports.Add((recording, outcome));
-                Results.Add(recording.Id + Strings.Ellipsis + ReportLayout.StatusName(outcome.Status) + Strings.MakeDash + string.Join(Strings.Semicolon, outcome.Files.Select(file => Path.GetFileName(file.Path))) + (outcome.Problems.Count > 0 ? Strings.Newline + string.Join(Strings.SpacedDot, outcome.Problems) : Strings.Empty));
+                Results.Add(recording.Id + Strings.Colon + ReportLayout.StatusName(outcome.Status) + Strings.Dash + string.Join(Strings.Semicolon, outcome.Files.Select(file => Path.GetFileName(file.Path))) + (outcome.Problems.Count > 0 ? Strings.Newline + string.Join(Strings.SpacedDot, outcome.Problems) : Strings.Empty));
                 // Percent counts finished recordings, not bytes: with 4 selected, each one adds
                 // 25.
                 Percent = 100.0 * (i + 1) / list.Count;
             }
 
             // Partial outcomes count as done here; only Failed ones are left out of the total.
-            Status = made.Count(entry => entry.Outcome.Status != RecordingStatus.Failed) + Strings.Of + list.Count + Strings.Accompanied + output + Strings.Dot;
+            Status = made.Count(entry => entry.Outcome.Status != RecordingStatus.Failed) + Strings.Of + list.Count + Strings.RecoveredInto + output + Strings.Dot;
         }
         catch (OperationCanceledException)
         {
@@ -263,7 +263,7 @@ public sealed class RecoverViewModel : ObservableObject
         catch (IOException ex)
         {
             Status = Strings.CouldNotWrite + ex.Message;
-            session.Log.Error(Strings.EvidenceLog, ex.Message);
+            session.Log.Error(Strings.RecoverCategory, ex.Message);
         }
         finally
         {

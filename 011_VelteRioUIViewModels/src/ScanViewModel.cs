@@ -17,29 +17,29 @@ public sealed class ScanViewModel : ObservableObject
 {
     public ScanViewModel(AppSession session)
     {
-        fx = session;
+        _session = session;
         StartCommand = new AsyncRelayCommand(StartAsync, CanStart);
         AnalyzeCommand = new AsyncRelayCommand(AnalyzeAsync, CanAnalyze);
         PauseCommand = new RelayCommand(TogglePause, CanPause);
         StopCommand = new RelayCommand(Stop, CanStop);
-        session.PropertyChanged += FxPropertyChanged;
+        session.PropertyChanged += SessionPropertyChanged;
     }
 
     /// <summary>
     /// Session state shared with other screens; the scan result, analysis and case folder are
     /// written back into it.
     /// </summary>
-    private readonly AppSession fx;
+    private readonly AppSession _session;
     /// <summary>
     /// Recreated on every start; Stop cancels whichever scan is current and does nothing before the
     /// first start.
     /// </summary>
-    private CancellationTokenSource? fy;
+    private CancellationTokenSource? _cts;
     /// <summary>
     /// Created signalled so a scan runs straight away; Reset pauses the pipeline's waits and Set
     /// resumes them.
     /// </summary>
-    private readonly ManualResetEventSlim fz = new(true);
+    private readonly ManualResetEventSlim _resume = new(true);
 
     public AsyncRelayCommand StartCommand { get; }
     public AsyncRelayCommand AnalyzeCommand { get; }
@@ -66,9 +66,9 @@ public sealed class ScanViewModel : ObservableObject
     public string? ModeHelp => Mode switch
     {
         ScanMode.Quick => Strings.ModeHelpQuick,
-        ScanMode.Signature => Strings.Режимhelpfulldisk,
+        ScanMode.Signature => Strings.ModeHelpFullDisk,
         ScanMode.Deep => Strings.ModeHelpDeep,
-        _ => Strings.Режимhelpcustom,
+        _ => Strings.ModeHelpCustom,
     };
 
     // --- custom-mode fields ----------------------------------------------
@@ -105,7 +105,7 @@ public sealed class ScanViewModel : ObservableObject
         }
     }
 
-    public string PauseLabel => IsPaused ? Strings.DvrUxResume : Strings.DvrUxPause;
+    public string PauseLabel => IsPaused ? Strings.ScanUxResume : Strings.ScanUxPause;
 
     public double Percent { get; private set => Set(ref field, value); }
     public string? ProgressText { get; private set => Set(ref field, value); } = Strings.ScanUxReadyToAnalyze;
@@ -118,7 +118,7 @@ public sealed class ScanViewModel : ObservableObject
     public async Task AnalyzeAsync()
     {
         // Without a source there is nothing to analyse; the call returns without touching state.
-        var source = fx.Source;
+        var source = _session.Source;
         if (source is null)
             return;
         IsRunning = true;
@@ -128,16 +128,16 @@ public sealed class ScanViewModel : ObservableObject
         {
             // Analysis runs off the UI thread; only IOException is reported, other exceptions
             // propagate after IsRunning is cleared.
-            var analysis = await Task.Run(() => DiskAnalyzer.Analyze(source, fx.Log));
+            var analysis = await Task.Run(() => DiskAnalyzer.Analyze(source, _session.Log));
 
             // Kept in the session so StartAsync can skip a second analysis.
-            fx.Analysis = analysis;
+            _session.Analysis = analysis;
 
             Summary = $"{analysis.Layout.Table} table, " +
                       $"{analysis.Layout.Partitions.Count} partition(s). " +
                       (analysis.Recorders.Count == 0
                           ? Strings.ScanUxNoRecorderMetadata
-                          : string.Join(Strings.R, analysis.Recorders.Select(d => d.Vendor)));
+                          : string.Join(Strings.Comma, analysis.Recorders.Select(d => d.Vendor)));
 
             ProgressText = Strings.ScanUxReadyToRecover;
         }
@@ -156,8 +156,8 @@ public sealed class ScanViewModel : ObservableObject
         var opt = new ScanOptions
         {
             Mode = Mode,
-            BlockBytes = Math.Clamp(fx.Settings.BlockMiB, 1, 256) * 1024 * 1024,
-            Read = fx.ReadOptions(),
+            BlockBytes = Math.Clamp(_session.Settings.BlockMiB, 1, 256) * 1024 * 1024,
+            Read = _session.ReadOptions(),
         };
 
         if (Mode != ScanMode.Custom)
@@ -165,7 +165,7 @@ public sealed class ScanViewModel : ObservableObject
 
         // Custom mode is only reached from StartAsync after a null check on the source, which the
         // null-forgiving operator relies on.
-        int sector = fx.Source!.SectorSize;
+        int sector = _session.Source!.SectorSize;
         // Blank lines and '#' comment lines (the template's header) are dropped; every other line
         // must split into exactly four colon-separated fields.
         var sigs = CustomSignatures.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
@@ -178,7 +178,7 @@ public sealed class ScanViewModel : ObservableObject
                     throw new FormatException(Strings.ScanUxBadSignatureLine1 + line + Strings.ScanUxBadSignatureLine2);
                 // An extension without a leading dot is prefixed so the stored value is always in
                 // dotted form.
-                string ext = p[2].StartsWith('.') ? p[2] : Strings.ScanUxBadSignatureLine3 + p[2];
+                string ext = p[2].StartsWith('.') ? p[2] : Strings.Dot + p[2];
                 return new CustomSignature(p[0], CustomSignature.ParseHex(p[1]), ext, long.Parse(p[3]));
             })
             .ToList();
@@ -194,20 +194,20 @@ public sealed class ScanViewModel : ObservableObject
             MinRecordingBytes = long.Parse(MinBytes),
             MaxRecordingBytes = long.Parse(MaxMiB) * 1024L * 1024,
             CustomSignatures = sigs,
-            Read = fx.ReadOptions(),
+            Read = _session.ReadOptions(),
         };
     }
 
     public async Task StartAsync()
     {
-        var source = fx.Source;
+        var source = _session.Source;
         if (source is null)
             return;
 
         // The custom scan mode is a paid feature.
-        if (Mode == ScanMode.Custom && !fx.License.Allows(Feature.CustomScan))
+        if (Mode == ScanMode.Custom && !_session.License.Allows(Feature.CustomScan))
         {
-            fx.Ui.Inform(Strings.LicUxCustomScanUnavailable, LicenseManager.Explain(Feature.CustomScan));
+            _session.Ui.Inform(Strings.LicUxCustomScanUnavailable, LicenseManager.Explain(Feature.CustomScan));
             return;
         }
 
@@ -220,22 +220,22 @@ public sealed class ScanViewModel : ObservableObject
         }
         catch (Exception ex) when (ex is FormatException or OverflowException)
         {
-            fx.Ui.Error(Strings.ScanUxInvalidScanSettings, ex.Message);
+            _session.Ui.Error(Strings.ScanUxInvalidScanSettings, ex.Message);
             return;
         }
 
         // Analysis is done on demand; if it fails the session analysis stays null and the scan
         // does not start.
-        if (fx.Analysis is null)
+        if (_session.Analysis is null)
             await AnalyzeAsync();
-        if (fx.Analysis is null)
+        if (_session.Analysis is null)
             return;
 
         // Only non-quick scans of a physical disk ask first; image sources and quick scans start
         // without confirmation.
         if (Mode != ScanMode.Quick && source is PhysicalDiskSource)
         {
-            if (!fx.Ui.Confirm(Strings.ScanUxDestructiveWarningTitle,
+            if (!_session.Ui.Confirm(Strings.ScanUxDestructiveWarningTitle,
                     Strings.ScanUxDestructiveWarning1 + Mode + Strings.ScanUxDestructiveWarning2 +
                     source.DisplayName + Strings.ScanUxDestructiveWarning3 + Units.Bytes(source.Length) +
                     Strings.ScanUxDestructiveWarning4))
@@ -243,19 +243,19 @@ public sealed class ScanViewModel : ObservableObject
         }
 
         // Pause is cleared and the counter reset before IsRunning enables Pause and Stop.
-        fy = new CancellationTokenSource();
-        fz.Set();
+        _cts = new CancellationTokenSource();
+        _resume.Set();
         IsPaused = false;
         IsRunning = true;
         Found = 0;
 
-        var analysis = fx.Analysis;
+        var analysis = _session.Analysis;
         // Progress<T> posts reports to the context it was created on, so these property writes
         // happen on the UI thread.
         var progress = new Progress<ScanProgress>(p =>
         {
             Percent = p.Percent;
-            ProgressText = Strings.ScanUxProgressLine(p.Phase, p.Percent, Units.Bytes(p.Done), Units.Bytes(p.Total), Units.Bytes((long)p.BytesPerSecond), p.Remaining is { } left ? ScanViewModel.Fmt(left) : "", p.Unreadable > 0 ? Units.Bytes(p.Unreadable) : "");
+            ProgressText = Strings.ScanUxProgressLine(p.Phase, p.Percent, Units.Bytes(p.Done), Units.Bytes(p.Total), Units.Bytes((long)p.BytesPerSecond), p.Remaining is { } left ? Fmt(left) : "", p.Unreadable > 0 ? Units.Bytes(p.Unreadable) : "");
         });
 
         try
@@ -264,17 +264,17 @@ public sealed class ScanViewModel : ObservableObject
                 source,
                 options,
                 analysis,
-                fx.Log,
-                fx.BadSectors,
+                _session.Log,
+                _session.BadSectors,
                 progress,
-                fy.Token,
-                fz,
-                _ => fx.Ui.Dispatch(() => Found++)));
+                _cts.Token,
+                _resume,
+                _ => _session.Ui.Dispatch(() => Found++)));
 
-            fx.Scan = result;
+            _session.Scan = result;
 
-            if (fx.CaseFolder is not null)
-                CaseStore.SaveScan(fx.CaseFolder, result, $"{Mode}_{DateTime.Now:yyyyMMdd_HHmmss}");
+            if (_session.CaseFolder is not null)
+                CaseStore.SaveScan(_session.CaseFolder, result, $"{Mode}_{DateTime.Now:yyyyMMdd_HHmmss}");
 
             // A stopped scan keeps its last reported percentage rather than jumping to 100.
             Percent = result.Completed ? 100 : Percent;
@@ -290,7 +290,7 @@ public sealed class ScanViewModel : ObservableObject
         catch (IOException ex)
         {
             ProgressText = Strings.ScanUxScanStopped + ex.Message;
-            fx.Log.Error(Strings.ScanUxScan, Strings.ScanUxScanStopped + ex.Message);
+            _session.Log.Error(Strings.ScanUxScan, Strings.ScanUxScanStopped + ex.Message);
         }
         finally
         {
@@ -309,22 +309,22 @@ public sealed class ScanViewModel : ObservableObject
     {
         if (IsPaused)
         {
-            fz.Set();
+            _resume.Set();
             IsPaused = false;
-            fx.Log.Info(Strings.ScanUxScan, Strings.ScanUxResumed);
+            _session.Log.Info(Strings.ScanUxScan, Strings.ScanUxResumed);
         }
         else
         {
             // Unsignalled blocks the pipeline at its next wait on this event without cancelling
             // it.
-            fz.Reset();
+            _resume.Reset();
             IsPaused = true;
-            fx.Log.Info(Strings.ScanUxScan, Strings.ScanUxPaused);
+            _session.Log.Info(Strings.ScanUxScan, Strings.ScanUxPaused);
         }
     }
 
     private void Stop()
-        => fy?.Cancel();
+        => _cts?.Cancel();
 
     /// <summary>
     /// Example: 1 h 5 min gives 1:05 h, 90 s gives 1:30 min, 42 s gives 42 s.
@@ -334,8 +334,8 @@ public sealed class ScanViewModel : ObservableObject
             : t.TotalMinutes >= 1 ? $"{t.Minutes}:{t.Seconds:00} min"
             : $"{t.Seconds} s";
 
-    private bool CanStart() => fx.HasSource && !IsRunning;
-    private bool CanAnalyze() => fx.HasSource && !IsRunning;
+    private bool CanStart() => _session.HasSource && !IsRunning;
+    private bool CanAnalyze() => _session.HasSource && !IsRunning;
 
     private bool CanPause()
         => IsRunning;
@@ -343,7 +343,7 @@ public sealed class ScanViewModel : ObservableObject
     private bool CanStop()
         => IsRunning;
 
-    private void FxPropertyChanged(object? _, System.ComponentModel.PropertyChangedEventArgs e)
+    private void SessionPropertyChanged(object? _, System.ComponentModel.PropertyChangedEventArgs e)
     {
         // Start and Analyze also depend on the session having a source, so they are re-queried
         // when that changes.
