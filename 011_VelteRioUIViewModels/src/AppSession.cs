@@ -175,7 +175,7 @@ public sealed class AppSession : ObservableObject
         // The cached reader wraps the previous source and its bad-sector map; dropping it here
         // makes the next Reader access build one over the new source.
         _reader = null;
-        IDisposable? previous = Source as IDisposable;
+        IDisposable? previous = Source;
         Source = source;
         SourceDisk = disk;
         // Every result tied to the old source is cleared together: bad sectors, analysis, scan,
@@ -233,7 +233,7 @@ public sealed class AppSession : ObservableObject
     private PreviewReader? _previewReader;
 
     /// <summary>A reader over the source for the preview; disposing it, or <see cref="ClosePreviewReader"/>, closes it.</summary>
-    public PreviewReader RequireReader()
+    public PreviewReader OpenPreviewReader()
     {
         ClosePreviewReader();
         return _previewReader = new PreviewReader(Reader);

@@ -53,7 +53,7 @@ public sealed class EvidenceViewModel : ObservableObject
         var dir = PathSafety.UniquePath(Path.Combine(folder, (_app.Case?.CaseNumber ?? "evidens") + "-evidens.txt"));
         _app.Log.ExportText(dir);
         if (_app.CaseFolder != null)
-            File.Copy(Path.Combine(_app.CaseFolder, "bevis.log"), Path.ChangeExtension(dir, ".log"));
+            File.Copy(Path.Combine(_app.CaseFolder, EvidenceLog.FileName), Path.ChangeExtension(dir, ".log"));
         Status = "Eksporteret til " + dir;
     }
 
@@ -66,7 +66,7 @@ public sealed class EvidenceViewModel : ObservableObject
         }
         // A null result means verification found nothing wrong; any other value is shown as the
         // reason the log fails.
-        var bad = EvidenceLog.Verify(Path.Combine(_app.CaseFolder, "bevis.log"));
+        var bad = EvidenceLog.Verify(Path.Combine(_app.CaseFolder, EvidenceLog.FileName));
         Status = bad == null ? $"Jura dagbog er intakt — {_app.Log.Entries.Count} poster, ingen fejl"
             : "ADVARSEL — jura dagbogen er blevet ændret: " + bad;
     }

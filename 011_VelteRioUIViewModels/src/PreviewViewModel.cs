@@ -163,7 +163,7 @@ public sealed class PreviewViewModel : ObservableObject
             File.Delete(path);
             IsBusy = true;
             Status = $"Assembling {current} from {current.Extents.Count} extent(s)…";
-            using var reader = session.RequireReader();
+            using var reader = session.OpenPreviewReader();
             var view = new ExtentByteReader(reader, current.Extents);
             if (current.Container == ContainerKind.Mp4)
             {

@@ -101,19 +101,19 @@ public sealed class ShellViewModel : ObservableObject
             Recover.Recalc();
             key="Recover";
         }
-        object v=key switch
+        object page=key switch
         {
             "Wizard"=>Wizard,"Results"=>Results,"Timeline"=>Timeline,"Preview"=>Preview,
             "Recover"=>new PageFrame("Recover","Restore the selected recordings",Recover),
             "Imaging"=>Imaging,"Cases"=>Cases,
             "Reports"=>new PageFrame("Reports","Generate case reports",Reports),
             "Evidence"=>Evidence,"License"=>License,"Settings"=>Settings,
-            _=>(object)Dashboard
+            _=>Dashboard
         };
         // The Cases list and the recovery totals are refreshed on every visit, not only when first
         // created.
         if(key=="Cases")Cases.Refresh();
         if(key=="Recover")Recover.Recalc();
-        CurrentKey=key; Current=v;
+        CurrentKey=key; Current=page;
     }
 }

@@ -186,8 +186,8 @@ public sealed class TimelineViewModel : ObservableObject
 
         // This re-runs the lazy query and counts recordings, not lanes.
         var count = visible.Count();
-        var u = unplaced <= 0 ? "" : $" · {unplaced:n0} have no known time";
-        Note = $"{count:n0} shown · {date:yyyy-MM-dd} {FromHour:00}:00–{ToHour:00}:00{u}" +
+        var unplacedNote = unplaced <= 0 ? "" : $" · {unplaced:n0} have no known time";
+        Note = $"{count:n0} shown · {date:yyyy-MM-dd} {FromHour:00}:00–{ToHour:00}:00{unplacedNote}" +
                " · click a bar to view its footage · hours are the time as written on the recordings";
     }
 }

@@ -128,7 +128,7 @@ public sealed class WizardViewModel : ObservableObject
         // Case-insensitive set; a vendor string holding several names joined by " · " (as DvrDetector joins them) counts as a
         // hit for each name.
         var detected = new HashSet<string>(
-            s.Analysis?.Recorders.SelectMany(e => e.Vendor.Split(" \u00b7 ")) ?? [],
+            s.Analysis?.Recorders.SelectMany(d => d.Vendor.Split(" \u00b7 ")) ?? [],
             StringComparer.OrdinalIgnoreCase);
         // Detections from the scan are merged with those from analysis, so a recorder found only
         // while carving is still flagged.
@@ -153,7 +153,7 @@ public sealed class WizardViewModel : ObservableObject
             if (hits.Count == 0) return "No recorder-specific structures found. Carving falls back to the generic codec profile — proven-training level earlier records.";
             // Only the first three evidence items per detection are listed, to keep the line
             // short.
-            return string.Join(" • ", hits.Select(e => $"{e.Summary} — {string.Join(", ", e.Evidence.Take(3).Select(e => e.What))}"));
+            return string.Join(" • ", hits.Select(d => $"{d.Summary} — {string.Join(", ", d.Evidence.Take(3).Select(e => e.What))}"));
         }
     }
 
@@ -195,7 +195,7 @@ public sealed class WizardViewModel : ObservableObject
             SummaryLines.Add($"{g.Key}: {g.Count():N0}");
         }
 
-        var channels = r.Recordings.Where(e => e.Channel.HasValue).GroupBy(e => e.ChannelLabel!).OrderBy(e => e.Key).ToList();
+        var channels = r.Recordings.Where(e => e.Channel.HasValue).GroupBy(e => e.ChannelLabel).OrderBy(e => e.Key).ToList();
         if (channels.Count > 0)
         {
             SummaryLines.Add("Channels: " + string.Join(", ", channels.Select(e => $"{e.Key} ({e.Count()})")));
