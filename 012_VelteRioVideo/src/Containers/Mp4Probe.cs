@@ -39,9 +39,9 @@ public sealed class Mp4Probe : IContainerProbe {
         // The QuickTime brand is "qt" followed by two spaces.
         var res = new ProbeResult { Kind = brand == "qt  " ? ContainerKind.Mov : ContainerKind.Mp4 };
         long pos = offset;
-        bool gotSeq = false, sawMdat = false, sawMoof = false, unknownSize = false;
+        bool sawMoov = false, sawMdat = false, sawMoof = false, unknownSize = false;
         long mdatBodyOffset = 0, mdatLength = 0;
-        byte[]? headerBytes = null;
+        byte[]? moovBytes = null;
 
         int guard = 0;
         // The guard caps the walk at 100,000 boxes, so a run of tiny boxes cannot loop for too
@@ -78,8 +78,8 @@ public sealed class Mp4Probe : IContainerProbe {
 
             // ftyp already handled. moov holds everything we need.
             if (type == "moov" && size <= MaxBoxReadBytes) {
-                headerBytes = r.ReadBytes(pos + headerLen, (int)(size - headerLen));
-                gotSeq = true;
+                moovBytes = r.ReadBytes(pos + headerLen, (int)(size - headerLen));
+                sawMoov = true;
             }
             if (type == "mdat") { sawMdat = true; mdatBodyOffset = pos + headerLen; mdatLength = size - headerLen; }
             if (type == "moof") sawMoof = true;
@@ -94,10 +94,10 @@ public sealed class Mp4Probe : IContainerProbe {
         if (res.Length <= 16) return null;
         // The file counts as complete only with a moov, media data (mdat or moof), and no clamped
         // or open-ended box.
-        res.Complete = gotSeq && (sawMdat || sawMoof) && !unknownSize;
+        res.Complete = sawMoov && (sawMdat || sawMoof) && !unknownSize;
 
-        if (headerBytes != null) ReadMoov(headerBytes, res, offset, res.Length);
-        if (!gotSeq) {
+        if (moovBytes != null) ReadMoov(moovBytes, res, offset, res.Length);
+        if (!sawMoov) {
             res.Notes.Add("moov box not found inside scanned window (tail‑only or truncated) — partial inspect");
             if (sawMdat) ReadFirstPacket(r, mdatBodyOffset, mdatLength, res);
         }
@@ -128,7 +128,7 @@ public sealed class Mp4Probe : IContainerProbe {
 
     /// <summary>ISO‑BMFF date mvhd.creation_time &amp; timescale + trak boxes to infer codec / resolution.</summary>
     private static void ReadMoov(byte[] bytes, ProbeResult res, long moovOffset, long moovLength) {
-        foreach (var (boxType, body) in ListBoxes(bytes)) {
+        foreach (var (boxType, body) in EnumerateBoxes(bytes)) {
             if (boxType == "mvhd" && body.Length >= 20) {
                 int v = body[0];
                 // mvhd version 0 stores 32-bit times, with creation at 4, timescale at 12 and
@@ -267,7 +267,7 @@ public sealed class Mp4Probe : IContainerProbe {
         // such as avcC and hvcC begin at 86. The declared entry size limits how far they are read.
         if (b.Length < 86) return null;
         uint inner = BinaryPrimitives.ReadUInt32BigEndian(b);
-        foreach (var (type, bytes) in ListBoxes(b.Slice(86, (int)Math.Min(b.Length, (long)inner) - 86))) {
+        foreach (var (type, bytes) in EnumerateBoxes(b.Slice(86, (int)Math.Min(b.Length, (long)inner) - 86))) {
             var span = bytes.AsSpan();
             // The low 5 bits of avcC byte 5 give the SPS count. Bytes 6–7 hold the first SPS
             // length, and the SPS itself starts at byte 8.
@@ -320,10 +320,6 @@ public sealed class Mp4Probe : IContainerProbe {
             pos += (int)size;
         }
         return results;
-    }
-
-    private static IEnumerable<(string Type, byte[] Body)> ListBoxes(ReadOnlySpan<byte> b) {
-        return EnumerateBoxes(b);
     }
 
     /// <summary>

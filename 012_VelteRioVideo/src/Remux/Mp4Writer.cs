@@ -88,11 +88,11 @@ public static class Mp4Writer
     // nominal frame duration. Otherwise missing values are filled from the smallest observed step; monotonic
     // timestamps give per-step durations, while reordered ones get a uniform (median) duration plus composition
     // offsets when every sample carried a timestamp.
-    private static (uint[] Durations, int[]? Ctts) ComputeTimings(List<long?> ptsList, double? FrameRate)
+    private static (uint[] Durations, int[]? Ctts) ComputeTimings(List<long?> ptsList, double? frameRate)
     {
         var count = ptsList.Count;
         // A frame rate of 0.5 or below, or none, is treated as unknown and replaced by 25.
-        var nominal = FrameRate is > 0.5 ? FrameRate.Value : 25.0;
+        var nominal = frameRate is > 0.5 ? frameRate.Value : 25.0;
         var nominalTicks = (uint) Math.Round(TimescaleHz / nominal);
         var durations = new uint[count];
         var validCount = ptsList.Count(v => v.HasValue);
@@ -137,7 +137,7 @@ public static class Mp4Writer
         observedDeltas.Sort();
         // The smallest plausible step is used for filling, so filled timestamps never spread
         // further apart than the densest observed spacing.
-        var referenceDelta = observedDeltas.Count > 0 ? (long) observedDeltas[0] : nominalTicks;
+        var referenceDelta = observedDeltas.Count > 0 ? observedDeltas[0] : nominalTicks;
 
         // Fill the prefix by subtracting the reference delta from the first known neighbour.
         var firstKnownIndex = Array.FindIndex(ptsAbs, v => v != long.MinValue);
@@ -170,7 +170,7 @@ public static class Mp4Writer
         sampleDelta.Sort();
         // Upper median: with steps 3000, 3600, 3600, 4000 the index is 2 and the uniform duration
         // is 3600.
-        var uniform = sampleDelta.Count > 0 ? (uint) sampleDelta[(int) (sampleDelta.Count / 2)] : nominalTicks;
+        var uniform = sampleDelta.Count > 0 ? (uint) sampleDelta[sampleDelta.Count / 2] : nominalTicks;
         if (monotonic)
         {
             for (var i = 0; i < count - 1; i++)
@@ -212,7 +212,7 @@ public static class Mp4Writer
         return (durations, ctts);
     }
 
-    private static void AppendFtyp(Stream Output, VideoCodec Codec)
+    private static void AppendFtyp(Stream output, VideoCodec codec)
     {
         var writer = new BoxWriter("ftyp");
         writer.Append("isom");
@@ -221,14 +221,14 @@ public static class Mp4Writer
         writer.Append("isom");
         writer.Append("iso6");
         // The compatible brand follows the codec so the file advertises the sample entry type.
-        writer.Append(Codec == VideoCodec.H264 ? "avc1" : "hvc1");
+        writer.Append(codec == VideoCodec.H264 ? "avc1" : "hvc1");
         writer.Append("mp41");
-        Output.Write(writer.Build());
+        output.Write(writer.Build());
     }
 
-    private static byte[] BuildMoov(VideoCodec Codec, byte[] Sps, byte[] Pps, byte[] Vps, bool ParamSetsChanged, int Width,
-        int Height, List<int> SampleSizes, List<bool> SampleIsKey, List<long> ChunkOffsets, uint[] Durations, int[]? Ctts,
-        long DurationTicks)
+    private static byte[] BuildMoov(VideoCodec codec, byte[] sps, byte[] pps, byte[] vps, bool paramSetsChanged, int width,
+        int height, List<int> sampleSizes, List<bool> sampleIsKey, List<long> chunkOffsets, uint[] durations, int[]? compositionOffsets,
+        long durationTicks)
     {
         var moov = new BoxWriter("moov");
 
@@ -238,7 +238,7 @@ public static class Mp4Writer
         mvhd.Append(0u); // modification_time
         mvhd.Append(TimescaleHz);
         // Durations beyond 32 bits are clamped because version 0 headers store 32-bit fields.
-        mvhd.Append((uint) Math.Min(uint.MaxValue, DurationTicks));
+        mvhd.Append((uint) Math.Min(uint.MaxValue, durationTicks));
         mvhd.Append(0x10000u); // rate 1.0
         mvhd.Append((ushort) 0x100); // volume 1.0
         mvhd.Append(10); // reserved
@@ -254,7 +254,7 @@ public static class Mp4Writer
         tkhd.Append(0u); // modification_time
         tkhd.Append(1u); // track_ID
         tkhd.Append(0u); // reserved
-        tkhd.Append((uint) Math.Min(uint.MaxValue, DurationTicks));
+        tkhd.Append((uint) Math.Min(uint.MaxValue, durationTicks));
         tkhd.Append(8); // reserved
         tkhd.Append((ushort) 0); // layer
         tkhd.Append((ushort) 0); // alternate_group
@@ -262,8 +262,8 @@ public static class Mp4Writer
         tkhd.Append((ushort) 0); // reserved
         AppendUnityMatrix(tkhd);
         // Width and height are 16.16 fixed point.
-        tkhd.Append((uint) (Width << 16));
-        tkhd.Append((uint) (Height << 16));
+        tkhd.Append((uint) (width << 16));
+        tkhd.Append((uint) (height << 16));
         trak.Append(tkhd);
 
         var mdia = new BoxWriter("mdia");
@@ -272,7 +272,7 @@ public static class Mp4Writer
         mdhd.Append(0u); // creation_time
         mdhd.Append(0u); // modification_time
         mdhd.Append(TimescaleHz);
-        mdhd.Append((uint) Math.Min(uint.MaxValue, DurationTicks));
+        mdhd.Append((uint) Math.Min(uint.MaxValue, durationTicks));
         // Packed ISO-639 code for "und".
         mdhd.Append((ushort) 0x55C4); // language "und"
         mdhd.Append((ushort) 0); // pre_defined
@@ -308,14 +308,14 @@ public static class Mp4Writer
         stsd.Append(1u); // entry_count
         // avc3/hev1 allow parameter sets inside samples; they are chosen when a stream changed its
         // parameter sets, because those were left in-band.
-        var sampleEntry = new BoxWriter(Codec == VideoCodec.H264
-            ? ParamSetsChanged ? "avc3" : "avc1"
-            : ParamSetsChanged ? "hev1" : "hvc1");
+        var sampleEntry = new BoxWriter(codec == VideoCodec.H264
+            ? paramSetsChanged ? "avc3" : "avc1"
+            : paramSetsChanged ? "hev1" : "hvc1");
         sampleEntry.Append(6); // reserved
         sampleEntry.Append((ushort) 1); // data_reference_index
         sampleEntry.Append(16); // pre_defined + reserved
-        sampleEntry.Append((ushort) Width);
-        sampleEntry.Append((ushort) Height);
+        sampleEntry.Append((ushort) width);
+        sampleEntry.Append((ushort) height);
         sampleEntry.Append(0x480000u); // horizresolution 72 dpi
         sampleEntry.Append(0x480000u); // vertresolution 72 dpi
         sampleEntry.Append(0u); // reserved
@@ -324,14 +324,14 @@ public static class Mp4Writer
         sampleEntry.Append((ushort) 24); // depth
         sampleEntry.Append((ushort) 0xFFFF); // pre_defined
         // The parameter sets captured at this point are the only ones in the sample description.
-        sampleEntry.Append(Codec == VideoCodec.H264 ? BuildAvcC(Sps, Pps) : BuildHvcC(Vps, Sps, Pps, !ParamSetsChanged));
+        sampleEntry.Append(codec == VideoCodec.H264 ? BuildAvcC(sps, pps) : BuildHvcC(vps, sps, pps, !paramSetsChanged));
         stsd.Append(sampleEntry);
         stbl.Append(stsd);
 
         // Run-length encode the durations.
         var stts = new BoxWriter("stts");
         var runs = new List<(uint Count, uint Delta)>();
-        foreach (var duration in Durations)
+        foreach (var duration in durations)
         {
             // Consecutive equal durations collapse into one entry, so a constant-rate stream needs
             // a single stts entry.
@@ -351,12 +351,12 @@ public static class Mp4Writer
 
         stbl.Append(stts);
 
-        if (Ctts != null)
+        if (compositionOffsets != null)
         {
             var ctts = new BoxWriter("ctts");
             ctts.Append(0u);
-            ctts.Append((uint) Ctts.Length);
-            foreach (var offset in Ctts)
+            ctts.Append((uint) compositionOffsets.Length);
+            foreach (var offset in compositionOffsets)
             {
                 ctts.Append(1u);
                 // Negative offsets never reach here because they were shifted up to zero or more.
@@ -367,7 +367,7 @@ public static class Mp4Writer
         }
 
         var stss = new BoxWriter("stss");
-        var syncSamples = SampleIsKey
+        var syncSamples = sampleIsKey
             .Select((key, index) => (key, index))
             .Where(x => x.key)
             .Select(x => (uint) (x.index + 1))
@@ -390,18 +390,18 @@ public static class Mp4Writer
         var stsz = new BoxWriter("stsz");
         stsz.Append(0u);
         stsz.Append(0u); // sample_size: sizes follow
-        stsz.Append((uint) SampleSizes.Count);
-        foreach (var size in SampleSizes)
+        stsz.Append((uint) sampleSizes.Count);
+        foreach (var size in sampleSizes)
             stsz.Append((uint) size);
         stbl.Append(stsz);
 
         // Offsets grow with the mdat, so checking only the last one decides whether any needs 64
         // bits.
-        var useCo64 = ChunkOffsets.Count > 0 && ChunkOffsets[^1] > uint.MaxValue;
+        var useCo64 = chunkOffsets.Count > 0 && chunkOffsets[^1] > uint.MaxValue;
         var stco = new BoxWriter(useCo64 ? "co64" : "stco");
         stco.Append(0u);
-        stco.Append((uint) ChunkOffsets.Count);
-        foreach (var offset in ChunkOffsets)
+        stco.Append((uint) chunkOffsets.Count);
+        foreach (var offset in chunkOffsets)
         {
             if (useCo64)
                 stco.Append((ulong) offset);
@@ -420,28 +420,28 @@ public static class Mp4Writer
     /// <summary>
     ///     Builds a minimal avcC box from an SPS+PPS pair.
     /// </summary>
-    private static BoxWriter BuildAvcC(byte[] Sps, byte[] Pps)
+    private static BoxWriter BuildAvcC(byte[] sps, byte[] pps)
     {
         var avcC = new BoxWriter("avcC");
         avcC.Append((byte) 1);
         // profile_idc, constraint flags and level_idc are copied from the SPS bytes after its
         // one-byte NAL header; an SPS shorter than four bytes throws.
-        avcC.Append(Sps[1]);
-        avcC.Append(Sps[2]);
-        avcC.Append(Sps[3]);
+        avcC.Append(sps[1]);
+        avcC.Append(sps[2]);
+        avcC.Append(sps[3]);
         // The 4-byte length size must match the 4-byte prefixes written before each NAL in the
         // mdat.
         avcC.Append((byte) 0xFF); // 6 reserved bits of 1, 2 bits NAL_UNIT_LENGTH_SIZE_MINUS_1 = 3 (4 bytes)
         avcC.Append((byte) 0xE1); // 3 reserved bits of 1, 5 bits numOfSequenceParameterSets = 1
-        avcC.Append((ushort) Sps.Length);
-        avcC.Append(Sps);
+        avcC.Append((ushort) sps.Length);
+        avcC.Append(sps);
         avcC.Append((byte) 1); // 1 numOfPictureParameterSets
-        avcC.Append((ushort) Pps.Length);
-        avcC.Append(Pps);
+        avcC.Append((ushort) pps.Length);
+        avcC.Append(pps);
         return avcC;
     }
 
-    private static BoxWriter BuildHvcC(byte[] Vps, byte[] Sps, byte[] Pps, bool Complete)
+    private static BoxWriter BuildHvcC(byte[] vps, byte[] sps, byte[] pps, bool complete)
     {
         const int HevcNalHeaderSize = 2;
         const int SpsConfigOffset = 1; // skip vps id / max sub-layers / temporal nesting byte
@@ -449,7 +449,7 @@ public static class Mp4Writer
 
         // Emulation prevention bytes are removed first, otherwise the fixed offsets into the
         // profile fields could land on an inserted 0x03.
-        var profileConfig = BitReader.ToRbsp(Sps.AsSpan(HevcNalHeaderSize)).AsSpan(SpsConfigOffset, ProfileTierLevelSize);
+        var profileConfig = BitReader.ToRbsp(sps.AsSpan(HevcNalHeaderSize)).AsSpan(SpsConfigOffset, ProfileTierLevelSize);
         var profileIdc = profileConfig[0] & 0x1F;
 
         var hvcC = new BoxWriter("hvcC");
@@ -468,11 +468,11 @@ public static class Mp4Writer
         // lengthSizeMinusOne = 3 must match the 4-byte prefixes in the mdat.
         hvcC.Append((byte) 0x0F); // constantFrameRate=0, numTemporalLayers=1, temporalIdNested=1, lengthSizeMinusOne=3
         hvcC.Append((byte) 0x03); // numOfArrays
-        foreach (var (nalType, nal) in new[] { (32, Vps), (33, Sps), (34, Pps) })
+        foreach (var (nalType, nal) in new[] { (32, vps), (33, sps), (34, pps) })
         {
             // The top bit is array_completeness: every parameter set of that type is in the
             // description, which is not so when the sets change inside the samples (hev1).
-            hvcC.Append((byte) ((Complete ? 0x80 : 0) | nalType));
+            hvcC.Append((byte) ((complete ? 0x80 : 0) | nalType));
             hvcC.Append((ushort) 1);
             hvcC.Append((ushort) nal.Length);
             hvcC.Append(nal);
@@ -481,20 +481,20 @@ public static class Mp4Writer
         return hvcC;
     }
 
-    private static void AppendUnityMatrix(BoxWriter Box)
+    private static void AppendUnityMatrix(BoxWriter box)
     {
         // Identity transform: 16.16 values with the last entry in 2.30 format.
         foreach (var entry in (uint[]) [0x10000, 0, 0, 0, 0x10000, 0, 0, 0, 0x40000000])
-            Box.Append(entry);
+            box.Append(entry);
     }
 
-    private static void DrainChannel(ref BuildState Build)
+    private static void DrainChannel(ref BuildState build)
     {
-        while (Build.AccessUnits.TryTake(out var accessUnit))
+        while (build.AccessUnits.TryTake(out var accessUnit))
         {
             // Only leading non-key units are skipped; once a keyframe has been written, HaveParams
             // stays true and every later unit is kept.
-            if (!Build.HaveParams && !accessUnit.Key)
+            if (!build.HaveParams && !accessUnit.Key)
             {
                 // Capture parameter sets from the leading AUs before the first keyframe so the sample description
                 // has something to describe; the frames themselves are dropped.
@@ -502,35 +502,35 @@ public static class Mp4Writer
                 {
                     // H.264 stores the NAL type in the low 5 bits of the first byte; H.265 uses
                     // bits 1 to 6.
-                    var type = Build.Codec == VideoCodec.H264 ? nal[0] & 0x1F : (nal[0] >> 1) & 0x3F;
-                    var bcareParam = Build.Codec == VideoCodec.H264 ? type is 7 or 8 : type is 32 or 33 or 34;
-                    if (bcareParam)
-                        Build.ParamSets.TryAdd(type, nal);
+                    var type = build.Codec == VideoCodec.H264 ? nal[0] & 0x1F : (nal[0] >> 1) & 0x3F;
+                    var isParam = build.Codec == VideoCodec.H264 ? type is 7 or 8 : type is 32 or 33 or 34;
+                    if (isParam)
+                        build.ParamSets.TryAdd(type, nal);
                 }
 
-                Build.SkippedLeadingFrames++;
+                build.SkippedLeadingFrames++;
                 continue;
             }
 
             // Offsets are positions in the mdat stream, so the caller must turn them into file
             // offsets before writing the chunk table.
-            var offset = Build.Mdat.Position;
+            var offset = build.Mdat.Position;
             var length = 0;
             foreach (var nal in accessUnit.Nals)
             {
                 // Parameter sets matching the stored ones are not written in-band — having both is legal but
                 // noise. Newly seen ones go into the sample description; changed ones stay in-band.
-                var type = Build.Codec == VideoCodec.H264 ? nal[0] & 0x1F : (nal[0] >> 1) & 0x3F;
-                var isParam = Build.Codec == VideoCodec.H264
+                var type = build.Codec == VideoCodec.H264 ? nal[0] & 0x1F : (nal[0] >> 1) & 0x3F;
+                var isParam = build.Codec == VideoCodec.H264
                     ? type is 7 or 8
                     : type is 32 or 33 or 34;
                 if (isParam)
                 {
                     // A type first seen after writing began is kept out of the sample and added to
                     // the description, which is only built at the end.
-                    if (!Build.ParamSets.TryGetValue(type, out var existing))
+                    if (!build.ParamSets.TryGetValue(type, out var existing))
                     {
-                        Build.ParamSets[type] = nal; // late-learned parameter set goes into the sample description
+                        build.ParamSets[type] = nal; // late-learned parameter set goes into the sample description
                         continue;
                     }
                     else if (existing.AsSpan().SequenceEqual(nal))
@@ -541,70 +541,70 @@ public static class Mp4Writer
                     {
                         // A differing set stays in the sample and is written in-band; the
                         // description keeps the first version.
-                        Build.ParamSetsChanged = true;
+                        build.ParamSetsChanged = true;
                     }
                 }
 
-                BinaryPrimitives.WriteInt32BigEndian(Build.LengthPrefix, nal.Length);
-                Build.Mdat.Write(Build.LengthPrefix);
-                Build.Mdat.Write(nal);
+                BinaryPrimitives.WriteInt32BigEndian(build.LengthPrefix, nal.Length);
+                build.Mdat.Write(build.LengthPrefix);
+                build.Mdat.Write(nal);
                 // Each NAL costs 4 prefix bytes plus its length, which is the size recorded for
                 // the sample.
                 length += 4 + nal.Length;
             }
 
-            Build.SampleOffsets.Add(offset);
-            Build.SampleSizes.Add(length);
-            Build.SampleIsKey.Add(accessUnit.Key);
-            Build.Pts.Add(accessUnit.Pts);
+            build.SampleOffsets.Add(offset);
+            build.SampleSizes.Add(length);
+            build.SampleIsKey.Add(accessUnit.Key);
+            build.Pts.Add(accessUnit.Pts);
             // Set after the first written unit, which is either a keyframe or any unit once
             // parameters were captured.
-            Build.HaveParams = true;
+            build.HaveParams = true;
         }
     }
 
-    private sealed class BoxWriter(string Type)
+    private sealed class BoxWriter(string type)
     {
         private readonly MemoryStream _body = new();
 
-        public void Append(byte Value) =>
-            _body.WriteByte(Value);
+        public void Append(byte value) =>
+            _body.WriteByte(value);
 
-        public void Append(ushort Value)
+        public void Append(ushort value)
         {
             Span<byte> buffer = stackalloc byte[2];
-            BinaryPrimitives.WriteUInt16BigEndian(buffer, Value);
+            BinaryPrimitives.WriteUInt16BigEndian(buffer, value);
             _body.Write(buffer);
         }
 
-        public void Append(uint Value)
+        public void Append(uint value)
         {
             Span<byte> buffer = stackalloc byte[4];
-            BinaryPrimitives.WriteUInt32BigEndian(buffer, Value);
+            BinaryPrimitives.WriteUInt32BigEndian(buffer, value);
             _body.Write(buffer);
         }
 
-        public void Append(ulong Value)
+        public void Append(ulong value)
         {
             Span<byte> buffer = stackalloc byte[8];
-            BinaryPrimitives.WriteUInt64BigEndian(buffer, Value);
+            BinaryPrimitives.WriteUInt64BigEndian(buffer, value);
             _body.Write(buffer);
         }
 
         /// <summary>
         /// Appends this many zero bytes; an int argument means padding, not a 32-bit value.
         /// </summary>
-        public void Append(int Count) =>
-            _body.Write(new byte[Count]);
+        public void Append(int count) =>
+            _body.Write(new byte[count]);
 
-        public void Append(string Value) =>
-            _body.Write(Encoding.ASCII.GetBytes(Value));
+        public void Append(string value) =>
+            _body.Write(Encoding.ASCII.GetBytes(value));
 
-        public void Append(byte[] Bytes) =>
-            _body.Write(Bytes);
+        public void Append(byte[] bytes) =>
+            _body.Write(bytes);
 
-        public void Append(BoxWriter Child) =>
-            _body.Write(Child.Build());
+        public void Append(BoxWriter child) =>
+            _body.Write(child.Build());
 
         public byte[] Build()
         {
@@ -612,7 +612,7 @@ public static class Mp4Writer
             // The size covers the 8-byte header itself; boxes over 4 GiB are not supported by this
             // 32-bit size.
             BinaryPrimitives.WriteUInt32BigEndian(output, (uint) output.Length);
-            Encoding.ASCII.GetBytes(Type, output.AsSpan(4));
+            Encoding.ASCII.GetBytes(type, output.AsSpan(4));
             _body.ToArray().CopyTo(output, 8);
             return output;
         }
