@@ -31,12 +31,12 @@ public static class AnnexB
         while (i + 3 <= es.Length)
         {
             // The returned offsets point just past the 00 00 01.
-            int zero = es[i..].IndexOf(new byte[] { 0, 0, 1 });
-            if (zero < 0) break;
-            starts.Add(i + zero + 3);
-            i += zero + 3;
+            int startCode = es[i..].IndexOf(new byte[] { 0, 0, 1 });
+            if (startCode < 0) break;
+            starts.Add(i + startCode + 3);
+            i += startCode + 3;
         }
-        var r = new List<(int, int)>(starts.Count);
+        var nals = new List<(int, int)>(starts.Count);
         for (int k = 0; k < starts.Count; k++)
         {
             int s = starts[k];
@@ -46,9 +46,9 @@ public static class AnnexB
             if (k + 1 < starts.Count && e > s && es[e - 1] == 0) e--;
             while (e > s && es[e - 1] == 0 && k + 1 < starts.Count) e--;
             // Trailing zeros are kept on the last NAL, and empty NALs are dropped.
-            if (e > s) r.Add((s, e - s));
+            if (e > s) nals.Add((s, e - s));
         }
-        return r;
+        return nals;
     }
 
     /// <summary>H.264: nal_unit_type = low 5 bits of the first header byte.</summary>

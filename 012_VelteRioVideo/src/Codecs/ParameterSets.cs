@@ -24,11 +24,11 @@ namespace VelteRio.Video.Codecs
                     BitReader bitReader = new BitReader(BitReader.ToRbsp(nal.Slice(1, nal.Length - 1)));
                     int profile = (int) bitReader.U(8);
                     // Skips the eight constraint-set flag bits between profile and level.
-                    bitReader.Skip(8L);
+                    bitReader.Skip(8);
                     int level = (int) bitReader.U(8);
                     // seq_parameter_set_id must be at most 31; a larger value means the bits are
                     // not a real SPS.
-                    if (bitReader.Ue() > 0x1f)
+                    if (bitReader.Ue() > 31)
                     {
                         sequenceInfo = null;
                     }
@@ -43,19 +43,19 @@ namespace VelteRio.Video.Codecs
                         // later fields shift.
                         switch (profile)
                         {
-                            case 0x2c:
-                            case 0x53:
-                            case 0x56:
-                            case 0x64:
+                            case 44:
+                            case 83:
+                            case 86:
+                            case 100:
                             case 110:
-                            case 0x76:
-                            case 0x7a:
-                            case 0x80:
-                            case 0x86:
-                            case 0x87:
-                            case 0x8a:
-                            case 0x8b:
-                            case 0xf4:
+                            case 118:
+                            case 122:
+                            case 128:
+                            case 134:
+                            case 135:
+                            case 138:
+                            case 139:
+                            case 244:
                                 matched = true;
                                 break;
 
@@ -78,7 +78,7 @@ namespace VelteRio.Video.Codecs
                             // are needed but they must be consumed.
                             bitReader.Ue();
                             bitReader.Ue();
-                            bitReader.Skip(1L);
+                            bitReader.Skip(1);
                             if (bitReader.Flag())
                             {
                                 int listIndex = 0;
@@ -88,7 +88,7 @@ namespace VelteRio.Video.Codecs
                                 {
                                     if (bitReader.Flag())
                                     {
-                                        SkipScalingList(ref bitReader, (listIndex < 6) ? 0x10 : 0x40);
+                                        SkipScalingList(ref bitReader, (listIndex < 6) ? 16 : 64);
                                     }
                                     listIndex++;
                                 }
@@ -101,13 +101,13 @@ namespace VelteRio.Video.Codecs
                         {
                             if (picOrderCntType == 1)
                             {
-                                bitReader.Skip(1L);
+                                bitReader.Skip(1);
                                 bitReader.Se();
                                 bitReader.Se();
                                 uint cycleLength = bitReader.Ue();
                                 // A cycle length above 255 is treated as corrupt so a garbage
                                 // value cannot drive a long loop.
-                                if (cycleLength > 0xff)
+                                if (cycleLength > 255)
                                 {
                                     return null;
                                 }
@@ -127,7 +127,7 @@ namespace VelteRio.Video.Codecs
                         }
                         // Reference frame count, then the gaps-in-frame-num flag.
                         bitReader.Ue();
-                        bitReader.Skip(1L);
+                        bitReader.Skip(1);
                         uint widthInMbs = bitReader.Ue() + 1;
                         // For interlaced streams this counts map units, which are field macroblock
                         // pairs, hence the doubling of height below.
@@ -136,10 +136,10 @@ namespace VelteRio.Video.Codecs
                         if (!frameMbsOnlyFlag)
                         {
                             // mb_adaptive_frame_field_flag, present only when fields are allowed.
-                            bitReader.Skip(1L);
+                            bitReader.Skip(1);
                         }
                         // direct_8x8_inference_flag.
-                        bitReader.Skip(1L);
+                        bitReader.Skip(1);
                         uint cropLeft = 0;
                         uint cropRight = 0;
                         uint cropTop = 0;
@@ -158,9 +158,9 @@ namespace VelteRio.Video.Codecs
                         {
                             chromaArrayType = 0;
                         }
-                        matched = (chromaArrayType == 1L) || (chromaArrayType == 2L);
+                        matched = (chromaArrayType == 1) || (chromaArrayType == 2);
                         int subWidthC = matched ? 2 : 1;
-                        int subHeightC = (chromaArrayType == 1L) ? 2 : 1;
+                        int subHeightC = (chromaArrayType == 1) ? 2 : 1;
                         int cropUnitX = (chromaArrayType == 0) ? 1 : subWidthC;
                         // Crop offsets count in chroma sample units, doubled vertically for field
                         // coding. For 1920x1088 4:2:0 progressive with cropBottom 4: height =
@@ -171,7 +171,7 @@ namespace VelteRio.Video.Codecs
                         long width = (widthInMbs * 16L) - (cropUnitX * (cropLeft + cropRight));
                         long height = (((frameMbsOnlyFlag ? 1 : 2) * heightInMapUnits) * 16L) - (cropUnitY * (cropTop + cropBottom));
                         // Rejects sizes outside 1..16384 in either dimension as implausible.
-                        if (((width <= 0L) || (height <= 0L)) || ((width > 0x4000L) || (height > 0x4000L)))
+                        if (((width <= 0) || (height <= 0)) || ((width > 16384) || (height > 16384)))
                         {
                             sequenceInfo = null;
                         }
@@ -210,7 +210,7 @@ namespace VelteRio.Video.Codecs
             {
                 if (nextScale != 0)
                 {
-                    nextScale = (lastScale + r.Se() + 0x100) % 0x100;
+                    nextScale = (lastScale + r.Se() + 256) % 256;
                 }
                 lastScale = (nextScale == 0) ? lastScale : nextScale;
             }
@@ -223,22 +223,22 @@ namespace VelteRio.Video.Codecs
         private static double? H264Vui(ref BitReader r)
         {
             // aspect_ratio_idc 255 means an explicit 16-bit sar_width and sar_height follow.
-            if (r.Flag() && (r.U(8) == 0xff))
+            if (r.Flag() && (r.U(8) == 255))
             {
-                r.Skip(0x20L);
+                r.Skip(32);
             }
             if (r.Flag())
             {
-                r.Skip(1L);
+                r.Skip(1);
             }
             if (r.Flag())
             {
                 // Video format and full-range flag; colour primaries, transfer and matrix follow
                 // only when flagged.
-                r.Skip(4L);
+                r.Skip(4);
                 if (r.Flag())
                 {
-                    r.Skip(0x18L);
+                    r.Skip(24);
                 }
             }
             if (r.Flag())
@@ -250,17 +250,17 @@ namespace VelteRio.Video.Codecs
             {
                 return null;
             }
-            uint numUnitsInTick = r.U(0x20);
-            uint timeScale = r.U(0x20);
-            if ((numUnitsInTick == 0L) || (timeScale == 0L))
+            uint numUnitsInTick = r.U(32);
+            uint timeScale = r.U(32);
+            if ((numUnitsInTick == 0) || (timeScale == 0))
             {
                 return null;
             }
             // One frame spans two ticks, so rate = time_scale / (2 * num_units_in_tick); 60000 /
             // (2 * 1001) gives 29.97.
-            double estimatedFrameRate = ((double) timeScale) / (2.0 * numUnitsInTick);
+            double estimatedFrameRate = timeScale / (2.0 * numUnitsInTick);
             // Rates outside (0.5, 240] are dropped as implausible rather than reported.
-            return (((estimatedFrameRate > 0.5) && (estimatedFrameRate <= 240.0)) ? new double?(Math.Round(estimatedFrameRate, 3)) : null);
+            return (((estimatedFrameRate > 0.5) && (estimatedFrameRate <= 240.0)) ? Math.Round(estimatedFrameRate, 3) : null);
         }
 
         public static SequenceInfo ParseH265Sps(ReadOnlySpan<byte> nal)
@@ -268,22 +268,22 @@ namespace VelteRio.Video.Codecs
             SequenceInfo sequenceInfo;
             // The H.265 NAL type sits in bits 1-6 of the first byte; 33 is an SPS. The header is
             // two bytes, hence the slice from 2.
-            if (nal.Length > 5 && ((nal[0] >> 1) & 0x3F) == 0x21)
+            if (nal.Length > 5 && ((nal[0] >> 1) & 0x3F) == 33)
             {
                 try
                 {
                     BitReader bitReader = new BitReader(BitReader.ToRbsp(nal.Slice(2, nal.Length - 2)));
                     // Skips the four-bit video parameter set id.
-                    bitReader.Skip(4L);
+                    bitReader.Skip(4);
                     int maxSubLayersMinus1 = (int) bitReader.U(3);
-                    bitReader.Skip(1L);
+                    bitReader.Skip(1);
                     // Temporal-id-nesting flag, then profile space and tier flag before the
                     // five-bit profile idc.
-                    bitReader.Skip(3L);
+                    bitReader.Skip(3);
                     int profile = (int) bitReader.U(5);
                     // Profile compatibility flags, constraint flags and reserved bits, eighty in
                     // all, before general_level_idc.
-                    bitReader.Skip(80L);
+                    bitReader.Skip(80);
                     int level = (int) bitReader.U(8);
                     bool[] subLayerProfilePresent = new bool[maxSubLayersMinus1];
                     bool[] subLayerLevelPresent = new bool[maxSubLayersMinus1];
@@ -299,7 +299,7 @@ namespace VelteRio.Video.Codecs
                         // eight so the following data stays aligned.
                         while (index < 8)
                         {
-                            bitReader.Skip(2L);
+                            bitReader.Skip(2);
                             index++;
                         }
                     }
@@ -308,11 +308,11 @@ namespace VelteRio.Video.Codecs
                         if (subLayerProfilePresent[j])
                         {
                             // A sub-layer profile block is 88 bits; a sub-layer level is one byte.
-                            bitReader.Skip(0x58L);
+                            bitReader.Skip(88);
                         }
                         if (subLayerLevelPresent[j])
                         {
-                            bitReader.Skip(8L);
+                            bitReader.Skip(8);
                         }
                     }
                     // sps_seq_parameter_set_id must be at most 15.
@@ -328,7 +328,7 @@ namespace VelteRio.Video.Codecs
                     if (chromaFormatIdc == 3)
                     {
                         // separate_colour_plane_flag, not needed for the size.
-                        bitReader.Skip(1L);
+                        bitReader.Skip(1);
                     }
                     uint width = bitReader.Ue();
                     uint height = bitReader.Ue();
@@ -347,38 +347,35 @@ namespace VelteRio.Video.Codecs
                         width -= (uint) (subWidthC * (long) (confWinLeft + confWinRight));
                         height -= (uint) (subHeightC * (long) (confWinTop + confWinBottom));
                     }
-                    if (((width == 0) || (height == 0)) || ((width > 0x4000L) || (height > 0x4000L)))
+                    if (((width == 0) || (height == 0)) || ((width > 16384) || (height > 16384)))
                     {
                         sequenceInfo = null;
                     }
                     else
                     {
-                        int pictureWidth = (int) width;
-                        int pictureHeight = (int) height;
-                        // Frame rate is not read for H.265 and is always reported as null.
-                        double? frameRate = null;
-                        string codec;
+                        string profileName;
                         switch (profile)
                         {
                             case 1:
-                                codec = ba.bg.aR();
+                                profileName = ba.bg.aR();
                                 break;
 
                             case 2:
-                                codec = ba.bg.ar();
+                                profileName = ba.bg.ar();
                                 break;
 
                             case 3:
-                                codec = ba.bg.aS();
+                                profileName = ba.bg.aS();
                                 break;
 
                             default:
                                 // Unlisted profiles get a generic prefix followed by the numeric
                                 // profile.
-                                codec = $"{ba.bg.@as()}{profile}";
+                                profileName = $"{ba.bg.@as()}{profile}";
                                 break;
                         }
-                        sequenceInfo = new SequenceInfo(VideoCodec.H265, pictureWidth, pictureHeight, frameRate, profile, level, codec);
+                        // Frame rate is not read for H.265 and is always reported as null.
+                        sequenceInfo = new SequenceInfo(VideoCodec.H265, (int) width, (int) height, null, profile, level, profileName);
                     }
                 }
                 catch (FormatException)
@@ -397,32 +394,32 @@ namespace VelteRio.Video.Codecs
         /// Turns an H.264 profile number into a name; unknown numbers fall back to the generic
         /// prefix plus the number.
         /// </summary>
-        public static string H264ProfileName(int p)
+        public static string H264ProfileName(int profile)
         {
-            switch (p)
+            switch (profile)
             {
-                case 0x42:
+                case 66:
                     return ba.bg.aT();
 
-                case 0x4d:
+                case 77:
                     return ba.bg.aR();
 
-                case 0x58:
+                case 88:
                     return ba.bg.at();
 
-                case 0x64:
+                case 100:
                     return ba.bg.aU();
 
                 case 110:
                     return ba.bg.au();
 
-                case 0x7a:
+                case 122:
                     return ba.bg.aV();
 
-                case 0xf4:
+                case 244:
                     return ba.bg.av();
             }
-            return $"{ba.bg.@as()}{p}";
+            return $"{ba.bg.@as()}{profile}";
         }
 
     }
