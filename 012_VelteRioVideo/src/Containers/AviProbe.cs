@@ -28,7 +28,6 @@ public sealed class AviProbe : IContainerProbe
         // 1008-byte extent.
         long size = 8 + BinaryPrimitives.ReadUInt32LittleEndian(riff.AsSpan(4));
         var result = new ProbeResult { Kind = ContainerKind.Avi };
-        var consumed = offset;
         var avail = end - offset;
 
         // The fragment is complete only when the whole declared RIFF extent lies inside the probed
@@ -43,7 +42,7 @@ public sealed class AviProbe : IContainerProbe
 
         // RIFF chunks are padded to even length, so an odd size is followed by one pad byte before
         // the next chunk.
-        consumed = offset + size + (size & 1);
+        var consumed = offset + size + (size & 1);
         // Optional trailing LISTs.
         while (result.Complete && consumed + 12 <= end)
         {
@@ -121,8 +120,8 @@ public sealed class AviProbe : IContainerProbe
             {
                 // FourCCs are compared upper-case so "h264" and "H264" map alike; an unrecognised
                 // FourCC leaves any earlier codec in place.
-                var comp = Encoding.ASCII.GetString(payload.Slice(16, 4)).ToUpperInvariant();
-                res.Codec = comp switch
+                var fourCc = Encoding.ASCII.GetString(payload.Slice(16, 4)).ToUpperInvariant();
+                res.Codec = fourCc switch
                 {
                     "H264" or "X264" or "AVC1" => VideoCodec.H264,
                     "HEVC" or "H265" or "DXHE" => VideoCodec.H265,

@@ -91,8 +91,8 @@ public sealed class DhavProbe : IContainerProbe
         var res = new ProbeResult { Kind = ContainerKind.Dhav, Channel = first.Value.Channel, Vendor = "DH/09" };
         var video = new MemoryStream();
         long p = offset, consumedEnd = offset;
-        int vf = 0, kf = 0, damaged = 0, loops = 0;
-        DateTime? first_t = null, last_t = null;
+        int videoFrames = 0, keyFrames = 0, damaged = 0, loops = 0;
+        DateTime? firstTime = null, lastTime = null;
         uint? lastSeq = null;
         bool aligned = false;
 
@@ -129,8 +129,8 @@ public sealed class DhavProbe : IContainerProbe
             {
                 // A time step back over 2 s or forward over 30 s marks the start of another
                 // recording and ends this one.
-                if (last_t is { } lt && (tt < lt.AddSeconds(-2) || tt > lt.AddSeconds(30))) { aligned = true; break; }
-                first_t ??= tt; last_t = tt;
+                if (lastTime is { } lt && (tt < lt.AddSeconds(-2) || tt > lt.AddSeconds(30))) { aligned = true; break; }
+                firstTime ??= tt; lastTime = tt;
             }
 
             // Sequence must be the next number or a forward skip of at most 256; a wrap or
@@ -142,8 +142,8 @@ public sealed class DhavProbe : IContainerProbe
 
             if (f.IsVideo)
             {
-                vf++;
-                if (f.IsKey) kf++;
+                videoFrames++;
+                if (f.IsKey) keyFrames++;
                 // The check is before the write, so the sample may end somewhat over 2 MiB.
                 if (video.Length < 2 * 1024 * 1024)
                     video.Write(w.Get(f.Offset + f.PayloadOffset, f.PayloadLength));
@@ -156,19 +156,19 @@ public sealed class DhavProbe : IContainerProbe
         }
 
         res.Length = consumedEnd - offset;
-        res.FrameCount = vf;
-        res.KeyFrameCount = kf;
+        res.FrameCount = videoFrames;
+        res.KeyFrameCount = keyFrames;
         res.DamagedUnits = damaged;
         // Reaching the extent end without a clean stop leaves aligned false, so the stream is
         // reported incomplete.
         res.Complete = aligned && damaged == 0;
-        if (first_t is { } a && last_t is { } bt)
+        if (firstTime is { } a && lastTime is { } bt)
         {
             res.Start = a; res.End = bt; res.TimeSource = TimeSource.FrameHeaders;
             // Stamps have one-second resolution, so one second is added: stamps 10:00:00 to
             // 10:00:09 give 10 s, and 250 video frames give 25.0 fps.
             res.Duration = bt - a + TimeSpan.FromSeconds(1);
-            if (vf > 1) res.Fps = Math.Round(vf / res.Duration.Value.TotalSeconds, 1);
+            if (videoFrames > 1) res.Fps = Math.Round(videoFrames / res.Duration.Value.TotalSeconds, 1);
         }
 
         var bytes = video.ToArray();

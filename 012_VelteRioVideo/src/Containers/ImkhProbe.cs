@@ -14,7 +14,7 @@ public sealed class ImkhProbe : IContainerProbe
     /// 40 header bytes plus a 14-byte MPEG-2 pack header must be readable.
     /// </summary>
     public bool LooksLikeStart(ReadOnlySpan<byte> h) =>
-        h.Length >= 40 + 14 && h[0] == 'I' && h[1] == 'M' && h[2] == 'K' && h[3] == 'H'
+        h.Length >= HeaderLength + 14 && h[0] == 'I' && h[1] == 'M' && h[2] == 'K' && h[3] == 'H'
         && PsProbe.IsPackHeader(h[HeaderLength..]);
 
     public ProbeResult? Probe(IByteReader reader, long offset, long maxLength, CancellationToken ct = default)

@@ -115,10 +115,10 @@ public sealed class PsProbe : IContainerProbe
         var frames = 0;
         var keyFrames = 0;
         var damaged = 0;
-        var gop = new EsFrameCounter();
+        var frameCounter = new EsFrameCounter();
         var pos = offset;
         var safe = offset;
-        var sawPipelineEnd = false;
+        var sawProgramEnd = false;
         var truncated = false;
         var allPts = new List<long>();
 
@@ -178,7 +178,7 @@ public sealed class PsProbe : IContainerProbe
             {
                 pos += 4;
                 safe = pos;
-                sawPipelineEnd = true;
+                sawProgramEnd = true;
                 break;
             }
             else if (sid < 0xBB)
@@ -197,7 +197,7 @@ public sealed class PsProbe : IContainerProbe
                 if (pos + total > end) break;
                 if (sid == 0xBC) // program stream map
                 {
-                    videoType = ReadPsm(w.Get(pos, total), ref res);
+                    videoType = ReadPsm(w.Get(pos, total), res);
                 }
                 else if (sid is >= 0xE0 and <= 0xEF) // video PES
                 {
@@ -221,9 +221,9 @@ public sealed class PsProbe : IContainerProbe
                                 if (StartsKeyFrame(payload)) keyFrames++;
                             }
                         }
-                        gop.Push(payload);
+                        frameCounter.Push(payload);
                         // Only the first 2 MiB or so of video payload is kept for codec and SPS
-                        // detection. gop still sees every payload.
+                        // detection. frameCounter still sees every payload.
                         if (es.Length < 2 * 1024 * 1024) es.Write(payload);
                     }
                 }
@@ -244,8 +244,8 @@ public sealed class PsProbe : IContainerProbe
         res.LastPts = lastPts;
         // With no damage, the result is complete when the walk ended on B9, hit a boundary it
         // could not cross, or reached the end.
-        res.Complete = damaged == 0 && (sawPipelineEnd || truncated || safe >= end);
-        if (sawPipelineEnd) res.Notes.Add("program end marker (B9)");
+        res.Complete = damaged == 0 && (sawProgramEnd || truncated || safe >= end);
+        if (sawProgramEnd) res.Notes.Add("program end marker (B9)");
 
         var data = es.ToArray();
         // stream type from the program stream map wins over detection from the data itself
@@ -265,10 +265,10 @@ public sealed class PsProbe : IContainerProbe
         res.Codec = codec;
         if (codec is VideoCodec.H264 or VideoCodec.H265)
         {
-            // For H.264/H.265 the counts from gop replace the PES-based keyframe count.
+            // For H.264/H.265 the counts from frameCounter replace the PES-based keyframe count.
             res.ApplySequence(AnnexB.Summarize(data, codec).Sequence);
-            frames = gop.Pictures(codec);
-            keyFrames = gop.Keys(codec);
+            frames = frameCounter.Pictures(codec);
+            keyFrames = frameCounter.Keys(codec);
         }
 
         // Other codecs count one picture per new PTS.
@@ -289,7 +289,7 @@ public sealed class PsProbe : IContainerProbe
         return res;
     }
 
-    private static byte ReadPsm(ReadOnlySpan<byte> psm, ref ProbeResult res)
+    private static byte ReadPsm(ReadOnlySpan<byte> psm, ProbeResult res)
     {
         if (psm.Length < 12) return 0;
         var progLen = BinaryPrimitives.ReadUInt16BigEndian(psm[8..]);

@@ -15,12 +15,12 @@ public sealed class RawEsProbe(VideoCodec codec) : IContainerProbe
     public bool LooksLikeStart(ReadOnlySpan<byte> h)
     {
         // Only a 4-byte start code is accepted at the very start.
-        var scl = h.Length >= 6 && h[0] == 0 && h[1] == 0 && h[2] == 0 && h[3] == 1 ? 4 : 0;
-        if (scl == 0) return false;
+        var startCodeLength = h.Length >= 6 && h[0] == 0 && h[1] == 0 && h[2] == 0 && h[3] == 1 ? 4 : 0;
+        if (startCodeLength == 0) return false;
         if (codec == VideoCodec.H264)
             // SPS NAL header followed by a known profile_idc
-            return h[scl] is 0x67 or 0x47 or 0x27 && h[scl + 1] is 0x42 or 0x4D or 0x58 or 0x64 or 0x6E or 0x7A or 0xF4;
-        return h[scl] == 0x40 && h[scl + 1] == 0x01; // H.265: VPS, zero layer id
+            return h[startCodeLength] is 0x67 or 0x47 or 0x27 && h[startCodeLength + 1] is 0x42 or 0x4D or 0x58 or 0x64 or 0x6E or 0x7A or 0xF4;
+        return h[startCodeLength] == 0x40 && h[startCodeLength + 1] == 0x01; // H.265: VPS, zero layer id
     }
 
     public ProbeResult? Probe(IByteReader reader, long offset, long maxLength, CancellationToken ct = default)
@@ -44,20 +44,20 @@ public sealed class RawEsProbe(VideoCodec codec) : IContainerProbe
             var start = w.Get(pos, 8);
             // A 3-byte start code is tested first, so 00 00 00 01 is recognised only when the
             // third byte is zero.
-            var hdr = start.Length >= 4 && start[0] == 0 && start[1] == 0 && start[2] == 1 ? 3
+            var startCodeLength = start.Length >= 4 && start[0] == 0 && start[1] == 0 && start[2] == 1 ? 3
                 : start.Length >= 5 && start[0] == 0 && start[1] == 0 && start[2] == 0 && start[3] == 1 ? 4 : 0;
-            if (hdr == 0)
+            if (startCodeLength == 0)
             {
                 sawEnd = true; // garbage -> stop, but keep the valid prefix
                 break;
             }
-            if (!PlausibleNal(w.Get(pos + hdr, 2)))
+            if (!PlausibleNal(w.Get(pos + startCodeLength, 2)))
             {
                 damaged++;
                 break;
             }
-            var raw = start[hdr];
-            var bodyEnd = FindNextStart(w, pos + hdr, Math.Min(end, pos + hdr + MaxNalBytes));
+            var nalHeader = start[startCodeLength];
+            var bodyEnd = FindNextStart(w, pos + startCodeLength, Math.Min(end, pos + startCodeLength + MaxNalBytes));
             bool truncated = false;
             long next = -1;
             if (bodyEnd < 0)
@@ -88,13 +88,13 @@ public sealed class RawEsProbe(VideoCodec codec) : IContainerProbe
 
             if (codec == VideoCodec.H264)
             {
-                var type = raw & 0x1F;
+                var type = nalHeader & 0x1F;
                 var isVcl = type is 1 or 5;
                 var isIdr = type == 5;
                 if (type == 7 && res.Sequence is null)
-                    res.ApplySequence(ParameterSets.ParseH264Sps(w.Get(pos + hdr,
-                        (int)Math.Min(256, bodyEnd - pos - hdr))));
-                var first = w.Get(pos + hdr, 3);
+                    res.ApplySequence(ParameterSets.ParseH264Sps(w.Get(pos + startCodeLength,
+                        (int)Math.Min(256, bodyEnd - pos - startCodeLength))));
+                var first = w.Get(pos + startCodeLength, 3);
                 // first_mb_in_slice is ue(v), and a value of 0 codes as a single 1 bit, so the top
                 // bit of the byte after the header marks the first slice of a picture.
                 if (isVcl && first.Length > 1 && (first[1] & 0x80) != 0) // first_mb_in_slice == 0
@@ -105,13 +105,13 @@ public sealed class RawEsProbe(VideoCodec codec) : IContainerProbe
             }
             else
             {
-                var type = (raw >> 1) & 0x3F;
+                var type = (nalHeader >> 1) & 0x3F;
                 var isVcl = type <= 21;
                 var isIrap = type is >= 16 and <= 21; // BLA/IDR/CRA
                 if (type == 33 && res.Sequence is null)
-                    res.ApplySequence(ParameterSets.ParseH265Sps(w.Get(pos + hdr,
-                        (int)Math.Min(256, bodyEnd - pos - hdr))));
-                var first = w.Get(pos + hdr, 3);
+                    res.ApplySequence(ParameterSets.ParseH265Sps(w.Get(pos + startCodeLength,
+                        (int)Math.Min(256, bodyEnd - pos - startCodeLength))));
+                var first = w.Get(pos + startCodeLength, 3);
                 // The H.265 NAL header is 2 bytes. The top bit of byte 2 is
                 // first_slice_segment_in_pic_flag.
                 if (isVcl && first.Length > 2 && (first[2] & 0x80) != 0)

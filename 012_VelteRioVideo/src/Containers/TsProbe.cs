@@ -39,9 +39,9 @@ public sealed class TsProbe : IContainerProbe
         var win = new WindowReader(reader, 1024 * 1024);
         long end = System.Math.Min(reader.Length, offset + maxLength);
         // 6*192 bytes covers the 773 bytes that the 192-byte check needs.
-        int psz = PacketSize(win.Get(offset, 6 * 192));
-        if (psz == 0) return null;
-        int delta = psz == 192 ? 4 : 0;
+        int packetSize = PacketSize(win.Get(offset, 6 * 192));
+        if (packetSize == 0) return null;
+        int delta = packetSize == 192 ? 4 : 0;
 
         var res = new ProbeResult { Kind = ContainerKind.MpegTs };
         int pmtPid = -1, videoPid = -1, audioPid = -1;
@@ -49,20 +49,20 @@ public sealed class TsProbe : IContainerProbe
         long? firstPts = null, lastPts = null;
         var ptsList = new List<long>();
         int pictures = 0, keys = 0;
-        int pkt = 0;
-        var fc = new Codecs.EsFrameCounter();
+        int packets = 0;
+        var frameCounter = new Codecs.EsFrameCounter();
         var es = new System.IO.MemoryStream();
         long pos = offset;
         bool malformed = false;
         System.ReadOnlySpan<byte> sp;
-        while (pos + psz <= end)
+        while (pos + packetSize <= end)
         {
             // Cancellation is polled once every 1024 packets.
-            if ((++pkt & 1023) == 0) ct.ThrowIfCancellationRequested();
-            var pkt0 = win.Get(pos, psz);
+            if ((++packets & 1023) == 0) ct.ThrowIfCancellationRequested();
+            var packet = win.Get(pos, packetSize);
             // Parsing stops at the first packet that is short or has lost sync.
-            if (pkt0.Length < psz || pkt0[delta] != 0x47) { malformed = true; break; }
-            var p = pkt0.Slice(delta, 188);
+            if (packet.Length < packetSize || packet[delta] != 0x47) { malformed = true; break; }
+            var p = packet.Slice(delta, 188);
             bool pusi = (p[1] & 0x40) != 0;
             int pid = ((p[1] & 0x1F) << 8) | p[2];
             int afc = (p[3] >> 4) & 3;
@@ -72,7 +72,7 @@ public sealed class TsProbe : IContainerProbe
             if (afc == 2 || afc == 3) payload += 1 + p[4];
             // An afc of 0 or 2 means the packet has no payload. A payload offset of 188 or more
             // means the adaptation field fills the packet.
-            if (afc == 0 || afc == 2 || payload >= 188) { pos += psz; continue; }
+            if (afc == 0 || afc == 2 || payload >= 188) { pos += packetSize; continue; }
             sp = p.Slice(payload, 188 - payload);
 
             // Only the first PAT and PMT sections that start in a packet are read. sp[0] is their
@@ -101,18 +101,18 @@ public sealed class TsProbe : IContainerProbe
                     }
                     // The counter gets every ES byte. The es buffer stops growing once it reaches
                     // 2 MiB.
-                    if (data < sp.Length) fc.Push(sp[data..]);
+                    if (data < sp.Length) frameCounter.Push(sp[data..]);
                     // Gather ES bytes for parameter-set detection (capped).
                     if (data < sp.Length && es.Length < 2 * 1024 * 1024)
                         es.Write(sp[data..]);
                 }
                 else
                 {
-                    fc.Push(sp);
+                    frameCounter.Push(sp);
                     if (es.Length < 2 * 1024 * 1024) es.Write(sp);
                 }
             }
-            pos += psz;
+            pos += packetSize;
         }
 
         if (videoPid < 0 && firstPts is null) return null;
@@ -141,8 +141,8 @@ public sealed class TsProbe : IContainerProbe
             var sum = Codecs.AnnexB.Summarize(raw, res.Codec);
             res.ApplySequence(sum.Sequence);
             // For H.264/H.265, slice-based counts replace the per-PES counts taken above.
-            pictures = fc.Pictures(res.Codec);
-            keys = fc.Keys(res.Codec);
+            pictures = frameCounter.Pictures(res.Codec);
+            keys = frameCounter.Keys(res.Codec);
         }
         res.FrameCount = pictures; res.KeyFrameCount = keys;
 
