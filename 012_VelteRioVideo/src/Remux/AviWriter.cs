@@ -44,7 +44,7 @@ public static class AviWriter
         var builder = new AccessUnitBuilder(codec);
         var index = new List<(uint Offset, uint Size, bool Key)>();
         var dropped = 0;
-        var bakedParams = false;
+        var sawKeyFrame = false;
         byte[]? pendingParams = null;
 
         using var file = new FileStream(path, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None, 1 << 20);
@@ -118,10 +118,10 @@ public static class AviWriter
             {
                 // Until the first keyframe is written, every non-key unit is counted as dropped;
                 // after that, non-key units pass through regardless.
-                if (!bakedParams && !au.Key)
+                if (!sawKeyFrame && !au.Key)
                 {
                     ++dropped;
-                    var parameters = au.Nals.Where(n => Parameters(n, codec)).ToList();
+                    var parameters = au.Nals.Where(n => IsParameterSet(n, codec)).ToList();
                     if (parameters.Count > 0)
                     {
                         // Only the latest parameter sets seen before the keyframe are kept;
@@ -130,12 +130,12 @@ public static class AviWriter
                     }
                     continue;
                 }
-                bakedParams = true;
+                sawKeyFrame = true;
                 var sample = AnnexB(au.Nals);
                 // Parameter sets seen before the first keyframe are prepended only to the first
                 // written sample, and only when it lacks its own, so a decoder starting there can
                 // configure itself.
-                if (index.Count == 0 && !au.Nals.Any(n => Parameters(n, codec)) && pendingParams is not null)
+                if (index.Count == 0 && !au.Nals.Any(n => IsParameterSet(n, codec)) && pendingParams is not null)
                 {
                     sample = pendingParams.Concat(sample).ToArray();
                 }
@@ -148,7 +148,7 @@ public static class AviWriter
 
                 // Offsets in idx1 count from the `movi` fourcc, which sits 8 bytes after
                 // moviSizeOffset; a chunk written right after `movi` gets offset 4.
-                var size = (uint)(file.Position - moviSizeOffset - 8);
+                var offset = (uint)(file.Position - moviSizeOffset - 8);
                 file.Write(Encoding.ASCII.GetBytes("00dc"));
                 var len = new byte[4];
                 BinaryPrimitives.WriteUInt32LittleEndian(len, (uint)sample.Length);
@@ -159,21 +159,21 @@ public static class AviWriter
                     file.WriteByte(0);              // RIFF chunks are word-aligned; idx1 offsets must agree
                 }
 
-                index.Add((size, (uint)sample.Length, au.Key));
+                index.Add((offset, (uint)sample.Length, au.Key));
             }
         }
 
-        static bool Parameters(byte[] nal, VideoCodec c)
+        static bool IsParameterSet(byte[] nal, VideoCodec c)
         {
             if (c == VideoCodec.H264)
             {
-                var t = nal[0] & 0x1F;
-                return t is 7 or 8;   // SPS, PPS
+                var h264Type = nal[0] & 0x1F;
+                return h264Type is 7 or 8;   // SPS, PPS
             }
             // H.265 carries the NAL type in bits 1..6 of the first header byte, H.264 in its low
             // five bits; an empty NAL would throw here.
-            var u = (nal[0] >> 1) & 0x3F;
-            return u is 32 or 33 or 34;   // VPS, SPS, PPS
+            var h265Type = (nal[0] >> 1) & 0x3F;
+            return h265Type is 32 or 33 or 34;   // VPS, SPS, PPS
         }
     }
 

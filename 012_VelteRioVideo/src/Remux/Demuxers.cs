@@ -21,10 +21,10 @@ public static class Demuxers
     public static IEnumerable<EsChunk> Video(ContainerKind kind, IByteReader r, CancellationToken ct = default) => kind switch
     {
         ContainerKind.MpegPs => Walk(new Ps(r, 0), ct),
-        ContainerKind.ImkhPs => Walk(new Ps(r, 40), ct),
+        ContainerKind.ImkhPs => Walk(new Ps(r, ImkhProbe.HeaderLength), ct),
         ContainerKind.MpegTs => Walk(new Ts(r), ct),
         ContainerKind.Dhav => Walk(new Dhav(r), ct),
-        ContainerKind.RawH264 or ContainerKind.RawH265 => Walk(new Preamble(r), ct),
+        ContainerKind.RawH264 or ContainerKind.RawH265 => Walk(new RawEs(r), ct),
         _ => throw new NotSupportedException($"{kind} does not carry re-muxable video (only DAV/MP4/MOV are accepted here)"),
     };
 
@@ -278,7 +278,7 @@ public static class Demuxers
             {
                 // Search starts one byte on so a damaged frame at pos is not found again, and
                 // gives up after 256 KiB.
-                var at = r.Find(pos + 1, "DHAV"u8, 1 << 18);
+                var at = r.Find(pos + 1, "DHAV"u8, DhavProbe.MaxResyncBytes);
                 if (at < 0)
                 {
                     return false;
@@ -299,13 +299,13 @@ public static class Demuxers
     }
 
     // Raw elementary stream: read through in pieces of up to 1 MiB, without timestamps.
-    private sealed class Preamble : IDemuxer
+    private sealed class RawEs : IDemuxer
     {
         private readonly IByteReader r;
         private readonly byte[] buf = new byte[1 << 20];
         private long pos;
 
-        public Preamble(IByteReader input) => r = input;
+        public RawEs(IByteReader input) => r = input;
 
         public bool TryNext(out EsChunk? chunk)
         {
