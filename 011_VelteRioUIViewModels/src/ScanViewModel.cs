@@ -105,7 +105,7 @@ public sealed class ScanViewModel : ObservableObject
         }
     }
 
-    public string PauseLabel => IsPaused ? Strings.ScanUxResume : Strings.ScanUxPause;
+    public string PauseLabel => IsPaused ? AppText.Resume : AppText.Pause;
 
     public double Percent { get; private set => Set(ref field, value); }
     public string? ProgressText { get; private set => Set(ref field, value); } = Strings.ScanUxReadyToAnalyze;

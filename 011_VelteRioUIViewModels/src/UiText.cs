@@ -14,7 +14,7 @@ public static class Labels
     public const string NoRecordingsFound = "No recordings found.";
 }
 
-/// <summary>Texts of the cases, imaging and reports pages.</summary>
+/// <summary>Texts of the cases, imaging and reports pages, and the pause button the imaging and scan pages share.</summary>
 public static class AppText
 {
     public const string CaseMetadataSaved = "Case details saved.";
@@ -111,8 +111,6 @@ public static class Strings
     public const string ModeHelpDeep = "Deep: the file systems, then every sector carved for video streams, boot sectors and recorder markers.";
     public const string ModeHelpFullDisk = "Full disk: every sector carved for the known video streams, without the file systems.";
     public const string ModeHelpCustom = "Custom: a sector range, block size, length limits and signatures of your own.";
-    public const string ScanUxResume = "Resume";
-    public const string ScanUxPause = "Pause";
     public const string ScanUxReadyToAnalyze = "Ready to analyse the source.";
     public const string ScanUxNothingFound = "Nothing found yet.";
     public const string ScanUxAnalyzingDisk = "Analysing partitions and file systems…";
